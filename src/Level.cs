@@ -1,0 +1,10 @@
+namespace DORDEREX
+{
+    /// <summary>
+    /// Lowest sits below None at -1, and Low through Highest run from 1 to 5.
+    /// </summary>
+    public enum Level
+    {
+        Lowest = -1, None = 0, Low = 1, Medium = 2, High = 3, Higher = 4, Highest = 5
+    }
+}
