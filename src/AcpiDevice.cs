@@ -45,6 +45,14 @@ public partial class Acpi
 			public MethodInfo ValidatorMethod;
 			public bool HasElements;
 			public ElementEntry[] Elements;
+			// The same members under the names other callers use.
+			public bool Enabled { get { return IsActive; } set { IsActive = value; } }
+			public bool IsEnabled { get { return IsActive; } }
+			public bool IsPresent { get { return IsActive; } }
+			public bool IsMonitored { get { return HasRange; } }
+			public ElementEntry[] Values { get { return Elements; } }
+			public string Caption { get { return Title; } }
+			public int Period { get { return DefaultValue; } }
 
 			public class ElementEntry
 			{
@@ -57,6 +65,9 @@ public partial class Acpi
 			public bool IsVisible;
 			public bool HasOptions;
 			public NhcAttributes Options;
+			public FieldAccessor Value { get { return Accessor; } }
+			public FieldAccessor Field { get { return Accessor; } }
+			public string Caption { get { return Title; } }
 			}
 
 		public class FieldAccessor
@@ -271,10 +282,10 @@ public partial class Acpi
 		/// </summary>
 		static public string[] GetKeyNames()
 		{
-		SystemInfo.Inventory.Identity.Refresh();
-		return new string[]{SystemInfo.Inventory.Identity.BoardIdentity.BoardManufacturer,
-			SystemInfo.Inventory.Identity.SystemIdentity.SystemManufacturer, SystemInfo.Inventory.Identity.ProductIdentity.ProductVendor,
-			SystemInfo.Inventory.Identity.BoardIdentity.BoardProduct,SystemInfo.Inventory.Identity.SystemIdentity.SystemModel, SystemInfo.Inventory.Identity.ProductIdentity.ProductName};
+		SystemInfo.Inventory.HardwareIdentity.Populate();
+		return new string[]{SystemInfo.Inventory.HardwareIdentity.BoardIdentity.BoardManufacturer,
+			SystemInfo.Inventory.HardwareIdentity.SystemIdentity.SystemManufacturer, SystemInfo.Inventory.HardwareIdentity.ProductIdentity.ProductVendor,
+			SystemInfo.Inventory.HardwareIdentity.BoardIdentity.BoardProduct,SystemInfo.Inventory.HardwareIdentity.SystemIdentity.SystemModel, SystemInfo.Inventory.HardwareIdentity.ProductIdentity.ProductName};
 		}
 
 		/// <summary>

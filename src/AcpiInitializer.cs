@@ -1,10 +1,10 @@
-using NHC_DEFINITION.Common.Acpi.Tracing;
+using HookId = NHC_DEFINITION.Shared.Acpi.Trace.HookId;
 
 namespace DORDEREX
 {
     public static partial class Interop
     {
-        public partial class AcpiControl
+        public partial class Acpi
         {
             public static partial class AcpiInitializer
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using GARVETRA_DEFINITION = NHC_DEFINITION;
 
 namespace DORDEREX
 {
@@ -21,17 +22,17 @@ namespace DORDEREX
                 /// whose condition holds for value. Returns null, not an empty list, when no entry
                 /// qualifies.
                 /// </summary>
-                private static List<GARVETRA_DEFINITION.FeatureSet.FeatureFunction.Registers.BitFieldInfo> ReadBitFields(Common.Xml.XmlConfigReader reader, XmlNode node, uint value, List<string> decodeNames, List<XmlNode> decodeNodes)
+                private static List<GARVETRA_DEFINITION.FeatureSet.FeatureFunction.RegisterInfo.BitFieldInfo> ReadBitFields(Common.Xml.XmlConfigReader reader, XmlNode node, uint value, List<string> decodeNames, List<XmlNode> decodeNodes)
                 {
                     int index;
                     string[] strArrayNode;
                     bool bConTrue;
-                    GARVETRA_DEFINITION.FeatureSet.FeatureFunction.Registers.BitFieldInfo tResult;
+                    GARVETRA_DEFINITION.FeatureSet.FeatureFunction.RegisterInfo.BitFieldInfo tResult;
                     uint uBits;
                     string strInput, strOutput;
                     bool bFound;
 
-                    List<GARVETRA_DEFINITION.FeatureSet.FeatureFunction.Registers.BitFieldInfo> liResult = null;
+                    List<GARVETRA_DEFINITION.FeatureSet.FeatureFunction.RegisterInfo.BitFieldInfo> liResult = null;
 
                     // The reader returns null once index runs past the last "Decode" entry, which
                     // ends the loop.
@@ -54,7 +55,7 @@ namespace DORDEREX
                             bConTrue = BitRangeParser.EvaluateCondition(strArrayNode[4], value);
                         if (bConTrue == false) continue;
 
-                        tResult = new GARVETRA_DEFINITION.FeatureSet.FeatureFunction.Registers.BitFieldInfo();
+                        tResult = new GARVETRA_DEFINITION.FeatureSet.FeatureFunction.RegisterInfo.BitFieldInfo();
                         tResult.Bit = strArrayNode[0];
                         tResult.Name = strArrayNode[1];
                         tResult.Description = strArrayNode[2];
@@ -115,7 +116,7 @@ namespace DORDEREX
                         }
 
                         if (liResult == null)
-                            liResult = new List<GARVETRA_DEFINITION.FeatureSet.FeatureFunction.Registers.BitFieldInfo>();
+                            liResult = new List<GARVETRA_DEFINITION.FeatureSet.FeatureFunction.RegisterInfo.BitFieldInfo>();
                         liResult.Add(tResult);
                     }
                     return liResult;

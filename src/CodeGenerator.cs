@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace DORDEREX
 {
-    public static partial class ݿ
+    public static partial class Hardware
     {
         public partial class Cpu
         {
@@ -39,7 +39,7 @@ namespace DORDEREX
                             return null;
                         }
 
-                        if (!PreProcessor.ValidateSource(bounds.Vendor))
+                        if (!PreProcessor.ValidateSource(bounds.VoltageDecodeStep))
                         {
                             errorMessage = BuildWrongEntryMessage(entryName) + PreProcessor.LastError;
                             return null;

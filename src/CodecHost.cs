@@ -136,7 +136,7 @@ namespace DORDEREX
 
                 // Only the policy for the power source in use is driven through ApplyPolicy. The
                 // other source gets its value from the final write.
-                if (Monitor2.CurrentMode == NHC_DEFINITION.__n4c1518adc1ed53bdc8ef1f37.__n5093d6c8812ceb39502d10ac)
+                if (Monitor2.CurrentMode == NHC_DEFINITION.Power.PowerSource.AC)
                 {
                     ApplyPolicy(state.__n04434f8ee512dd98b83ed8a7);
                 }
@@ -221,7 +221,7 @@ namespace DORDEREX
                 // Only the active power source's policy is checked. Moving to policy 3 from 1 or 2
                 // first writes 0 to both policies and reactivates the scheme, then writes the real
                 // values.
-                if (Monitor2.CurrentMode == NHC_DEFINITION.__n4c1518adc1ed53bdc8ef1f37.__n5093d6c8812ceb39502d10ac)
+                if (Monitor2.CurrentMode == NHC_DEFINITION.Power.PowerSource.AC)
                 {
                     if ((online == 3) && ((processorScheme.wy.xb == 2) || (processorScheme.wy.xb == 1)))
                     {
@@ -464,8 +464,8 @@ namespace DORDEREX
 
                 NHC_DEFINITION.ภ.__nbd48601dfb3264c5647c5b03 scheme = profiles.__nb23f9a7664f6aa6e3b4cc43e[profiles.__n8576b98953eada9d854c97dd];
 
-                drv.__n04434f8ee512dd98b83ed8a7 = MapSpeedLevel(scheme.__ne194f45a1a78828e966a90a2.ၒ, scheme.__ne194f45a1a78828e966a90a2.ၓ, scheme.__ne194f45a1a78828e966a90a2.__nf87ee76de2f050cc0459c995, scheme.__ne194f45a1a78828e966a90a2.__n007ebae757dbff50fbbfc16a);
-                drv.__nf13206c675faab697b9fcb3c = MapSpeedLevel(scheme.__n4d422b9d073796957dbc9216.ၒ, scheme.__n4d422b9d073796957dbc9216.ၓ, scheme.__n4d422b9d073796957dbc9216.__nf87ee76de2f050cc0459c995, scheme.__n4d422b9d073796957dbc9216.__n007ebae757dbff50fbbfc16a);
+                drv.__n04434f8ee512dd98b83ed8a7 = MapSpeedLevel(scheme.__n5b75dd8e96dcf4a44a42725c.ၒ, scheme.__n5b75dd8e96dcf4a44a42725c.ၓ, scheme.__n5b75dd8e96dcf4a44a42725c.__nf87ee76de2f050cc0459c995, scheme.__n5b75dd8e96dcf4a44a42725c.__n007ebae757dbff50fbbfc16a);
+                drv.__nf13206c675faab697b9fcb3c = MapSpeedLevel(scheme.__nc2212432344418da12f9fcea.ၒ, scheme.__nc2212432344418da12f9fcea.ၓ, scheme.__nc2212432344418da12f9fcea.__nf87ee76de2f050cc0459c995, scheme.__nc2212432344418da12f9fcea.__n007ebae757dbff50fbbfc16a);
 
                 return drv;
             }
@@ -475,7 +475,7 @@ namespace DORDEREX
             /// default level, (95, 70, 0, 0) gives 2, (90, 60, 3, 50) gives 1, and any other
             /// combination gives 3.
             /// </summary>
-            private static NHC_DEFINITION.__n92c6e8f2f3363e6afdd2ef58 MapSpeedLevel(int first, int second, int third, int fourth)
+            internal static NHC_DEFINITION.__n92c6e8f2f3363e6afdd2ef58 MapSpeedLevel(int first, int second, int third, int fourth)
             {
                 if ((first <= 30) && (second <= 10) && (third >= 95) && (fourth >= 95))
                 {
@@ -568,7 +568,7 @@ namespace DORDEREX
             /// </summary>
             public static bool SetActiveIndex(int index)
             {
-                if (PowerSettings.ی)
+                if (PowerSettings.IsEnabled)
                 {
                     profiles.__nb23f9a7664f6aa6e3b4cc43e[profiles.__n8576b98953eada9d854c97dd].__n8838498c0745cf794d13df22 = index;
 

@@ -3,6 +3,7 @@ namespace DORDEREX
     using NHC_DEFINITION;
     using System;
     using System.Management;
+    using Numeric = Utilities;
 
     public static partial class Hardware
     {

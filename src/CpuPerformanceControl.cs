@@ -2,7 +2,7 @@ using System;
 
 namespace DORDEREX
 {
-	public static partial class Settings
+	public static partial class Hardware
 	{
 		public partial class Cpu
 		{
@@ -16,12 +16,12 @@ namespace DORDEREX
 					try
 					{
 						// Multiplier range
-						int multiplierStepId = Settings.ConfigRoot.CpuSection.Performance.Multiplier.StepId;
+						int multiplierStepId = ConfigRoot.CpuSection.Performance.Multiplier.StepId;
 						if (multiplierStepId >= 0)
 						{
 							// A stepId of zero is rejected so the later divisions cannot divide by
 							// zero. A stepId larger than both configured end ids is also rejected.
-							if (multiplierStepId == 0 || (multiplierStepId > Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstId && multiplierStepId > Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastId))
+							if (multiplierStepId == 0 || (multiplierStepId > ConfigRoot.CpuSection.Performance.Multiplier.FirstId && multiplierStepId > ConfigRoot.CpuSection.Performance.Multiplier.LastId))
 							{
 								throw new Exception(string.Concat(Common.GetText("ERROR_CPU_PERFORMANCE_CONTROL_XML"), "\r\n\r\n", BuildDecodeUrl("Multiplier.stepId")));
 							}
@@ -34,10 +34,10 @@ namespace DORDEREX
 							multiplierStepId *= -1;
 						}
 
-						double multiplierStep = Settings.ConfigRoot.CpuSection.Performance.Multiplier.Step;
+						double multiplierStep = ConfigRoot.CpuSection.Performance.Multiplier.Step;
 						if (multiplierStep >= 0d)
 						{
-							if (multiplierStep == 0d || (multiplierStep > Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue && multiplierStep > Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue))
+							if (multiplierStep == 0d || (multiplierStep > ConfigRoot.CpuSection.Performance.Multiplier.FirstValue && multiplierStep > ConfigRoot.CpuSection.Performance.Multiplier.LastValue))
 							{
 								throw new Exception(string.Concat(Common.GetText("ERROR_CPU_PERFORMANCE_CONTROL_XML"), "\r\n\r\n", BuildDecodeUrl("Multiplier.step")));
 							}
@@ -51,66 +51,66 @@ namespace DORDEREX
 
 						uint multiplierFirstId;
 						double multiplierFirstValue;
-						if (Settings.ConfigRoot.CpuSection.Options.Current.UseDetectedMultiplierFirst)
+						if (ConfigRoot.CpuSection.Options.Current.UseDetectedMultiplierFirst)
 						{
-							multiplierFirstId = Settings.ConfigRoot.CpuSection.Detected.MultiplierFirstId;
+							multiplierFirstId = ConfigRoot.CpuSection.Detected.MultiplierFirstId;
 							int offset;
-							if (multiplierFirstId <= Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstId)
+							if (multiplierFirstId <= ConfigRoot.CpuSection.Performance.Multiplier.FirstId)
 							{
-								offset = (int)(Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstId - multiplierFirstId);
+								offset = (int)(ConfigRoot.CpuSection.Performance.Multiplier.FirstId - multiplierFirstId);
 							}
 							else
 							{
-								offset = (int)(multiplierFirstId - Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstId);
+								offset = (int)(multiplierFirstId - ConfigRoot.CpuSection.Performance.Multiplier.FirstId);
 							}
 							// Integer division drops any partial step. For example, ids 10 and 16
 							// with stepId 4 give an offset of one step.
 							offset /= multiplierStepId;
 							// Whether the value range rises or falls decides if moving the first
 							// end by offset steps adds to or subtracts from the configured value.
-							if (Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue <= Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue)
+							if (ConfigRoot.CpuSection.Performance.Multiplier.LastValue <= ConfigRoot.CpuSection.Performance.Multiplier.FirstValue)
 							{
-								multiplierFirstValue = Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue - offset * multiplierStep;
+								multiplierFirstValue = ConfigRoot.CpuSection.Performance.Multiplier.FirstValue - offset * multiplierStep;
 							}
 							else
 							{
-								multiplierFirstValue = Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue + offset * multiplierStep;
+								multiplierFirstValue = ConfigRoot.CpuSection.Performance.Multiplier.FirstValue + offset * multiplierStep;
 							}
 						}
 						else
 						{
-							multiplierFirstValue = Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue;
-							multiplierFirstId = Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstId;
+							multiplierFirstValue = ConfigRoot.CpuSection.Performance.Multiplier.FirstValue;
+							multiplierFirstId = ConfigRoot.CpuSection.Performance.Multiplier.FirstId;
 						}
 
 						uint multiplierLastId;
 						double multiplierLastValue;
-						if (Settings.ConfigRoot.CpuSection.Options.Current.UseDetectedMultiplierLast)
+						if (ConfigRoot.CpuSection.Options.Current.UseDetectedMultiplierLast)
 						{
-							multiplierLastId = Settings.ConfigRoot.CpuSection.Detected.MultiplierLastId;
+							multiplierLastId = ConfigRoot.CpuSection.Detected.MultiplierLastId;
 							int offset;
-							if (multiplierLastId >= Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastId)
+							if (multiplierLastId >= ConfigRoot.CpuSection.Performance.Multiplier.LastId)
 							{
-								offset = (int)(multiplierLastId - Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastId);
+								offset = (int)(multiplierLastId - ConfigRoot.CpuSection.Performance.Multiplier.LastId);
 							}
 							else
 							{
-								offset = (int)(Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastId - multiplierLastId);
+								offset = (int)(ConfigRoot.CpuSection.Performance.Multiplier.LastId - multiplierLastId);
 							}
 							offset /= multiplierStepId;
-							if (Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue <= Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue)
+							if (ConfigRoot.CpuSection.Performance.Multiplier.LastValue <= ConfigRoot.CpuSection.Performance.Multiplier.FirstValue)
 							{
-								multiplierLastValue = Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue + offset * multiplierStep;
+								multiplierLastValue = ConfigRoot.CpuSection.Performance.Multiplier.LastValue + offset * multiplierStep;
 							}
 							else
 							{
-								multiplierLastValue = Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue - offset * multiplierStep;
+								multiplierLastValue = ConfigRoot.CpuSection.Performance.Multiplier.LastValue - offset * multiplierStep;
 							}
 						}
 						else
 						{
-							multiplierLastValue = Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue;
-							multiplierLastId = Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastId;
+							multiplierLastValue = ConfigRoot.CpuSection.Performance.Multiplier.LastValue;
+							multiplierLastId = ConfigRoot.CpuSection.Performance.Multiplier.LastId;
 						}
 
 						double multiplierValueCount;
@@ -149,31 +149,31 @@ namespace DORDEREX
 						int multiplierFirstIndex;
 						// This index counts steps between the detected first id and the stored
 						// first id, and is always non-negative.
-						if (Settings.ConfigRoot.CpuSection.Detected.MultiplierFirstId <= multiplierFirstId)
+						if (ConfigRoot.CpuSection.Detected.MultiplierFirstId <= multiplierFirstId)
 						{
-							multiplierFirstIndex = (int)((long)(ulong)(multiplierFirstId - Settings.ConfigRoot.CpuSection.Detected.MultiplierFirstId) / multiplierStepId);
+							multiplierFirstIndex = (int)((long)(ulong)(multiplierFirstId - ConfigRoot.CpuSection.Detected.MultiplierFirstId) / multiplierStepId);
 						}
 						else
 						{
-							multiplierFirstIndex = (int)((long)(ulong)(Settings.ConfigRoot.CpuSection.Detected.MultiplierFirstId - multiplierFirstId) / multiplierStepId);
+							multiplierFirstIndex = (int)((long)(ulong)(ConfigRoot.CpuSection.Detected.MultiplierFirstId - multiplierFirstId) / multiplierStepId);
 						}
 
 						int multiplierLastIndex;
 						// The last index is also measured from the stored first id, not from the
 						// last id.
-						if (Settings.ConfigRoot.CpuSection.Detected.MultiplierLastId <= multiplierFirstId)
+						if (ConfigRoot.CpuSection.Detected.MultiplierLastId <= multiplierFirstId)
 						{
-							multiplierLastIndex = (int)((long)(ulong)(multiplierFirstId - Settings.ConfigRoot.CpuSection.Detected.MultiplierLastId) / multiplierStepId);
+							multiplierLastIndex = (int)((long)(ulong)(multiplierFirstId - ConfigRoot.CpuSection.Detected.MultiplierLastId) / multiplierStepId);
 						}
 						else
 						{
-							multiplierLastIndex = (int)((long)(ulong)(Settings.ConfigRoot.CpuSection.Detected.MultiplierLastId - multiplierFirstId) / multiplierStepId);
+							multiplierLastIndex = (int)((long)(ulong)(ConfigRoot.CpuSection.Detected.MultiplierLastId - multiplierFirstId) / multiplierStepId);
 						}
 
 						// The range text is built from the configured values before lines 162 to
 						// 170 overwrite them with the narrowed range. Moving this call below those
 						// assignments would pass the narrowed values in twice.
-						string multiplierRangeText = FormatNumber(Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue, Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue, Settings.ConfigRoot.CpuSection.Performance.Multiplier.Step, multiplierFirstValue, multiplierLastValue);
+						string multiplierRangeText = FormatNumber(ConfigRoot.CpuSection.Performance.Multiplier.FirstValue, ConfigRoot.CpuSection.Performance.Multiplier.LastValue, ConfigRoot.CpuSection.Performance.Multiplier.Step, multiplierFirstValue, multiplierLastValue);
 						if (multiplierFirstValue > multiplierLastValue)
 						{
 							multiplierStep *= -1d;
@@ -188,27 +188,27 @@ namespace DORDEREX
 
 						// Multiplier results are written here, before the voltage checks run. A
 						// later voltage failure leaves these new multiplier values in place.
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstValue = multiplierFirstValue;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.FirstId = multiplierFirstId;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastValue = multiplierLastValue;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.LastId = multiplierLastId;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.Step = multiplierStep;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.StepId = multiplierStepId;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.ValueStepCount = multiplierValueCount;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.IdStepCount = multiplierIdCount;
-						Settings.ConfigRoot.CpuSection.Performance.Multiplier.RangeText = multiplierRangeText;
-						Settings.ConfigRoot.CpuSection.Detected.MultiplierFirstIndex = multiplierFirstIndex;
-						Settings.ConfigRoot.CpuSection.Detected.MultiplierLastIndex = multiplierLastIndex;
+						ConfigRoot.CpuSection.Performance.Multiplier.FirstValue = multiplierFirstValue;
+						ConfigRoot.CpuSection.Performance.Multiplier.FirstId = multiplierFirstId;
+						ConfigRoot.CpuSection.Performance.Multiplier.LastValue = multiplierLastValue;
+						ConfigRoot.CpuSection.Performance.Multiplier.LastId = multiplierLastId;
+						ConfigRoot.CpuSection.Performance.Multiplier.Step = multiplierStep;
+						ConfigRoot.CpuSection.Performance.Multiplier.StepId = multiplierStepId;
+						ConfigRoot.CpuSection.Performance.Multiplier.ValueStepCount = multiplierValueCount;
+						ConfigRoot.CpuSection.Performance.Multiplier.IdStepCount = multiplierIdCount;
+						ConfigRoot.CpuSection.Performance.Multiplier.RangeText = multiplierRangeText;
+						ConfigRoot.CpuSection.Detected.MultiplierFirstIndex = multiplierFirstIndex;
+						ConfigRoot.CpuSection.Detected.MultiplierLastIndex = multiplierLastIndex;
 
 						// Voltage range
-						if (Settings.ConfigRoot.CpuSection.VoltageEnabled)
+						if (ConfigRoot.CpuSection.VoltageEnabled)
 						{
-							int voltageStepId = Settings.ConfigRoot.CpuSection.Performance.Voltage.StepId;
+							int voltageStepId = ConfigRoot.CpuSection.Performance.Voltage.StepId;
 							if (voltageStepId >= 0)
 							{
 								// The same rule as for the multiplier applies: zero, or a stepId
 								// greater than both end ids, is rejected.
-								if (voltageStepId == 0 || (voltageStepId > Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstId && voltageStepId > Settings.ConfigRoot.CpuSection.Performance.Voltage.LastId))
+								if (voltageStepId == 0 || (voltageStepId > ConfigRoot.CpuSection.Performance.Voltage.FirstId && voltageStepId > ConfigRoot.CpuSection.Performance.Voltage.LastId))
 								{
 									throw new Exception(string.Concat(Common.GetText("ERROR_CPU_PERFORMANCE_CONTROL_XML"), "\r\n\r\n", BuildDecodeUrl("Voltage.stepId")));
 								}
@@ -218,10 +218,10 @@ namespace DORDEREX
 								voltageStepId *= -1;
 							}
 
-							double voltageStep = Settings.ConfigRoot.CpuSection.Performance.Voltage.Step;
+							double voltageStep = ConfigRoot.CpuSection.Performance.Voltage.Step;
 							if (voltageStep >= 0d)
 							{
-								if (voltageStep == 0d || (voltageStep > Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue && voltageStep > Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue))
+								if (voltageStep == 0d || (voltageStep > ConfigRoot.CpuSection.Performance.Voltage.FirstValue && voltageStep > ConfigRoot.CpuSection.Performance.Voltage.LastValue))
 								{
 									throw new Exception(string.Concat(Common.GetText("ERROR_CPU_PERFORMANCE_CONTROL_XML"), "\r\n\r\n", BuildDecodeUrl("Voltage.step")));
 								}
@@ -233,66 +233,66 @@ namespace DORDEREX
 
 							uint voltageFirstId;
 							double voltageFirstValue;
-							if (Settings.ConfigRoot.CpuSection.Options.Current.UseDetectedVoltageFirst)
+							if (ConfigRoot.CpuSection.Options.Current.UseDetectedVoltageFirst)
 							{
-								voltageFirstId = Settings.ConfigRoot.CpuSection.Detected.VoltageFirstId;
+								voltageFirstId = ConfigRoot.CpuSection.Detected.VoltageFirstId;
 								int offset;
-								if (voltageFirstId <= Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstId)
+								if (voltageFirstId <= ConfigRoot.CpuSection.Performance.Voltage.FirstId)
 								{
-									offset = (int)(Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstId - voltageFirstId);
+									offset = (int)(ConfigRoot.CpuSection.Performance.Voltage.FirstId - voltageFirstId);
 								}
 								else
 								{
-									offset = (int)(voltageFirstId - Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstId);
+									offset = (int)(voltageFirstId - ConfigRoot.CpuSection.Performance.Voltage.FirstId);
 								}
 								offset /= voltageStepId;
 								// The direction test here is written as "last greater than first",
 								// so an equal first and last value subtracts the offset.
-								if (Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue > Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue)
+								if (ConfigRoot.CpuSection.Performance.Voltage.LastValue > ConfigRoot.CpuSection.Performance.Voltage.FirstValue)
 								{
-									voltageFirstValue = Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue + offset * voltageStep;
+									voltageFirstValue = ConfigRoot.CpuSection.Performance.Voltage.FirstValue + offset * voltageStep;
 								}
 								else
 								{
-									voltageFirstValue = Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue - offset * voltageStep;
+									voltageFirstValue = ConfigRoot.CpuSection.Performance.Voltage.FirstValue - offset * voltageStep;
 								}
 							}
 							else
 							{
-								voltageFirstValue = Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue;
-								voltageFirstId = Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstId;
+								voltageFirstValue = ConfigRoot.CpuSection.Performance.Voltage.FirstValue;
+								voltageFirstId = ConfigRoot.CpuSection.Performance.Voltage.FirstId;
 							}
 
 							uint voltageLastId;
 							double voltageLastValue;
-							if (Settings.ConfigRoot.CpuSection.Options.Current.UseDetectedVoltageLast)
+							if (ConfigRoot.CpuSection.Options.Current.UseDetectedVoltageLast)
 							{
-								voltageLastId = Settings.ConfigRoot.CpuSection.Detected.VoltageLastId;
+								voltageLastId = ConfigRoot.CpuSection.Detected.VoltageLastId;
 								int offset;
 								// Either branch yields the absolute id distance, so the offset is
 								// never negative.
-								if (voltageLastId < Settings.ConfigRoot.CpuSection.Performance.Voltage.LastId)
+								if (voltageLastId < ConfigRoot.CpuSection.Performance.Voltage.LastId)
 								{
-									offset = (int)(Settings.ConfigRoot.CpuSection.Performance.Voltage.LastId - voltageLastId);
+									offset = (int)(ConfigRoot.CpuSection.Performance.Voltage.LastId - voltageLastId);
 								}
 								else
 								{
-									offset = (int)(voltageLastId - Settings.ConfigRoot.CpuSection.Performance.Voltage.LastId);
+									offset = (int)(voltageLastId - ConfigRoot.CpuSection.Performance.Voltage.LastId);
 								}
 								offset /= voltageStepId;
-								if (Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue <= Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue)
+								if (ConfigRoot.CpuSection.Performance.Voltage.LastValue <= ConfigRoot.CpuSection.Performance.Voltage.FirstValue)
 								{
-									voltageLastValue = Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue + offset * voltageStep;
+									voltageLastValue = ConfigRoot.CpuSection.Performance.Voltage.LastValue + offset * voltageStep;
 								}
 								else
 								{
-									voltageLastValue = Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue - offset * voltageStep;
+									voltageLastValue = ConfigRoot.CpuSection.Performance.Voltage.LastValue - offset * voltageStep;
 								}
 							}
 							else
 							{
-								voltageLastValue = Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue;
-								voltageLastId = Settings.ConfigRoot.CpuSection.Performance.Voltage.LastId;
+								voltageLastValue = ConfigRoot.CpuSection.Performance.Voltage.LastValue;
+								voltageLastId = ConfigRoot.CpuSection.Performance.Voltage.LastId;
 							}
 
 							double voltageValueCount;
@@ -323,28 +323,28 @@ namespace DORDEREX
 							}
 
 							int voltageFirstIndex;
-							if (Settings.ConfigRoot.CpuSection.Detected.VoltageFirstId <= voltageFirstId)
+							if (ConfigRoot.CpuSection.Detected.VoltageFirstId <= voltageFirstId)
 							{
-								voltageFirstIndex = (int)((long)(ulong)(voltageFirstId - Settings.ConfigRoot.CpuSection.Detected.VoltageFirstId) / voltageStepId);
+								voltageFirstIndex = (int)((long)(ulong)(voltageFirstId - ConfigRoot.CpuSection.Detected.VoltageFirstId) / voltageStepId);
 							}
 							else
 							{
-								voltageFirstIndex = (int)((long)(ulong)(Settings.ConfigRoot.CpuSection.Detected.VoltageFirstId - voltageFirstId) / voltageStepId);
+								voltageFirstIndex = (int)((long)(ulong)(ConfigRoot.CpuSection.Detected.VoltageFirstId - voltageFirstId) / voltageStepId);
 							}
 
 							int voltageLastIndex;
 							// The voltage last index is measured from the stored first id, as with
 							// the multiplier.
-							if (Settings.ConfigRoot.CpuSection.Detected.VoltageLastId > voltageFirstId)
+							if (ConfigRoot.CpuSection.Detected.VoltageLastId > voltageFirstId)
 							{
-								voltageLastIndex = (int)((long)(ulong)(Settings.ConfigRoot.CpuSection.Detected.VoltageLastId - voltageFirstId) / voltageStepId);
+								voltageLastIndex = (int)((long)(ulong)(ConfigRoot.CpuSection.Detected.VoltageLastId - voltageFirstId) / voltageStepId);
 							}
 							else
 							{
-								voltageLastIndex = (int)((long)(ulong)(voltageFirstId - Settings.ConfigRoot.CpuSection.Detected.VoltageLastId) / voltageStepId);
+								voltageLastIndex = (int)((long)(ulong)(voltageFirstId - ConfigRoot.CpuSection.Detected.VoltageLastId) / voltageStepId);
 							}
 
-							string voltageRangeText = FormatNumber(Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue, Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue, Settings.ConfigRoot.CpuSection.Performance.Voltage.Step, voltageFirstValue, voltageLastValue);
+							string voltageRangeText = FormatNumber(ConfigRoot.CpuSection.Performance.Voltage.FirstValue, ConfigRoot.CpuSection.Performance.Voltage.LastValue, ConfigRoot.CpuSection.Performance.Voltage.Step, voltageFirstValue, voltageLastValue);
 							if (voltageFirstValue > voltageLastValue)
 							{
 								voltageStep *= -1d;
@@ -354,17 +354,17 @@ namespace DORDEREX
 								voltageStepId *= -1;
 							}
 
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstValue = voltageFirstValue;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.FirstId = voltageFirstId;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.LastValue = voltageLastValue;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.LastId = voltageLastId;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.Step = voltageStep;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.StepId = voltageStepId;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.ValueStepCount = voltageValueCount;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.IdStepCount = voltageIdCount;
-							Settings.ConfigRoot.CpuSection.Performance.Voltage.RangeText = voltageRangeText;
-							Settings.ConfigRoot.CpuSection.Detected.VoltageFirstIndex = voltageFirstIndex;
-							Settings.ConfigRoot.CpuSection.Detected.VoltageLastIndex = voltageLastIndex;
+							ConfigRoot.CpuSection.Performance.Voltage.FirstValue = voltageFirstValue;
+							ConfigRoot.CpuSection.Performance.Voltage.FirstId = voltageFirstId;
+							ConfigRoot.CpuSection.Performance.Voltage.LastValue = voltageLastValue;
+							ConfigRoot.CpuSection.Performance.Voltage.LastId = voltageLastId;
+							ConfigRoot.CpuSection.Performance.Voltage.Step = voltageStep;
+							ConfigRoot.CpuSection.Performance.Voltage.StepId = voltageStepId;
+							ConfigRoot.CpuSection.Performance.Voltage.ValueStepCount = voltageValueCount;
+							ConfigRoot.CpuSection.Performance.Voltage.IdStepCount = voltageIdCount;
+							ConfigRoot.CpuSection.Performance.Voltage.RangeText = voltageRangeText;
+							ConfigRoot.CpuSection.Detected.VoltageFirstIndex = voltageFirstIndex;
+							ConfigRoot.CpuSection.Detected.VoltageLastIndex = voltageLastIndex;
 						}
 
 						result = true;

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Management;
 using System.Runtime.InteropServices.ComTypes;
+using ac = NativeMethods;
 
 using DORDEREX;
 

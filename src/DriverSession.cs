@@ -1,3 +1,5 @@
+using SettingsStore = DORDEREX.Application.SettingsStore;
+
 namespace DORDEREX
 {
     /// <summary>

@@ -345,6 +345,7 @@ AcpiDevices.LogError(message);
                     currentDeviceIndex = default(System.Int32) - 1;
                     tickBusy = false;
                 }
+                public static void Release() { StopPolling(); }
                 public static void StopPolling()
                 {
                     if (initialized == true)

@@ -7,6 +7,7 @@ using System.Xml;
 using System.IO;
 
 using System.Runtime.InteropServices;
+using XmlConfigReader = Utilities.XmlTools.XmlConfigReader;
 
 using FeatureFunction = NHC_DEFINITION.FeatureSet.FeatureFunction;
 using RegisterInfo = NHC_DEFINITION.FeatureSet.FeatureFunction.RegisterInfo;

@@ -120,7 +120,7 @@ namespace DORDEREX
                 {
                     get
                     {
-                        if (ConfigRoot.__n4df17055fe245cbdf7c72995.MsrValues.__n9c98f7347871507506bc0b15 && IoControl.ی) return true;
+                        if (ConfigRoot.Msr.MsrValues.Loaded && IoControl.ی) return true;
                         return false;
                     }
                 }
@@ -210,7 +210,7 @@ namespace DORDEREX
                     // instance and sees later refills.
                     if (samples == null)
                     {
-                        samples = new double[Cpu2.__ncad697cd6f5921095a8352e8.__n6c303109a5bcfc0d5f0fdad9];
+                        samples = new double[Cpu2.Topology.Cores];
                     }
 
                     // The registers are read only once per Reset; the mode is switched before the
@@ -223,24 +223,24 @@ namespace DORDEREX
                         // The step spreads the reads evenly over the cores; for example 16 cores
                         // and 8 slots give a step of 2, reading cores 0, 2, 4 and so on. Integer
                         // division can give 0, so it is raised to 1.
-                        int step = Cpu2.ݭ / Cpu2.__ncad697cd6f5921095a8352e8.__n6c303109a5bcfc0d5f0fdad9;
+                        int step = Cpu2.ProcessorCount / Cpu2.Topology.Cores;
                         if (step < 1)
                         {
                             step = 1;
                         }
 
-                        // The loop bound is Settings.ݭ while the step is computed from Cpu2.ݭ, and
+                        // The loop bound is Cpu2.ProcessorCount while the step is computed from Cpu2.ProcessorCount, and
                         // index grows once per pass; the two counts and the array length must
                         // agree or index runs past the end of samples.
-                        for (int core = 0; core < Settings.ݭ; core += step)
+                        for (int core = 0; core < Cpu2.ProcessorCount; core += step)
                         {
                             samples[index] = (double)
                                 Cpu.CodeGenerator.OverrideStep(
                                     IoControl.ExtractBits(
-                                        ConfigRoot.__n4df17055fe245cbdf7c72995.MsrValues.အ,
-                                        ConfigRoot.__n4df17055fe245cbdf7c72995.MsrValues.ဤ,
-                                        ConfigRoot.__n4df17055fe245cbdf7c72995.MsrValues.ဣ,
-                                        ConfigRoot.__n4df17055fe245cbdf7c72995.MsrValues.ဢ,
+                                        ConfigRoot.Msr.MsrValues.TemperatureRegister,
+                                        ConfigRoot.Msr.MsrValues.TemperatureLowBit,
+                                        ConfigRoot.Msr.MsrValues.TemperatureHighBit,
+                                        ConfigRoot.Msr.MsrValues.TemperatureField,
                                         core
                                     )
                                 );
@@ -258,7 +258,7 @@ namespace DORDEREX
                 {
                     // Outputs are zeroed before returning false so callers never see stale values
                     // from an earlier call.
-                    if (!ConfigRoot.__nf097c498fae712514b2d414b.__n9c98f7347871507506bc0b15 || !IoControl.ی || index >= Settings.ݭ)
+                    if (!ConfigRoot.Performance.Loaded || !IoControl.ی || index >= Cpu2.ProcessorCount)
                     {
                         multiplier = 0;
                         clock = 0;
@@ -269,35 +269,35 @@ namespace DORDEREX
                     // multiplier field and position 1 the dynamic clock field.
                     int[] offsets =
                     {
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n0aa0c08b145487a3b52c7a76,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__ndee12d75bf505ec619db35b2
+                        ConfigRoot.Performance.Msr.Status.MultiplierLowBit,
+                        ConfigRoot.Performance.Msr.Status.VoltageLowBit
                     };
                     int[] widths =
                     {
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__nf449219b0a56486b381c321c,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n3be2ba35f86f4f1604905a06
+                        ConfigRoot.Performance.Msr.Status.MultiplierHighBit,
+                        ConfigRoot.Performance.Msr.Status.VoltageHighBit
                     };
                     NHC_DEFINITION.Core.FieldKind[] kinds =
                     {
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n4ffe77efdf2f17fa76057bd9,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n258758cd98c9fbd9dd7396a3
+                        ConfigRoot.Performance.Msr.Status.MultiplierField,
+                        ConfigRoot.Performance.Msr.Status.VoltageField
                     };
 
                     uint[] values;
                     // When both fields sit in the same register, one scalar read extracts them
                     // together; otherwise each field is read from its own register.
-                    if (ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a == ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n689ecc6a0827a4b39f670a7c)
+                    if (ConfigRoot.Performance.Msr.Status.MultiplierAddress == ConfigRoot.Performance.Msr.Status.VoltageAddress)
                     {
                         values = IoControl.ExtractBitsScalar(
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a,
+                            ConfigRoot.Performance.Msr.Status.MultiplierAddress,
                             offsets, widths, kinds, index);
                     }
                     else
                     {
                         uint[] registers =
                         {
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a,
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n689ecc6a0827a4b39f670a7c
+                            ConfigRoot.Performance.Msr.Status.MultiplierAddress,
+                            ConfigRoot.Performance.Msr.Status.VoltageAddress
                         };
                         values = IoControl.ExtractBitsVector(registers, offsets, widths, kinds, index);
                     }
@@ -311,7 +311,7 @@ namespace DORDEREX
 
                 public static bool ReadTriple(int index, ref uint first, ref uint second, ref uint clock)
                 {
-                    if (!ConfigRoot.__nf097c498fae712514b2d414b.__n9c98f7347871507506bc0b15 || !IoControl.ی || index >= Settings.ݭ)
+                    if (!ConfigRoot.Performance.Loaded || !IoControl.ی || index >= Cpu2.ProcessorCount)
                     {
                         first = 0;
                         second = 0;
@@ -323,40 +323,40 @@ namespace DORDEREX
                     // while the second and third match those used by ReadPair.
                     int[] offsets =
                     {
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__nae357c0fe475bc6e558f0542.__n0aa0c08b145487a3b52c7a76,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n0aa0c08b145487a3b52c7a76,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__ndee12d75bf505ec619db35b2
+                        ConfigRoot.Performance.Msr.Control.MultiplierLowBit,
+                        ConfigRoot.Performance.Msr.Status.MultiplierLowBit,
+                        ConfigRoot.Performance.Msr.Status.VoltageLowBit
                     };
                     int[] widths =
                     {
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__nae357c0fe475bc6e558f0542.__nf449219b0a56486b381c321c,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__nf449219b0a56486b381c321c,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n3be2ba35f86f4f1604905a06
+                        ConfigRoot.Performance.Msr.Control.MultiplierHighBit,
+                        ConfigRoot.Performance.Msr.Status.MultiplierHighBit,
+                        ConfigRoot.Performance.Msr.Status.VoltageHighBit
                     };
                     NHC_DEFINITION.Core.FieldKind[] kinds =
                     {
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__nae357c0fe475bc6e558f0542.__n4ffe77efdf2f17fa76057bd9,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n4ffe77efdf2f17fa76057bd9,
-                        ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n258758cd98c9fbd9dd7396a3
+                        ConfigRoot.Performance.Msr.Control.MultiplierField,
+                        ConfigRoot.Performance.Msr.Status.MultiplierField,
+                        ConfigRoot.Performance.Msr.Status.VoltageField
                     };
 
                     uint[] values;
                     // The scalar path is taken only when all three fields share one register; if
                     // any of them differ, the vector read is used.
-                    if (ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__nae357c0fe475bc6e558f0542.__n87f73de7d06ad03f6070d07a == ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a
-                        && ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a == ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n689ecc6a0827a4b39f670a7c)
+                    if (ConfigRoot.Performance.Msr.Control.MultiplierAddress == ConfigRoot.Performance.Msr.Status.MultiplierAddress
+                        && ConfigRoot.Performance.Msr.Status.MultiplierAddress == ConfigRoot.Performance.Msr.Status.VoltageAddress)
                     {
                         values = IoControl.ExtractBitsScalar(
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__nae357c0fe475bc6e558f0542.__n87f73de7d06ad03f6070d07a,
+                            ConfigRoot.Performance.Msr.Control.MultiplierAddress,
                             offsets, widths, kinds, index);
                     }
                     else
                     {
                         uint[] registers =
                         {
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__nae357c0fe475bc6e558f0542.__n87f73de7d06ad03f6070d07a,
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a,
-                            ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n689ecc6a0827a4b39f670a7c
+                            ConfigRoot.Performance.Msr.Control.MultiplierAddress,
+                            ConfigRoot.Performance.Msr.Status.MultiplierAddress,
+                            ConfigRoot.Performance.Msr.Status.VoltageAddress
                         };
                         values = IoControl.ExtractBitsVector(registers, offsets, widths, kinds, index);
                     }
@@ -373,16 +373,16 @@ namespace DORDEREX
                 {
                     // The same guard as ReadPair, written positively; value is set to 0 when it
                     // fails.
-                    if (ConfigRoot.__nf097c498fae712514b2d414b.__n9c98f7347871507506bc0b15 && IoControl.ی && index < Settings.ݭ)
+                    if (ConfigRoot.Performance.Loaded && IoControl.ی && index < Cpu2.ProcessorCount)
                     {
                         // Reads only the multiplier field of the register used by ReadPair, for a
                         // single core.
                         value = Cpu.CodeGenerator.OverrideMultiplier(
                             IoControl.ExtractBits(
-                                ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n87f73de7d06ad03f6070d07a,
-                                ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n0aa0c08b145487a3b52c7a76,
-                                ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__nf449219b0a56486b381c321c,
-                                ConfigRoot.__nf097c498fae712514b2d414b.__n0ffb8bfe559fac426ea4949e.__n4d84d5ff338ec77771a6f1af.__n4ffe77efdf2f17fa76057bd9,
+                                ConfigRoot.Performance.Msr.Status.MultiplierAddress,
+                                ConfigRoot.Performance.Msr.Status.MultiplierLowBit,
+                                ConfigRoot.Performance.Msr.Status.MultiplierHighBit,
+                                ConfigRoot.Performance.Msr.Status.MultiplierField,
                                 index));
                         return true;
                     }

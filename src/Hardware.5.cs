@@ -4,6 +4,7 @@ using System.IO;
 using NHC_DEFINITION;
 using System.Reflection;
 using System.Threading;
+using Logging = DORDEREX.AppCore.Logging;
 
 namespace DORDEREX
 {
@@ -46,14 +47,14 @@ namespace DORDEREX
 
                     string dllPath = directory + "\\" + fileName + ".dll";
                     bool dllExists = File.Exists(dllPath);
-                    if (NHC_DEFINITION.__n6900b00ec5d59a864a307565.ལ("-RemoveProcessorDll", Host.CurrentProcess.StartInfo.Arguments) && dllExists)
+                    if (NHC_DEFINITION.Arguments.Matches("-RemoveProcessorDll", Host.CurrentProcess.StartInfo.Arguments) && dllExists)
                     {
                         // The file can stay locked for a while after the previous process exits.
                         // Up to 50 tries with 100 ms between them gives about 5 seconds before
                         // giving up and loading the old file.
                         for (int attempt = 0; attempt < 50; attempt++)
                         {
-                            if (Files.FileOps.TryDelete(dllPath))
+                            if (Utilities.Files.FileHelper.Delete(dllPath))
                             {
                                 dllExists = false;
                                 break;
@@ -91,7 +92,7 @@ namespace DORDEREX
                             ShowCreateFileError(errorPath, dllPath);
                         }
                         else
-                            Files.FileOps.TryDelete(errorPath);
+                            Utilities.Files.FileHelper.Delete(errorPath);
                     }
                     else
                     {
@@ -210,7 +211,7 @@ namespace DORDEREX
                     if (hasVoltageFlag)
                     {
                         Type voltageType = null;
-                        if (!CheckTypeMethodPair("DORDEREX.CPU+PerformanceControl+Voltage", "decodeStepIdString", bounds.Model, "encodeStepIdString", bounds.Stepping, ref voltageType))
+                        if (!CheckTypeMethodPair("DORDEREX.CPU+PerformanceControl+Voltage", "decodeStepIdString", bounds.VoltageDecodeStep, "encodeStepIdString", bounds.Stepping, ref voltageType))
                             return false;
                         if (!TryGetMethod(voltageType, "decodeStepId", ref dynamicClockOverrideMethod))
                             return false;

@@ -37,8 +37,8 @@ namespace DORDEREX
                 public class BoundsSettings
                 {
                     public bool IsSupported, HasDynamicClock, HasMaximumClock;
-                    public string Name, CodeName, Bus, Stepping;
-                    public bool HasCache, HasMaximumTemperature, HasPower, HasText;
+                    public string Name, CodeName, VoltageDecodeStep, Stepping;
+                    public bool HasCache, HasMaxMultiplier, HasPower, HasText;
                     public string Image, Architecture, Cache, Text;
                 }
                 private static bool MatchNodeNames(Utilities.Xml.XmlConfigReader reader, System.Xml.XmlNode node, string[] names, ref string[] values, bool[] optional)
@@ -150,7 +150,7 @@ namespace DORDEREX
                     if (name.Length == "VALUE".Length && name.ToUpper() == "VALUE")
                     {
                         value = Utilities.Conversions.Number.ToUInt32(text);
-                        kind = NHC_DEFINITION.Core.FieldKind.Value;
+                        kind = NHC_DEFINITION.Core.FieldKind.Raw;
                         return true;
                     }
                     else
@@ -172,9 +172,9 @@ namespace DORDEREX
                         // Register names are matched case-sensitively, and only EAX and EDX are
                         // accepted.
                         if (parts[0] == "EAX")
-                            kind = NHC_DEFINITION.Core.FieldKind.Eax;
+                            kind = NHC_DEFINITION.Core.FieldKind.Low;
                         else if (parts[0] == "EDX")
-                            kind = NHC_DEFINITION.Core.FieldKind.Edx;
+                            kind = NHC_DEFINITION.Core.FieldKind.High;
                         else
                             return false;
                         lowBit = Utilities.Conversions.Number.ToInt32(parts[1]);

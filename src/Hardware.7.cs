@@ -107,7 +107,7 @@ namespace DORDEREX
 
                     item.ClockId = clockId;
 
-                    item.Voltage = voltage;
+                    item.Power = voltage;
 
                     // With voltage control the control and status words carry both the multiplier
                     // field and the voltage field; without it only the multiplier field is set and
@@ -229,7 +229,7 @@ namespace DORDEREX
 
                         item.ClockId = Settings.Saved.Entries[i].ClockId;
 
-                        item.Voltage = Settings.Saved.Entries[i].Voltage;
+                        item.Power = Settings.Saved.Entries[i].Power;
 
                         item.ControlValue = Settings.Saved.Entries[i].ControlValue;
 

@@ -13,16 +13,16 @@ namespace DORDEREX
 				// When voltage is reported, one read returns both ratios and the voltage.
 				// Otherwise only the two ratios are read and the voltage is left as the caller
 				// passed it.
-				if( Hardware.ConfigRoot.ProcessorOptions.ReportsVoltage )
+				if( Hardware.ConfigRoot.Performance.HasVoltageControl )
 				{
 					uint rawBase = 0, rawCurrent = 0, rawVoltage = 0;
 					if( !Hardware.Codecs.Decoder.ReadTriple( core, ref rawBase, ref rawCurrent, ref rawVoltage ) )
 					{
 						return false;
 					}
-					baseRatio = Hardware.ConfigRoot.ProcessorOptions.Converters.Ratio.Decode( rawBase );
-					currentRatio = Hardware.ConfigRoot.ProcessorOptions.Converters.Ratio.Decode( rawCurrent );
-					voltage = Hardware.ConfigRoot.ProcessorOptions.Converters.Voltage.Decode( rawVoltage );
+					baseRatio = Hardware.ConfigRoot.CpuSection.Performance.Multiplier.Decode( rawBase );
+					currentRatio = Hardware.ConfigRoot.CpuSection.Performance.Multiplier.Decode( rawCurrent );
+					voltage = Hardware.ConfigRoot.CpuSection.Performance.Voltage.Decode( rawVoltage );
 					return true;
 				}
 				uint low = 0, high = 0;
@@ -30,8 +30,8 @@ namespace DORDEREX
 				{
 					return false;
 				}
-				baseRatio = Hardware.ConfigRoot.ProcessorOptions.Converters.Ratio.Decode( low );
-				currentRatio = Hardware.ConfigRoot.ProcessorOptions.Converters.Ratio.Decode( high );
+				baseRatio = Hardware.ConfigRoot.CpuSection.Performance.Multiplier.Decode( low );
+				currentRatio = Hardware.ConfigRoot.CpuSection.Performance.Multiplier.Decode( high );
 				return true;
 			}
 
@@ -39,16 +39,16 @@ namespace DORDEREX
 			{
 				// The frequency is rebuilt as bus clock times current ratio only when multiplier
 				// control is on and the state commit succeeds. Otherwise it is left unchanged.
-				if( Hardware.ConfigRoot.ProcessorOptions.MultiplierControl && TryCommitState( ref baseRatio, ref currentRatio, ref voltage ) )
+				if( Hardware.ConfigRoot.Performance.Loaded && TryCommitState( ref baseRatio, ref currentRatio, ref voltage ) )
 				{
-					double value = Hardware.ConfigRoot.ClockOptions.BusClock * currentRatio;
+					double value = Hardware.ClockController.BusClock * currentRatio;
 					frequency = Common.Numeric.RoundToInt( value );
 				}
 			}
 
 			private static void AdjustCounter( ref int frequency, ref double baseRatio, ref double currentRatio, ref double voltage )
 			{
-				if( Hardware.ConfigRoot.ClockOptions.Mode != 1 )
+				if( Hardware.ConfigRoot.Processor.DynamicClock != 1 )
 				{
 					QueryTimerInfo( ref frequency );
 					if( TryCommitState( ref baseRatio, ref currentRatio, ref voltage ) )
@@ -70,7 +70,7 @@ namespace DORDEREX
 
 			private static void NormalizeCount( ref int frequency, ref double baseRatio, ref double currentRatio, ref double voltage )
 			{
-				if( Hardware.ConfigRoot.ClockOptions.Mode != 1 )
+				if( Hardware.ConfigRoot.Processor.DynamicClock != 1 )
 				{
 					QueryCounterInfo( ref frequency );
 					if( TryCommitState( ref baseRatio, ref currentRatio, ref voltage ) )
@@ -175,10 +175,10 @@ namespace DORDEREX
 			private static double Tolerance = 0;
 			private static int Iterations = 0;
 			private static double CachedRatio = 0;
-			private static double PreviousRatio = 0;
+			private static double dev = 0;
 			private static double LastTimestamp = 0;
-			private static Common.UpdateState PrimarySource = Common.UpdateState.Pending;
-			private static Common.UpdateState SecondarySource = Common.UpdateState.Pending;
+			private static Ԯ.ݩ PrimarySource = Ԯ.ݩ.Pending;
+			private static Ԯ.ݩ SecondarySource = Ԯ.ݩ.Pending;
 
 			public static class ClockCalculationSetting
 			{
@@ -201,9 +201,9 @@ namespace DORDEREX
 					// Multiplier-capable processors accept modes 0 to 2, all others accept 10 or
 					// 11. Any stored value outside the allowed set is replaced by the default and
 					// written back.
-					int defaultValue = Hardware.ConfigRoot.ProcessorOptions.MultiplierControl ? 0 : 10;
+					int defaultValue = Hardware.ConfigRoot.Performance.Loaded ? 0 : 10;
 					value = Application.SettingsStore.ReadInt( "Processor", null, "ClockCalculation", defaultValue, Application.SettingsStore.ReadMode.Cached );
-					if( Hardware.ConfigRoot.ProcessorOptions.MultiplierControl )
+					if( Hardware.ConfigRoot.Performance.Loaded )
 					{
 						if( value == 0 || value == 1 || value == 2 )
 						{
@@ -246,8 +246,8 @@ namespace DORDEREX
 					// on. The nonzero bus clock guards the division in ComputeElapsed.
 					if( Hardware.Cpu2.DriverInfo.Features.Supported == 1
 						&& Hardware.Cpu2.DriverInfo.Features.Enabled == 1
-						&& Hardware.ConfigRoot.ClockOptions.BusClock != 0
-						&& Hardware.ConfigRoot.ProcessorOptions.MultiplierControl )
+						&& Hardware.ClockController.BusClock != 0
+						&& Hardware.ConfigRoot.Performance.Loaded )
 					{
 						currentSource = ClockSourceKind.Override;
 						return;
@@ -287,8 +287,8 @@ namespace DORDEREX
 					{
 						return;
 					}
-					double scaled = Hardware.Cpu2.BaseClock * maxRatio;
-					double result = scaled / Hardware.ConfigRoot.ClockOptions.BusClock;
+					double scaled = Hardware.Cpu2.ClockMhz * maxRatio;
+					double result = scaled / Hardware.ClockController.BusClock;
 					clock = Common.Numeric.Round( result );
 				}
 
@@ -341,7 +341,7 @@ namespace DORDEREX
 			}
 			public static void Reset(  )
 			{
-				state = Common.UpdateState.Pending;
+				state = Ԯ.ݩ.Pending;
 			}
 			public static void Initialize( int count )
 			{
@@ -365,11 +365,11 @@ namespace DORDEREX
 			{
 				// Loads are recomputed at most once per Reset, so every reader before the next
 				// Reset sees the same snapshot.
-				if( !isReady || state != Common.UpdateState.Pending )
+				if( !isReady || state != Ԯ.ݩ.Pending )
 				{
 					return;
 				}
-				state = Common.UpdateState.Done;
+				state = Ԯ.ݩ.Done;
 				samples = Hardware.SampleBuffer.BufferInitializer.ComputeLoads();
 				average = 0;
 				// The write index cycles from 0 to 19, so each row holds the last 20 samples and
@@ -398,7 +398,7 @@ namespace DORDEREX
 			private static double[] samples = null;
 			private static double average = 0;
 			private static System.Collections.Generic.List<double[]> rows = null;
-			private static Common.UpdateState state = Common.UpdateState.Pending;
+			private static Ԯ.ݩ state = Ԯ.ݩ.Pending;
 			private static int capacity = 0;
 
 			internal static partial class BufferInitializer

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using GARVETRA_DEFINITION = NHC_DEFINITION;
 
 namespace DORDEREX
 {
@@ -47,7 +48,7 @@ namespace DORDEREX
 		public static void Start()
 		{
 			Cpu.Start();
-			ClockController.Source.Start();
+			ClockController.ClockSource.Initialize();
 		}
 
 		public static void Stop()
@@ -59,8 +60,14 @@ namespace DORDEREX
 		{
 			SampleBuffer.Reset();
 			ClockController.ResetModes();
-			Codecs.SensorReader.Clear();
+			Codecs.SensorReader.Reset();
 		}
+
+		public static GARVETRA_DEFINITION.CpuDefinition Cpu2;
+
+		public static GARVETRA_DEFINITION.DeviceDefinition Settings;
+
+		public static GARVETRA_DEFINITION.Core ConfigRoot;
 
 		static Hardware()
 		{
@@ -356,7 +363,7 @@ namespace DORDEREX
 					List<LogicalProcessorEntry> entries = new List<LogicalProcessorEntry>();
 					foreach (ProcessorInfoX86 info in infos)
 					{
-						entries.Add(new LogicalProcessorEntry(info.Relationship, info.Details, info.ProcessorMask));
+						entries.Add(new LogicalProcessorEntry(info.Relationship, info.Flags, info.ProcessorMask));
 					}
 					return entries;
 				}

@@ -3,6 +3,8 @@ namespace DORDEREX
 	using System;
 	using System.IO;
 	using System.Diagnostics;
+	using Hooking = DORDEREX.Bridges;
+	using Routing = DORDEREX.Hardware;
 
 	/// <summary>
 	/// 程序服务入口

@@ -3,6 +3,7 @@ namespace DORDEREX
     using System;
     using System.Collections.Generic;
     using NHC_DEFINITION.ฑ.ป;
+    using NHC_DEFINITION.Sensors.Tree;
     using Ԯ;
 
     public static partial class Interop
@@ -33,9 +34,9 @@ namespace DORDEREX
             }
             #endregion
 
-            #region public static List<บ> Entries
+            #region public static List<NHC_SENSOR_DESC_TREE_ROOT> Entries
 
-            public static List<บ> Entries
+            public static List<NHC_SENSOR_DESC_TREE_ROOT> Entries
             {
                 get { return Nodes; }
             }

@@ -5,7 +5,7 @@ namespace DORDEREX
 {
 	public static partial class Interop
 	{
-		public partial class AcpiControl
+		public partial class Acpi
 		{
 			public partial class Registry2
 			{
@@ -69,7 +69,7 @@ namespace DORDEREX
 					// The first check skips running the constructor for classes that are already
 					// hidden. A missing or non-bool field leaves tag false but returns false, so
 					// it does not hide the class.
-					if (AcpiControl.FieldReader.TryReadBoolField("nhc_visible", type, ref tag) && !tag) {
+					if (Acpi.FieldReader.TryReadBoolField("nhc_visible", type, ref tag) && !tag) {
 						return false;
 					}
 					if (invokeConstructor) {
@@ -87,29 +87,29 @@ namespace DORDEREX
 					}
 					// Visibility is checked again because the constructor may have changed
 					// nhc_visible.
-					if (AcpiControl.FieldReader.TryReadBoolField("nhc_visible", type, ref tag)) {
+					if (Acpi.FieldReader.TryReadBoolField("nhc_visible", type, ref tag)) {
 						if (!tag) {
 							return false;
 						}
 					}
 					attributes = new AcpiDevice.DeviceEntry.NhcAttributes();
-					if (!AcpiControl.FieldReader.TryReadDoubleField("nhc_minimum_value", type, ref attributes.Minimum)) {
+					if (!Acpi.FieldReader.TryReadDoubleField("nhc_minimum_value", type, ref attributes.Minimum)) {
 						return false;
 					}
-					if (!AcpiControl.FieldReader.TryReadDoubleField("nhc_maximum_value", type, ref attributes.Maximum)) {
+					if (!Acpi.FieldReader.TryReadDoubleField("nhc_maximum_value", type, ref attributes.Maximum)) {
 						return false;
 					}
 					// The default value is stored in Step.
-					if (!AcpiControl.FieldReader.TryReadDoubleField("nhc_default_value", type, ref attributes.Step)) {
+					if (!Acpi.FieldReader.TryReadDoubleField("nhc_default_value", type, ref attributes.Step)) {
 						return false;
 					}
 					// The increment is optional: its result is ignored, and Scale stays as the new
 					// attributes object left it when the field is missing.
-					AcpiControl.FieldReader.TryReadDoubleField("nhc_increment_value", type, ref attributes.Scale);
+					Acpi.FieldReader.TryReadDoubleField("nhc_increment_value", type, ref attributes.Scale);
 					// Writing is enabled only if the class has a public static nhc_on_write that
 					// takes no parameters and returns bool. Even on a failed match, Method holds
 					// whatever lookup found.
-					attributes.IsEnabled = AcpiControl.FieldReader.TryGetStaticMethod(type, "nhc_on_write", ref attributes.Method, new Type[] {
+					attributes.IsEnabled = Acpi.FieldReader.TryGetStaticMethod(type, "nhc_on_write", ref attributes.Method, new Type[] {
 
 					}, typeof(bool));
 					return true;
@@ -131,7 +131,7 @@ namespace DORDEREX
 							} else {
 								// When the field is missing or not bool, IsVisible keeps its
 								// earlier value, so a zone stays visible from a previous pass.
-								AcpiControl.FieldReader.TryReadBoolField("thermal_zone", types[i], ref device.Elements[i].IsVisible);
+								Acpi.FieldReader.TryReadBoolField("thermal_zone", types[i], ref device.Elements[i].IsVisible);
 								if (device.Elements[i].IsVisible)
 									zoneActive = true;
 							}
@@ -140,7 +140,7 @@ namespace DORDEREX
 							device.Elements[i].IsVisible = true;
 							// Zones are marked visible even while control is off or the device is
 							// inactive; they are only registered when both are on.
-							if (AcpiControl.enabled && device.IsActive) {
+							if (Acpi.enabled && device.IsActive) {
 								Interop.BlockDecoder.AddEntry(device.Name, device.Caption, device.Key, device.Elements[i].Name, device.Elements[i].Caption, device.Elements[i].Key, index, i);
 							}
 						}
@@ -153,7 +153,7 @@ namespace DORDEREX
 				/// </summary>
 				public static void NotifyZoneChanges(int index)
 				{
-					AcpiDevice.DeviceEntry device = AcpiControl.AcpiDevice.Devices[index];
+					AcpiDevice.DeviceEntry device = Acpi.AcpiDevice.Devices[index];
 					if (device.HasRange) {
 						if (device.HasElements) {
 							if (device.IsActive) {
@@ -429,7 +429,7 @@ namespace DORDEREX
 					}
 					// init must take a single MethodInfo[] and return bool. An exception thrown
 					// inside init reaches the caller wrapped in TargetInvocationException.
-					if (!AcpiControl.FieldReader.TryGetStaticMethod(type, "init", ref initMethod, new Type[1] {typeof(MethodInfo[])}, typeof(bool))) {
+					if (!Acpi.FieldReader.TryGetStaticMethod(type, "init", ref initMethod, new Type[1] {typeof(MethodInfo[])}, typeof(bool))) {
 						return false;
 					}
 					var arguments = new object[1];

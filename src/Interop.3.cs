@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Xml;
-using Utilities.XmlTools;
-using Utilities.TextTools;
+using static Utilities.XmlTools;
+using static Utilities.TextTools;
 
 namespace DORDEREX
 {
     public static partial class Interop
     {
-        public partial class AcpiControl
+        public partial class Acpi
         {
             public partial class AcpiDllLoader
             {
@@ -47,10 +47,10 @@ namespace DORDEREX
                     {
                         // Only a reload that replaces a loaded assembly counts toward the limit.
                         // The first load in a process never increments SessionId.
-                        if (changed && Interop.AcpiControl.AcpiDevice.LoadedAssembly != null)
+                        if (changed && Interop.Acpi.AcpiDevice.LoadedAssembly != null)
                         {
-                            Interop.AcpiControl.AcpiDevice.SessionId++;
-                            if (Interop.AcpiControl.AcpiDevice.SessionId > MaxOldDllCount)
+                            Interop.Acpi.AcpiDevice.SessionId++;
+                            if (Interop.Acpi.AcpiDevice.SessionId > MaxOldDllCount)
                             {
                                 Language.Messages.ShowKey("ACPI_CONTROL_SYSTEM_REMOVE_OLD_DLL", Language.Messages.Level.Information);
                                 AppCore.RestartLauncher.Restart(arguments);
@@ -62,21 +62,21 @@ namespace DORDEREX
 
                         // If the file did not change and an assembly is already loaded, it is
                         // reused instead of being loaded again.
-                        if (changed == false && Interop.AcpiControl.AcpiDevice.LoadedAssembly != null)
+                        if (changed == false && Interop.Acpi.AcpiDevice.LoadedAssembly != null)
                             return true;
 
                         // Loading from a byte array leaves the file on disk unlocked, so a later
                         // rebuild can overwrite it while the program runs.
-                        Interop.AcpiControl.AcpiDevice.LoadedAssembly = Assembly.Load(File.ReadAllBytes(sourceFile));
+                        Interop.Acpi.AcpiDevice.LoadedAssembly = Assembly.Load(File.ReadAllBytes(sourceFile));
                         // The lookup ignores case and does not throw, so a missing class comes
                         // back as null and is reported below.
-                        type = Interop.AcpiControl.AcpiDevice.LoadedAssembly.GetType(Interop.AcpiControl.AcpiDevice.AppName, false, true);
+                        type = Interop.Acpi.AcpiDevice.LoadedAssembly.GetType(Interop.Acpi.AcpiDevice.AppName, false, true);
                         if (type == null)
                         {
                             strArray1 = new string[7];
                             strArray1[0] = Language.GetText("ERROR_ACPIDLL_MANUFACTURER_CLASS_NOT_FOUND");
                             strArray1[1] = " ";
-                            strArray1[2] = Interop.AcpiControl.AcpiDevice.AppName;
+                            strArray1[2] = Interop.Acpi.AcpiDevice.AppName;
                             strArray1[3] = "\r\n\r\n";
                             strArray1[4] = Language.GetText("ERROR_ACPIDLL_SOURCE_FILE");
                             strArray1[5] = " ";
@@ -86,15 +86,15 @@ namespace DORDEREX
                         }
                         // The product class is nested inside the manufacturer class, and its name
                         // is matched ignoring case.
-                        Interop.AcpiControl.AcpiDevice.ConfigType = type.GetNestedType(Interop.AcpiControl.AcpiDevice.ComponentName, BindingFlags.Public | BindingFlags.IgnoreCase);
-                        if (Interop.AcpiControl.AcpiDevice.ConfigType == null)
+                        Interop.Acpi.AcpiDevice.ConfigType = type.GetNestedType(Interop.Acpi.AcpiDevice.ComponentName, BindingFlags.Public | BindingFlags.IgnoreCase);
+                        if (Interop.Acpi.AcpiDevice.ConfigType == null)
                         {
                             strArray = new string[7];
                             strArray[0] = Language.GetText("ERROR_ACPIDLL_PRODUCT_CLASS_NOT_FOUND");
                             strArray[1] = " ";
                             // The message prints ModuleName even though the lookup used
                             // ComponentName.
-                            strArray[2] = Interop.AcpiControl.AcpiDevice.ModuleName;
+                            strArray[2] = Interop.Acpi.AcpiDevice.ModuleName;
                             strArray[3] = "\r\n\r\n";
                             strArray[4] = Language.GetText("ERROR_ACPIDLL_SOURCE_FILE");
                             strArray[5] = " ";
@@ -138,7 +138,7 @@ namespace DORDEREX
                     if (fileNames == null)
                         return false;
 
-                    SystemInfo.Inventory.Hardware.Read();
+                    SystemInfo.Inventory.HardwareIdentity.Populate();
 
                     for (i = 0; i < fileNames.Length; i++)
                     {
@@ -154,35 +154,35 @@ namespace DORDEREX
 
                         // The length check skips names longer than the maker string, because such
                         // a name could not appear inside it.
-                        if (SystemInfo.Inventory.Hardware.BoardIdentity.BoardManufacturer != null
-                            && nameWO.Length <= SystemInfo.Inventory.Hardware.BoardIdentity.BoardManufacturer.Length)
+                        if (SystemInfo.Inventory.HardwareIdentity.BoardIdentity.BoardManufacturer != null
+                            && nameWO.Length <= SystemInfo.Inventory.HardwareIdentity.BoardIdentity.BoardManufacturer.Length)
                         {
-                            index = StringHelper.IndexOf(SystemInfo.Inventory.Hardware.BoardIdentity.BoardManufacturer, nameWO, 0, nameWO.Length, true);
+                            index = StringHelper.IndexOf(SystemInfo.Inventory.HardwareIdentity.BoardIdentity.BoardManufacturer, nameWO, 0, nameWO.Length, true);
                             if (index != -1)
                             {
-                                Interop.AcpiControl.AcpiDevice.AppName = nameWO;
+                                Interop.Acpi.AcpiDevice.AppName = nameWO;
                                 break;
                             }
                         }
 
-                        if (SystemInfo.Inventory.Hardware.SystemIdentity.SystemManufacturer != null
-                            && nameWO.Length <= SystemInfo.Inventory.Hardware.SystemIdentity.SystemManufacturer.Length)
+                        if (SystemInfo.Inventory.HardwareIdentity.SystemIdentity.SystemManufacturer != null
+                            && nameWO.Length <= SystemInfo.Inventory.HardwareIdentity.SystemIdentity.SystemManufacturer.Length)
                         {
-                            index = StringHelper.IndexOf(SystemInfo.Inventory.Hardware.SystemIdentity.SystemManufacturer, nameWO, 0, nameWO.Length, true);
+                            index = StringHelper.IndexOf(SystemInfo.Inventory.HardwareIdentity.SystemIdentity.SystemManufacturer, nameWO, 0, nameWO.Length, true);
                             if (index != -1)
                             {
-                                Interop.AcpiControl.AcpiDevice.AppName = nameWO;
+                                Interop.Acpi.AcpiDevice.AppName = nameWO;
                                 break;
                             }
                         }
 
-                        if (SystemInfo.Inventory.Hardware.ProductIdentity.ProductVendor != null
-                            && nameWO.Length <= SystemInfo.Inventory.Hardware.ProductIdentity.ProductVendor.Length)
+                        if (SystemInfo.Inventory.HardwareIdentity.ProductIdentity.ProductVendor != null
+                            && nameWO.Length <= SystemInfo.Inventory.HardwareIdentity.ProductIdentity.ProductVendor.Length)
                         {
-                            index = StringHelper.IndexOf(SystemInfo.Inventory.Hardware.ProductIdentity.ProductVendor, nameWO, 0, nameWO.Length, true);
+                            index = StringHelper.IndexOf(SystemInfo.Inventory.HardwareIdentity.ProductIdentity.ProductVendor, nameWO, 0, nameWO.Length, true);
                             if (index != -1)
                             {
-                                Interop.AcpiControl.AcpiDevice.AppName = nameWO;
+                                Interop.Acpi.AcpiDevice.AppName = nameWO;
                                 break;
                             }
                         }
@@ -196,7 +196,7 @@ namespace DORDEREX
                     if (ScanDeviceXml(fileNames[i]) == false)
                         return false;
 
-                    xmlFile = directory + Interop.AcpiControl.AcpiDevice.ServiceName;
+                    xmlFile = directory + Interop.Acpi.AcpiDevice.ServiceName;
 
                     if (System.IO.File.Exists(xmlFile) == false)
                     {
@@ -207,7 +207,7 @@ namespace DORDEREX
 
                     // The library name is the service file name with its last 3 characters
                     // replaced by "dll". Example: "Acme.xml" becomes "Acme.dll".
-                    sourceFile = directory + Interop.AcpiControl.AcpiDevice.ServiceName.Remove(Interop.AcpiControl.AcpiDevice.ServiceName.Length - 3, 3) + ".dll";
+                    sourceFile = directory + Interop.Acpi.AcpiDevice.ServiceName.Remove(Interop.Acpi.AcpiDevice.ServiceName.Length - 3, 3) + ".dll";
 
                     if (System.IO.File.Exists(sourceFile) == true)
                     {

@@ -71,15 +71,15 @@ namespace DORDEREX
                             // false, so that entry is skipped.
                             if (location == "MAINBOARD")
                             {
-                                matched = SystemInfo.Inventory.Hardware.BoardIdentity.BoardProduct == CachedName;
+                                matched = SystemInfo.Inventory.HardwareIdentity.BoardIdentity.BoardProduct == CachedName;
                             }
                             else if (location == "SYSTEM")
                             {
-                                matched = SystemInfo.Inventory.Hardware.SystemIdentity.SystemModel == CachedName;
+                                matched = SystemInfo.Inventory.HardwareIdentity.SystemIdentity.SystemModel == CachedName;
                             }
                             else if (location == "PRODUCT")
                             {
-                                matched = SystemInfo.Inventory.Hardware.ProductIdentity.ProductName == CachedName;
+                                matched = SystemInfo.Inventory.HardwareIdentity.ProductIdentity.ProductName == CachedName;
                             }
 
                             // Clear the cached fields on a mismatch so that, if no entry matches,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.CodeDom.Compiler;
+using Commands = DORDEREX.Bridges;
 
 namespace DORDEREX
 {
@@ -160,7 +161,7 @@ namespace DORDEREX
                 /// here. The argument's expected type depends on the code, and a wrong type throws
                 /// an InvalidCastException.
                 /// </summary>
-                public static bool GetValue(Commands.MenuCommand command, object argument, ref object result)
+                public static bool HandleCall(Commands.MenuCommand command, object argument, ref object result)
                 {
                     switch (command)
                     {
@@ -240,7 +241,7 @@ namespace DORDEREX
                 /// while plain flag assignments always return true. As in GetValue, a value of the
                 /// wrong type throws on the cast.
                 /// </summary>
-                public static bool SetValue(Commands.StateCommand command, object value)
+                public static bool HandleValue(Commands.StateCommand command, object value)
                 {
                     switch (command)
                     {
@@ -280,20 +281,20 @@ namespace DORDEREX
 
             public enum ControlMode : int
             {
-                Off = 0,
-                On = 1
+                Off = 0, 无动作 = 0,
+                On = 1, 等同销毁 = 1
             }
 
             public enum ActionKind : int
             {
-                Low = 0,
-                High = 1
+                Low = 0, 无 = 0,
+                High = 1, 重新初始化 = 1
             }
 
             public enum FanMode : int
             {
-                Normal = 0,
-                Extended = 1
+                Normal = 0, 无 = 0,
+                Extended = 1, 无提示 = 1
             }
         }
 

@@ -2,7 +2,6 @@ namespace DORDEREX
 {
     using System;
     using System.Collections.Generic;
-    using System.Management;
     using System.Reflection;
     using NHC_DEFINITION.ฑ.น;
     using NHC_DEFINITION.ฑ.ป;
@@ -22,6 +21,32 @@ namespace DORDEREX
             }
 
             #endregion
+
+            private static __na19c415554c37d02b3dae737 cfu;
+
+            public static TableCollection ReportError;
+
+            /// <summary>
+            /// Loads the virtual methods: from the plug-in's method type when fromType is set,
+            /// merged with the saved copies, then registered with the driver.
+            /// </summary>
+            public static void Load( bool fromType )
+            {
+                cfu = null;
+                if( fromType && Acpi.Registry2.TypeFilter.NhcMethodType != null )
+                {
+                    LoadFromType( Acpi.Registry2.TypeFilter.NhcMethodType );
+                }
+
+                bool changed = false;
+                MergeEntries( ref changed );
+                ValidateEntry();
+            }
+
+            public static void Unload()
+            {
+                cfu = null;
+            }
 
             #region public static object[] ToObjectArray( bool appendChecksum )
 
@@ -146,17 +171,17 @@ namespace DORDEREX
                     sourceCode = null;
                     amlCode = null;
                     dateTimeInfo = null;
-                    if( !ฐ.FieldReader.TryReadStringField( "SourceCode", types[ i ], ref sourceCode ) )
+                    if( !Acpi.FieldReader.TryReadStringField( "SourceCode", types[ i ], ref sourceCode ) )
                     {
                         continue;
                     }
 
-                    if( !ฐ.FieldReader.TryReadStringField( "AMLCode", types[ i ], ref amlCode ) )
+                    if( !Acpi.FieldReader.TryReadStringField( "AMLCode", types[ i ], ref amlCode ) )
                     {
                         continue;
                     }
 
-                    if( !ฐ.FieldReader.TryReadStringField( "DateTimeInfo", types[ i ], ref dateTimeInfo ) )
+                    if( !Acpi.FieldReader.TryReadStringField( "DateTimeInfo", types[ i ], ref dateTimeInfo ) )
                     {
                         continue;
                     }

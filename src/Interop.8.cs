@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using NHC_DEFINITION.Sensors.Tree;
 using static NHC_DEFINITION.Sensors.Tree.NHC_SENSOR_DESC_TREE_ROOT;
+using AcpiNames = NHC_DEFINITION.ฑ.ป.ᄤ;
 
 namespace DORDEREX
 {
@@ -9,7 +11,7 @@ namespace DORDEREX
         {
             public static void LoadThermalZones()
             {
-                if (Interop.AcpiAvailable)
+                if (Interop.Available)
                 {
                     bool fromThermalZones = false;
                     // _TZ_
@@ -322,6 +324,90 @@ namespace DORDEREX
                 // Firmware reports temperatures in tenths of a kelvin, with 0 °C taken as 2732.
                 // For example, a raw 3132 gives (3132 - 2732) / 10 = 40 °C.
                 return (value - 2732d) / 10d;
+            }
+
+            private static List<NHC_SENSOR_DESC_TREE_ROOT> Nodes = new List<NHC_SENSOR_DESC_TREE_ROOT>();
+            private static List<bool> EntryFlags = new List<bool>();
+            private static bool HasActiveZone;
+            private static int ActiveZoneIndex = -1;
+            private static Ԯ.ݩ currentMode = Ԯ.ݩ.ݫ;
+            private static double lastTemperature = -100d;
+
+            public static void Load()
+            {
+                LoadThermalZones();
+            }
+
+            public static void Reload()
+            {
+                LoadThermalZones();
+            }
+
+            /// <summary>
+            /// The scopes (devices, processors, thermal zones) declared below a namespace path, or
+            /// null when the path is not found.
+            /// </summary>
+            private static AcpiNative.AmlBlock[] DecodeBlocks(uint[] path)
+            {
+                bool hasChildren = false;
+                bool found = false;
+                uint type = 0u;
+                uint id = 0u;
+                if (!AcpiNative.SendBufferedArray(path, ref hasChildren, ref type, ref found, ref id) || !found)
+                {
+                    return null;
+                }
+                AcpiNative.AcpiHandle info = default(AcpiNative.AcpiHandle);
+                if (!AcpiNative.QueryInfo(id, ref info))
+                {
+                    return null;
+                }
+                if (info.Reserved2 == 0u)
+                {
+                    return new AcpiNative.AmlBlock[0];
+                }
+                return AcpiNative.QueryEntries(info.Reserved2, 0x40000u);
+            }
+
+            /// <summary>
+            /// Keeps the thermal zones (ACPI object type 13) of the blocks.
+            /// </summary>
+            private static AcpiNative.AmlBlock[] ConcatBlocks(AcpiNative.AmlBlock[] blocks)
+            {
+                List<AcpiNative.AmlBlock> zones = new List<AcpiNative.AmlBlock>();
+                for (int i = 0; i < blocks.Length; i++)
+                {
+                    AcpiNative.AcpiHandle info = default(AcpiNative.AcpiHandle);
+                    if (AcpiNative.QueryInfo(blocks[i].Key, ref info) && info.Type == 13u)
+                    {
+                        zones.Add(blocks[i]);
+                    }
+                }
+                return zones.ToArray();
+            }
+
+            /// <summary>
+            /// Adds a firmware object of a zone; trip points and the temperature are converted to
+            /// °C, the other objects keep their value.
+            /// </summary>
+            private static void AddEntries(EntryKind kind, uint name, ulong handle, ulong zoneHandle, ref NHC_SENSOR_DESC_TREE_ROOT node)
+            {
+                int raw = 0;
+                double value = 0d;
+                if (AcpiNative.TryExecuteWithCode(handle, zoneHandle, ref raw))
+                {
+                    value = kind <= EntryKind.PassiveTrip || kind == EntryKind.Temperature ? ConvertTenthsKelvinToCelsius(raw) : raw;
+                }
+                string text = AcpiNames.ToName(name);
+                node.Entries.Add(new EntryRecord(kind, handle, value, -1, -1, text, text, null));
+            }
+
+            /// <summary>
+            /// The zones or the active zone changed, so the next reading is taken fresh.
+            /// </summary>
+            private static void OnZonesChanged()
+            {
+                currentMode = Ԯ.ݩ.ݫ;
             }
         }
     }

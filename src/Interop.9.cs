@@ -253,7 +253,7 @@ namespace DORDEREX
                                                             // passed to the read below.
                                                             if ((length > 0) && (length < 10485760L))
                                                             {
-                                                                byte[] data = Interop.AcpiTools.IaslDriver.dle(address, true);
+                                                                byte[] data = Interop.AcpiTools.IaslDriver.ReadTable(address, true);
 
                                                                 if (data != null)
                                                                 {
@@ -271,7 +271,7 @@ namespace DORDEREX
 
                                                                         table.Addresses.Insert(index, address);
                                                                         table.Blobs.Insert(index, data);
-                                                                        table.Labels.Insert(index, Interop.AcpiTools.IaslDriver.dlf(data));
+                                                                        table.Labels.Insert(index, Interop.AcpiTools.IaslDriver.GetSignature(data));
 
                                                                         labels.Insert(index, tableName);
                                                                         texts.Insert(index, text);

@@ -208,6 +208,13 @@ namespace DORDEREX
                     return data[offset];
                 }
                 private static readonly string[] LineSeparators = new string[] { "\r\n", "\r", "\n" };
+                public static void EnsureFolder(string folder)
+                {
+                    if (!Directory.Exists(folder))
+                    {
+                        Directory.CreateDirectory(folder);
+                    }
+                }
             }
         }
     }

@@ -147,7 +147,7 @@ namespace DORDEREX
                 {
                     signatures = new List<string>(0);
                     sources = new List<string>(0);
-                    string toolFolder = Host.Label + "acpi\\iASL\\";
+                    string toolFolder = System.IO.Path.Combine(Host.Label, "acpi", "iASL") + System.IO.Path.DirectorySeparatorChar;
                     string compilerPath = toolFolder + "iasl.exe";
                     string outputFolder = toolFolder + "AcpiTables\\";
                     // The output folder is created before any disassembly so the tool can write

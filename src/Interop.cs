@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using System.Management;
 using System.Threading;
 
-using nhcDefinition;
+using NHC_DEFINITION;
 namespace DORDEREX
 {
 	public static partial class Interop
@@ -179,7 +179,7 @@ namespace DORDEREX
 				
 				// Apply(ActionKind.重新初始化) is the path Update takes, so the monitor is not
 				// restarted from there.
-				if (SensorMonitor.IsRunning && action != ActionKind.重新初始化)
+				if (SensorMonitor.IsInitialized && action != ActionKind.重新初始化)
 				{
 					if (log) AppCore.Logging.Log.WriteCode(AppCore.Logging.LogCode.MonitorRestart);
 					SensorMonitor.Start(SensorMonitor.StartMode.Restart);

@@ -1,5 +1,6 @@
 using Log = DORDEREX.AppCore.Logging.Logger;
 using LogCode = DORDEREX.AppCore.Logging.LogCode;
+using HardwareWatcher = DORDEREX.Hardware;
 
 namespace DORDEREX
 {
@@ -60,13 +61,13 @@ namespace DORDEREX
                     if (log) Log.WriteCode(LogCode.StartupCheck);
                     AppCore.RestartLauncher.StartupChecker.RunStartupCheck();
                     if (log) Log.WriteCode(LogCode.DriverLoad);
-                    DriverHost.DriverLoader.Initialize();
+                    DriverHost.DriverLoader.Load();
                     if (log) Log.WriteCode(LogCode.CoreInit);
                     AppCore.CoreServices.Initialize();
                     if (log) Log.WriteCode(LogCode.Event041);
                     Monitor2.Initialize();
                     if (log) Log.WriteCode(LogCode.Event042);
-                    DriverSession.Initialize();
+                    DriverSession.Start();
                     if (log) Log.WriteCode(LogCode.Event043);
                     Interop.Initialize();
                     if (log) Log.WriteCode(LogCode.Event046);
@@ -105,7 +106,7 @@ namespace DORDEREX
                         Bridges.HookBridge.Commands.Actions.StateActions.Release();
                     AppCore.RestartLauncher.StartupChecker.CompleteStartupCheck();
                     Interop.ResetDevices();
-                    HardwareWatcher.Uninitialize();
+                    HardwareWatcher.Stop();
                     Interop.NoOp();
                     SemaphoreGuard.Uninitialize();
                     NativeMethods.Detach();

@@ -1,11 +1,13 @@
 using System;
 using System.Linq;
 using System.Xml;
+using Readers = Utilities.XmlTools;
+using Conversions = Utilities.NumberText;
 using NHC_DEFINITION;
 
 namespace DORDEREX
 {
-    public static partial class NHC
+    public static partial class Hardware
     {
         public partial class Cpu
         {
@@ -79,7 +81,7 @@ namespace DORDEREX
                             }
                             if (maximum[2] != null && maximum[2].Length != 0)
                             {
-                                settings.HasArchitecture = true;
+                                settings.HasMaxMultiplier = true;
                                 settings.Architecture = maximum[2];
                                 settings.IsSupported = true;
                             }
@@ -151,12 +153,12 @@ namespace DORDEREX
                     // read unconditionally, while [6] and [7] are optional and must both be
                     // present to set the name texts.
                     if (decode == null) return false;
-                    ConfigRoot.Performance.Decode.Multiplier.Base = Conversions.Text.ToInt32(decode[0]);
+                    ConfigRoot.Performance.Decode.Multiplier.Base = Conversions.Text.ToDouble(decode[0]);
                     ConfigRoot.Performance.Decode.Multiplier.Mask = Conversions.Text.ToUInt32(decode[1]);
-                    ConfigRoot.Performance.Decode.Multiplier.Shift = Conversions.Text.ToInt32(decode[2]);
+                    ConfigRoot.Performance.Decode.Multiplier.Shift = Conversions.Text.ToDouble(decode[2]);
                     ConfigRoot.Performance.Decode.Multiplier.Offset = Conversions.Text.ToUInt32(decode[3]);
-                    ConfigRoot.Performance.Decode.Multiplier.Step = Conversions.Text.ToInt32(decode[4]);
-                    ConfigRoot.Performance.Decode.Multiplier.Ratio = Conversions.Text.ToDouble(decode[5]);
+                    ConfigRoot.Performance.Decode.Multiplier.Step = Conversions.Text.ToDouble(decode[4]);
+                    ConfigRoot.Performance.Decode.Multiplier.Ratio = Conversions.Text.ToInt32(decode[5]);
                     if (decode[6] != null && decode[7] != null)
                     {
                         settings.Name = decode[6];
@@ -305,15 +307,15 @@ namespace DORDEREX
                         }
                         else
                         {
-                            ConfigRoot.Performance.Decode.Voltage.Base = Conversions.Text.ToInt32(voltage[0]);
+                            ConfigRoot.Performance.Decode.Voltage.Base = Conversions.Text.ToDouble(voltage[0]);
                             ConfigRoot.Performance.Decode.Voltage.Mask = Conversions.Text.ToUInt32(voltage[1]);
-                            ConfigRoot.Performance.Decode.Voltage.Shift = Conversions.Text.ToInt32(voltage[2]);
+                            ConfigRoot.Performance.Decode.Voltage.Shift = Conversions.Text.ToDouble(voltage[2]);
                             ConfigRoot.Performance.Decode.Voltage.Offset = Conversions.Text.ToUInt32(voltage[3]);
-                            ConfigRoot.Performance.Decode.Voltage.Step = Conversions.Text.ToInt32(voltage[4]);
-                            ConfigRoot.Performance.Decode.Voltage.Ratio = Conversions.Text.ToDouble(voltage[5]);
+                            ConfigRoot.Performance.Decode.Voltage.Step = Conversions.Text.ToDouble(voltage[4]);
+                            ConfigRoot.Performance.Decode.Voltage.Ratio = Conversions.Text.ToInt32(voltage[5]);
                             if (voltage[6] != null && voltage[7] != null)
                             {
-                                settings.Family = voltage[6];
+                                settings.VoltageDecodeStep = voltage[6];
                                 settings.Stepping = voltage[7];
                                 settings.HasMaximumClock = true;
                                 settings.IsSupported = true;

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using System.Management;
+using StringHelper = Utilities.TextTools.StringHelper;
 
 namespace DORDEREX
 {

@@ -1,4 +1,4 @@
-using garvetraDefinition;
+using NHC_DEFINITION;
 
 namespace DORDEREX
 {
@@ -7,6 +7,8 @@ namespace DORDEREX
     /// </summary>
     public enum Phase
     {
-        Initial = 0, Running = 1, Finished = 2
+        Initial = 0, Running = 1, Finished = 2,
+        // OperatingSystemInfo.Architecture
+        Undetermined = Initial, Bit32 = Running, X86 = Running, Bit64 = Finished
     }
 }

@@ -23,7 +23,7 @@ namespace DORDEREX
             {
                 get
                 {
-                    if (Hardware.ConfigRoot.IsInitialized)
+                    if (Hardware.ConfigRoot.IsLoaded)
                     {
                         if (Hardware.ConfigRoot.Processor.MaximumClock != null)
                         {
@@ -35,11 +35,11 @@ namespace DORDEREX
                                 {
                                     return clock;
                                 }
-                                return Hardware.Cpu2.MaximumClock;
+                                return Hardware.Cpu2.ClockMhz;
                             }
                         }
                     }
-                    return Hardware.Cpu2.MaximumClock;
+                    return Hardware.Cpu2.ClockMhz;
                 }
             }
 
@@ -53,11 +53,11 @@ namespace DORDEREX
             {
                 get
                 {
-                    if (Hardware.ConfigRoot.Cpu.HasMultiplier)
+                    if (Hardware.ConfigRoot.Performance.Loaded)
                     {
                         if (CachedMultiplier == double.MinValue)
                         {
-                            CachedMultiplier = Hardware.ConfigRoot.Cpu.Encoding.Multiplier.Decode(Hardware.ConfigRoot.Cpu.Limits.MaximumMultiplier);
+                            CachedMultiplier = Hardware.ConfigRoot.CpuSection.Performance.Multiplier.Decode(Hardware.ConfigRoot.Limits.MaximumMultiplier);
                         }
                         return CachedMultiplier;
                     }
@@ -71,11 +71,11 @@ namespace DORDEREX
             {
                 get
                 {
-                    if (Hardware.ConfigRoot.Cpu.HasVoltage)
+                    if (Hardware.ConfigRoot.Performance.HasVoltageControl)
                     {
                         if (cachedVoltage == double.MinValue)
                         {
-                            cachedVoltage = Hardware.ConfigRoot.Cpu.Encoding.Voltage.Decode(Hardware.ConfigRoot.Cpu.Limits.MaximumVoltage);
+                            cachedVoltage = Hardware.ConfigRoot.CpuSection.Performance.Voltage.Decode(Hardware.ConfigRoot.Limits.MaximumVoltage);
                         }
                         return cachedVoltage;
                     }
@@ -89,7 +89,7 @@ namespace DORDEREX
             {
                 get
                 {
-                    if (Hardware.ConfigRoot.Cpu.HasMultiplier)
+                    if (Hardware.ConfigRoot.Performance.Loaded)
                     {
                         if (cachedPower == double.MinValue)
                         {
@@ -97,11 +97,11 @@ namespace DORDEREX
                             // Takes the highest PeakPower over all states and divides it by 1000,
                             // rounded to 2 places; for example 35000 gives 35.0. With an empty
                             // table the value is 0, which AddSensor turns into the range 0..1.
-                            for (int i = 0; i < Hardware.ConfigRoot.Cpu.Profile.Table.States.Count; i++)
+                            for (int i = 0; i < Hardware.ConfigRoot.Processor.Performance.Table.Entries.Count; i++)
                             {
-                                if (cachedPower < Hardware.ConfigRoot.Cpu.Profile.Table.States[i].PeakPower)
+                                if (cachedPower < Hardware.ConfigRoot.Processor.Performance.Table.Entries[i].BasePower)
                                 {
-                                    cachedPower = Hardware.ConfigRoot.Cpu.Profile.Table.States[i].PeakPower;
+                                    cachedPower = Hardware.ConfigRoot.Processor.Performance.Table.Entries[i].BasePower;
                                 }
                             }
                             cachedPower = Math.Round(cachedPower / 1000.0, 2);
@@ -383,9 +383,9 @@ namespace DORDEREX
             AddSensor(SensorId.ProcessorClock, true, "Processor", "Clock", ValueRange.Positive, 0.0, (CpuReadings.ClockSpeed), true);
             SensorMonitor.cpuSensorsReady = ready;
             AddSensor(SensorId.ProcessorLoad, true, "Processor", "Load", ValueRange.Positive, 0.0, 100.0);
-            AddSensor(SensorId.ProcessorMultiplier, Hardware.ConfigRoot.Cpu.HasMultiplier, "Processor", "Multiplier", ValueRange.Positive, 0.0, (CpuReadings.MultiplierValue));
-            AddSensor(SensorId.ProcessorVoltage, Hardware.ConfigRoot.Cpu.HasVoltage, "Processor", "Voltage", ValueRange.Positive, 0.0, (CpuReadings.VoltageValue));
-            AddSensor(SensorId.ProcessorPower, Hardware.ConfigRoot.Cpu.HasMultiplier, "Processor", "Power", ValueRange.Positive, 0.0, (CpuReadings.PowerValue));
+            AddSensor(SensorId.ProcessorMultiplier, Hardware.ConfigRoot.Performance.Loaded, "Processor", "Multiplier", ValueRange.Positive, 0.0, (CpuReadings.MultiplierValue));
+            AddSensor(SensorId.ProcessorVoltage, Hardware.ConfigRoot.Performance.HasVoltageControl, "Processor", "Voltage", ValueRange.Positive, 0.0, (CpuReadings.VoltageValue));
+            AddSensor(SensorId.ProcessorPower, Hardware.ConfigRoot.Performance.Loaded, "Processor", "Power", ValueRange.Positive, 0.0, (CpuReadings.PowerValue));
             AddSensor(SensorId.ProcessorCoreTemperature, Hardware.Codecs.SensorReader.IsEnabled, "Processor", "CoreTemperature", ValueRange.Positive, 0.0, 80.0);
             AddSensor(SensorId.ProcessorAcpiTemperature, Hardware.Codecs.SensorReader.IsAvailable, "Processor", "AcpiTemperature", ValueRange.Positive, 0.0, 80.0);
         }
@@ -682,7 +682,7 @@ namespace DORDEREX
 
         public static class PluginBridge
         {
-            public static bool TryGetValue(Bridges.MenuCommand command, object argument, ref object result)
+            public static bool HandleCall(Bridges.MenuCommand command, object argument, ref object result)
             {
                 switch (command)
                 {
@@ -709,7 +709,7 @@ namespace DORDEREX
                 return true;
             }
 
-            public static bool TryExecute(Bridges.StateCommand command, object argument)
+            public static bool HandleValue(Bridges.StateCommand command, object argument)
             {
                 switch (command)
                 {
@@ -779,22 +779,22 @@ namespace DORDEREX
                                 double multiplier = 0.0;
                                 double voltage = 0.0;
                                 Hardware.ClockController.TryCommitState(ref clock, ref multiplier, ref voltage);
-                                uint state = Hardware.ConfigRoot.Cpu.Encoding.Multiplier.Encode(multiplier);
+                                uint state = Hardware.ConfigRoot.CpuSection.Performance.Multiplier.Encode(multiplier);
                                 double power = 0.0;
                                 // Uses the power of the state that matches the current multiplier,
                                 // and stops there. Until that match, the default state's power is
                                 // remembered as a fallback. If nothing gives a nonzero power, the
                                 // cached peak is returned.
-                                for (int i = 0; i < Hardware.ConfigRoot.Cpu.Profile.Table.States.Count; i++)
+                                for (int i = 0; i < Hardware.ConfigRoot.Processor.Performance.Table.Entries.Count; i++)
                                 {
-                                    if (state == Hardware.ConfigRoot.Cpu.Profile.Table.States[i].Id)
+                                    if (state == Hardware.ConfigRoot.Processor.Performance.Table.Entries[i].MultiplierId)
                                     {
-                                        power = Math.Round(Hardware.ConfigRoot.Cpu.Profile.Table.States[i].Power / 1000.0, 3);
+                                        power = Math.Round(Hardware.ConfigRoot.Processor.Performance.Table.Entries[i].Power / 1000.0, 3);
                                         break;
                                     }
-                                    if (Hardware.ConfigRoot.Cpu.Profile.Table.States[i].Id == Hardware.ConfigRoot.Cpu.Limits.DefaultState)
+                                    if (Hardware.ConfigRoot.Processor.Performance.Table.Entries[i].MultiplierId == Hardware.ConfigRoot.Limits.DefaultState)
                                     {
-                                        power = Math.Round(Hardware.ConfigRoot.Cpu.Profile.Table.States[i].Power / 1000.0, 3);
+                                        power = Math.Round(Hardware.ConfigRoot.Processor.Performance.Table.Entries[i].Power / 1000.0, 3);
                                     }
                                 }
                                 if (power == 0.0)

@@ -1,4 +1,5 @@
 using DORDEREX;
+using SettingsStore = DORDEREX.Application.SettingsStore;
 
 namespace DORDEREX
 {

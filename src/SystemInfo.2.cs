@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using NHC_DEFINITION;
+using MenuCommand = DORDEREX.Bridges.MenuCommand;
 
 namespace DORDEREX
 {
@@ -920,7 +921,7 @@ namespace DORDEREX
         /// </summary>
         public class ReportFactory
         {
-            public static bool TryExecute(MenuCommand command, object argument, ref object result)
+            public static bool HandleCall(MenuCommand command, object argument, ref object result)
             {
                 switch (command)
                 {

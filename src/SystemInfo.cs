@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Management;
+using Conversions = Utilities.IdentityConversions;
 
 namespace DORDEREX
 {

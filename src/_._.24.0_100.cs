@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using ݿ = DORDEREX.Hardware;
+using ٴ = DORDEREX.Bridges;
 
 namespace DORDEREX
 {
-        public static partial class ݿ
+        public static partial class Hardware
         {
                 public static partial class Firmware
                 {
@@ -135,15 +137,15 @@ namespace DORDEREX
                                                 // they are reset before each handle. Leftover
                                                 // entries from a failed handle must not mix with the
                                                 // next one.
-                                                definition.ຍ.__neb767da60d6465824274df91.Clear();
-                                                definition.ຍ.__n370386bd58531b144dcdd47f = 0;
+                                                definition.Definition.States.Clear();
+                                                definition.Definition.Count = 0;
                                                 uint maxValue = 0;
                                                 indices[0] = handleIndex;
                                                 indices[1] = 0;
                                                 if (Interop.Caches.ArrayHelpers.TryParseBuffer("PPSS", indices, indices.Length, ref values, values.Length))
                                                 {
-                                                        definition.ຍ.__neb767da60d6465824274df91.Add(CreateRecord(values, ref maxValue));
-                                                        definition.ຍ.__n370386bd58531b144dcdd47f = (uint)values[6];
+                                                        definition.Definition.States.Add(CreateRecord(values, ref maxValue));
+                                                        definition.Definition.Count = (uint)values[6];
                                                         lastValid = 0;
                                                         found = true;
                                                         // values[6] from the state-0 read sets how many
@@ -151,13 +153,13 @@ namespace DORDEREX
                                                         // only the state-0 entry. The field is written
                                                         // before this loop runs and is read again on every
                                                         // pass, so the loop bound is fixed by state 0.
-                                                        for (int state = 1; state < definition.ຍ.__n370386bd58531b144dcdd47f; state++)
+                                                        for (int state = 1; state < definition.Definition.Count; state++)
                                                         {
                                                                 indices[0] = handleIndex;
                                                                 indices[1] = state;
                                                                 if (Interop.Caches.ArrayHelpers.TryParseBuffer("PPSS", indices, indices.Length, ref values, values.Length))
                                                                 {
-                                                                        definition.ຍ.__neb767da60d6465824274df91.Add(CreateRecord(values, ref maxValue));
+                                                                        definition.Definition.States.Add(CreateRecord(values, ref maxValue));
                                                                         lastValid = state;
                                                                 }
                                                                 else
@@ -169,14 +171,14 @@ namespace DORDEREX
                                                                         // Because lastValid starts at 0 for each handle,
                                                                         // state 0 is always the fallback until a later state
                                                                         // parses.
-                                                                        NHC_DEFINITION.DeviceDefinition.DefinitionEntry previous = definition.ຍ.__neb767da60d6465824274df91[lastValid];
-                                                                        definition.ຍ.__neb767da60d6465824274df91.Add(previous);
+                                                                        NHC_DEFINITION.DeviceDefinition.DefinitionEntry previous = definition.Definition.States[lastValid];
+                                                                        definition.Definition.States.Add(previous);
                                                                 }
                                                         }
                                                 }
                                                 // This is written even when the state-0 read fails,
                                                 // so a handle with no records leaves a maximum of 0.
-                                                definition.ຍ.__n1ce636ea34d89c0661b71374 = maxValue;
+                                                definition.Definition.MaxFrequency = maxValue;
                                                 // Only the first handle that yields a state-0 record
                                                 // is used; later handles are never read. Handles
                                                 // that fail still clear the list, reset the count
@@ -195,17 +197,17 @@ namespace DORDEREX
                                 private static NHC_DEFINITION.DeviceDefinition.DefinitionEntry CreateRecord(int[] values, ref uint maxValue)
                                 {
                                         NHC_DEFINITION.DeviceDefinition.DefinitionEntry entry = new NHC_DEFINITION.DeviceDefinition.DefinitionEntry();
-                                        entry.__nd2a4800bb83b9acd01a5ffca = (uint)values[0];
-                                        entry.__n51a5a4e441ab0abc18d21ef4 = (uint)values[1];
-                                        entry.__n21a1934e43db7a45550bc894 = (uint)values[2];
-                                        entry.__n60fc3d1fa3ede9cf627ae3a5 = (uint)values[3];
-                                        entry.__nf11a7bf827ec60ee84aed2e6 = (uint)values[4];
-                                        entry.__n8a54f06732713d1bf67f005f = (uint)values[5];
+                                        entry.SortOrder = (uint)values[0];
+                                        entry.Power = (uint)values[1];
+                                        entry.Latency = (uint)values[2];
+                                        entry.BusMasterLatency = (uint)values[3];
+                                        entry.ControlValue = (uint)values[4];
+                                        entry.StatusValue = (uint)values[5];
                                         // This tracks the largest first field across every record
                                         // built in one pass, including copies made by the caller.
                                         // The caller resets maxValue to 0 for each handle.
-                                        if (maxValue < entry.__nd2a4800bb83b9acd01a5ffca)
-                                                maxValue = entry.__nd2a4800bb83b9acd01a5ffca;
+                                        if (maxValue < entry.SortOrder)
+                                                maxValue = entry.SortOrder;
                                         return entry;
                                 }
 
@@ -221,7 +223,7 @@ namespace DORDEREX
                         /// command is not routed here. Menu031 returns true even when loading
                         /// fails, and signals that failure by a null result.
                         /// </summary>
-                        public static bool _ڸ(ٴ.MenuCommand command, object input, ref object result)
+                        public static bool HandleCall(ٴ.MenuCommand command, object input, ref object result)
                         {
                                 switch (command)
                                 {
@@ -237,9 +239,9 @@ namespace DORDEREX
                                         case ٴ.MenuCommand.Menu026: result = ݿ.Settings; return true;
                                         case ٴ.MenuCommand.Menu025: result = ݿ.ConfigRoot; return true;
                                         case ٴ.MenuCommand.Menu024: result = ݿ.Cpu2; return true;
-                                        case ٴ.MenuCommand.Menu028: result = ݿ.ClockController.य़.dux; return true;
-                                        case ٴ.MenuCommand.Menu022: result = ݿ.Cpu2.__n793e9d69bcfa46a3c12a3a8a; return true;
-                                        case ٴ.MenuCommand.Menu021: result = ݿ.Cpu2.ݭ; return true;
+                                        case ٴ.MenuCommand.Menu028: result = ݿ.ClockController.ClockCalculationSetting.Value; return true;
+                                        case ٴ.MenuCommand.Menu022: result = ݿ.Cpu2.ClockMhz; return true;
+                                        case ٴ.MenuCommand.Menu021: result = ݿ.Cpu2.ProcessorCount; return true;
                                         case ٴ.MenuCommand.Menu031:
                                         {
                                                 bool present = false;
@@ -278,7 +280,7 @@ namespace DORDEREX
                         /// Routes state-changing commands. The return value is the subsystem's own
                         /// result, or false for a command not handled here.
                         /// </summary>
-                        public static bool _ں(ٴ.StateCommand command, object value)
+                        public static bool HandleValue(ٴ.StateCommand command, object value)
                         {
                                 switch (command)
                                 {
@@ -286,7 +288,7 @@ namespace DORDEREX
                                                 // The cast throws if value is not this enum type
                                                 // (boxed). Setting it picks which branch SaveState
                                                 // uses the next time it measures.
-                                                ݿ.ClockController.य़.dux = (NHC_DEFINITION.__nf4bcdde48f45ac7f1634de1c.__n64afc2b5d714a05cd1d5183e)value;
+                                                ݿ.ClockController.ClockCalculationSetting.Value = (NHC_DEFINITION.__nf4bcdde48f45ac7f1634de1c.__n64afc2b5d714a05cd1d5183e)value;
                                                 return true;
                                         case ٴ.StateCommand.RunFromArray: return ݿ.IoControl.TryRunFromArray(value);
                                         case ٴ.StateCommand.ValidateState: return ݿ.Cpu.CpuPerformanceControl.ValidateState(value);
@@ -299,7 +301,7 @@ namespace DORDEREX
                         /// <summary>
                         /// Only the sync and reload commands are handled here; input is not used.
                         /// </summary>
-                        public static bool _ڻ(ٴ.PlayerCommand command, object input)
+                        public static bool HandleSignal(ٴ.PlayerCommand command, object input)
                         {
                                 switch (command)
                                 {
@@ -316,10 +318,10 @@ namespace DORDEREX
                         private static void InitializeTiming()
                         {
                                 // Tolerance keeps its previous value when this config flag is off.
-                                if (ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__n9c98f7347871507506bc0b15)
+                                if (ݿ.ConfigRoot.Performance.Loaded)
                                 {
-                                        Tolerance = ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__nb64756c3758b0cf717491d3e.__n3225f1f52726772ebf698292._ဈ(ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__n302cd5a77c8bb184af4066b1.__n0de6075a783aa17ffeb4cf01);
-                                        if (ݿ.Cpu2.__n84aa18f897bc8f719a6e5277.__nebf6ecb59772dc98a8ef3ded.__n03f5118e27ce74fbc628015e == 1)
+                                        Tolerance = ݿ.ConfigRoot.CpuSection.Performance.Multiplier.Decode(ݿ.ConfigRoot.Limits.MaximumMultiplier);
+                                        if (ݿ.Cpu2.Features.Intel.TurboBoost == 1)
                                         {
                                                 // The tolerance is lowered by one when this setting
                                                 // equals 1.
@@ -334,12 +336,12 @@ namespace DORDEREX
                         /// Order matters: the two sources are set up before InitializeTiming reads
                         /// config. Iterations is taken from Cpu2 only after that.
                         /// </summary>
-                        public static void ٸ()
+                        public static void Initialize()
                         {
-                                ݿ.ClockController.य़.ٸ();
-                                ݿ.ClockController.ClockSource.ٸ();
+                                ݿ.ClockController.ClockCalculationSetting.Load();
+                                ݿ.ClockController.ClockSource.Initialize();
                                 InitializeTiming();
-                                Iterations = ݿ.Cpu2.__n793e9d69bcfa46a3c12a3a8a;
+                                Iterations = ݿ.Cpu2.ClockMhz;
                         }
 
                         /// <summary>
@@ -367,7 +369,7 @@ namespace DORDEREX
                                 PrimarySource = Ԯ.ݩ.ݪ;
                                 // Modes not listed leave the cached values unchanged. They are
                                 // still written back below, which is harmless.
-                                switch (ݿ.ClockController.य़.dux)
+                                switch (ݿ.ClockController.ClockCalculationSetting.Value)
                                 {
                                         case (NHC_DEFINITION.__nf4bcdde48f45ac7f1634de1c.__n64afc2b5d714a05cd1d5183e)0:
                                                 ComputeMultiplier(ref iterations, ref value, ref ratio, ref timestamp);
@@ -425,7 +427,7 @@ namespace DORDEREX
                         {
                                 // A channel of -1 is passed to both reads unchanged.
                                 int channel = -1;
-                                if (ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__nb5e3616d25ca9595822003c4)
+                                if (ݿ.ConfigRoot.Performance.HasVoltageControl)
                                 {
                                         uint first = 0;
                                         uint second = 0;
@@ -434,8 +436,8 @@ namespace DORDEREX
                                         // each with its own converter.
                                         if (!ݿ.Codecs.Decoder.ReadPair(channel, ref first, ref second))
                                                 return false;
-                                        ratio = ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__nb64756c3758b0cf717491d3e.__n3225f1f52726772ebf698292._ဈ(first);
-                                        timestamp = ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__nb64756c3758b0cf717491d3e.ຕ._ဈ(second);
+                                        ratio = ݿ.ConfigRoot.CpuSection.Performance.Multiplier.Decode(first);
+                                        timestamp = ݿ.ConfigRoot.CpuSection.Performance.Voltage.Decode(second);
                                         return true;
                                 }
 
@@ -444,7 +446,7 @@ namespace DORDEREX
                                 uint single = 0;
                                 if (!ݿ.Codecs.Decoder.ReadSingle(channel, ref single))
                                         return false;
-                                ratio = ݿ.ConfigRoot.__nf097c498fae712514b2d414b.__nb64756c3758b0cf717491d3e.__n3225f1f52726772ebf698292._ဈ(single);
+                                ratio = ݿ.ConfigRoot.CpuSection.Performance.Multiplier.Decode(single);
                                 return true;
                         }
 

@@ -92,7 +92,7 @@ namespace DORDEREX
                         CLASS_SUPPORTED.IsAvailable == true ||
                         CLASS_FRAME.HasFunctions == true)
                     {
-                        if (CodeGenerator.Build(CLASS_BASE, CLASS_SUPPORTED, CLASS_FRAME, NHC_CPU_PERFORMANCE_CONTROL_LIB_PATH, LIB_NAME) == true)
+                        if (CodeGenerator.Load(CLASS_BASE, CLASS_SUPPORTED, CLASS_FRAME, NHC_CPU_PERFORMANCE_CONTROL_LIB_PATH, LIB_NAME) == true)
                         {
                             // Build succeeded, so the three option flags take whatever the
                             // generator reports.

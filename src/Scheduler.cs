@@ -1,0 +1,62 @@
+using System.Threading;
+using PowerSource = NHC_DEFINITION.Power.PowerSource;
+
+namespace DORDEREX
+{
+    /// <summary>
+    /// The background worker. Once a cycle, under the guard, it drops the cached readings
+    /// (clock, loads, core and ACPI temperature) so the next reads are fresh, records the
+    /// loads, updates ACPI, refreshes the power source and battery, and reports a power-source
+    /// change to PowerSettings.
+    /// </summary>
+    public static class Scheduler
+    {
+        private const int CycleMilliseconds = 1000;
+        private static Thread worker = null;
+        private static PowerSource lastSource = PowerSource.Unknown;
+
+        public static void Initialize()
+        {
+            Scheduler.lastSource = Monitor2.CurrentMode;
+        }
+
+        /// <summary>
+        /// Starts the worker thread and returns at once. Called under the start-up guard, so the
+        /// first cycle waits until the start has finished.
+        /// </summary>
+        public static void RunWorkerLoop()
+        {
+            Hardware.Start();
+            Interop.ReloadState();
+            Scheduler.worker = new Thread(Scheduler.WorkerLoop);
+            Scheduler.worker.IsBackground = true;
+            Scheduler.worker.Start();
+        }
+
+        private static void WorkerLoop()
+        {
+            while (true)
+            {
+                Thread.Sleep(Scheduler.CycleMilliseconds);
+                bool taken = SemaphoreGuard.Enter();
+                Scheduler.RunCycle();
+                SemaphoreGuard.Exit(taken);
+            }
+        }
+
+        private static void RunCycle()
+        {
+            Hardware.Flush();
+            // Reading the average takes this cycle's loads into the sample history.
+            double load = Hardware.SampleBuffer.Average;
+            Interop.BlockDecoder.ResetTemperature();
+            Interop.Update();
+            Monitor2.ForceRefresh();
+            if (Monitor2.CurrentMode != Scheduler.lastSource)
+            {
+                Scheduler.lastSource = Monitor2.CurrentMode;
+                PowerSettings.ApplySupplyProfile();
+            }
+        }
+    }
+}

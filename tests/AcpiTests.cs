@@ -1,0 +1,129 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using DORDEREX;
+using NHC_DEFINITION.Shared.Acpi.Trace;
+using Xunit;
+using Device = NHC_DEFINITION.ฑ.ฐ.ฏ;
+using Flags = NHC_DEFINITION.ฑ.ฐ.__n5015569f0fd7101ab9f65840;
+using M = DORDEREX.Bridges.MenuCommand;
+using S = DORDEREX.Bridges.StateCommand;
+
+/// <summary>
+/// ACPI control (module 0x07): the model plug-in loaded at start from acpi\Contoso.xml and
+/// Contoso.cs, and the AcpiAccessor commands, on the stand-in's ACPI namespace.
+/// </summary>
+public class AcpiTests
+{
+	static AcpiTests()
+	{
+		Session.Start();
+	}
+
+	static Device[] Devices() { return (Device[])Session.Menu(M.Menu049); }
+
+	[Fact]
+	public void ModelPluginIsCompiledLoadedAndItsDevicesBuilt()
+	{
+		Assert.True((bool)Session.Menu(M.Menu043));
+		Assert.True(File.Exists(Session.Folder + "acpi" + Path.DirectorySeparatorChar + "Contoso.dll"));
+		string[] identity = (string[])Session.Menu(M.Menu045);
+		Assert.Equal(new[] { "Contoso", "NB14", "Contoso.cs", "NB14" }, new[] { identity[0], identity[1], identity[2], identity[3] });
+		Assert.NotNull(identity[4]);
+		Assert.Equal("NB14", ((string[])Session.Menu(M.Menu046))[3]);
+		Assert.Equal(2, (int)Session.Menu(M.Menu047));
+		Device fan = Devices()[0];
+		Assert.Equal("FAN", fan.ๅ.ӛ);
+		Assert.Equal("LEVEL", fan.ๅ.__n3af242a15d4b9d3bb2e4b13f[0].ӛ);
+		Assert.Equal(7.0, fan.ๅ.__n3af242a15d4b9d3bb2e4b13f[0].Ⴎ.Ⴒ);
+		// the getter ran at start and read the temperature of the embedded controller
+		Assert.True((double)Session.Menu(M.Menu050, new[] { 1, 0 }) > 0);
+	}
+
+	[Fact]
+	public void AcpiControlCanBeDisabledAndEnabledAgain()
+	{
+		Session.State(S.State30, false);
+		Assert.False((bool)Session.Menu(M.Menu042));
+		Assert.Equal((Flags)0, ((Flags)Session.Menu(M.Menu044)) & Flags.Enabled);
+		Session.State(S.State30, true);
+		Assert.True((bool)Session.Menu(M.Menu042));
+		Assert.True((bool)Session.Menu(M.Menu043));
+		Assert.Equal(2, (int)Session.Menu(M.Menu047));
+	}
+
+	[Fact]
+	public void ListsAndValuesAnswerForValidIndexesOnly()
+	{
+		Assert.Equal("FAN", ((Device)Session.Menu(M.Menu048, 0)).ๅ.ӛ);
+		Assert.Null(Session.Menu(M.Menu048, 5));
+		Assert.Null(Session.Menu(M.Menu050, new[] { 0, 3 }));
+		Assert.Single((double[])Session.Menu(M.Menu051, 0));
+		Assert.Null(Session.Menu(M.Menu051, -1));
+		Assert.Equal("EC fan", Session.Menu(M.Menu052, 0));
+		Assert.Null(Session.Menu(M.Menu052, 1));
+	}
+
+	[Fact]
+	public void ElementValueIsWrittenThroughTheModelAndStoredDevicesSwitchOff()
+	{
+		Session.State(S.State31, new object[] { 0, 0, 5.0 });
+		// a reload applies the stored value and the getter reads it back from the namespace
+		Session.State(S.State38, null);
+		Assert.Equal(5.0, (double)Session.Menu(M.Menu050, new[] { 0, 0 }));
+
+		Session.State(S.State32, new[] { 1, 0 });
+		Assert.False(Devices()[1].ๅ.ݢ);
+		Session.State(S.State32, new[] { 1, 1 });
+		Assert.True(Devices()[1].ๅ.ݢ);
+		Assert.False(HookController.TryDispatchValue(S.State32, new[] { 9, 1 }));
+	}
+
+	[Fact]
+	public void TraceRecordsTheCallsOnlyWhileActive()
+	{
+		Session.State(S.State33, true);
+		Session.State(S.State34, true);
+		try
+		{
+			int start = ((TraceEntry[])Session.Menu(M.Menu057, 0)).Length;
+			Session.State(S.State31, new object[] { 0, 0, 4.0 });
+			TraceEntry[] entries = (TraceEntry[])Session.Menu(M.Menu057, start);
+			Assert.Contains(entries, e => e.Id == HookId.FieldWrite && e.Success && e.Value == 4);
+			Assert.Contains(entries, e => e.Id == HookId.AcpiCallFunction && e.Names.EndsWith("FAN.LEVEL.NHC_WRITE"));
+			Assert.True(((Flags)Session.Menu(M.Menu044)).HasFlag(Flags.StateReady));
+
+			Session.State(S.State36, true);
+			start += entries.Length;
+			Session.State(S.State31, new object[] { 0, 0, 3.0 });
+			Assert.Empty((TraceEntry[])Session.Menu(M.Menu057, start));
+		}
+		finally
+		{
+			Session.State(S.State36, false);
+			Session.State(S.State34, false);
+		}
+	}
+
+	[Fact]
+	public void CompileReportsTheErrorsOfASourceAtItsOwnLines()
+	{
+		string source = Path.Combine(Path.GetTempPath(), "acpi-test-broken.cs");
+		File.WriteAllText(source, "public class Broken\r\n{\r\n\tint x = ;\r\n}\r\n");
+		var errors = (List<CompilerError>)Session.Menu(M.Menu058, new[] { source, Path.Combine(Path.GetTempPath(), "acpi-test-broken.dll") });
+		Assert.Contains(errors, e => !e.IsWarning && e.Line == 3);
+	}
+
+	[Fact]
+	public void ModelEntryIsAddedThenUpdated()
+	{
+		string xml = Path.Combine(Path.GetTempPath(), "acpi-test-model.xml");
+		File.Delete(xml);
+		Session.State(S.State37, new[] { xml, "Contoso", "NB15", "SYSTEM", "NB15", "Contoso.cs" });
+		Session.State(S.State37, new[] { xml, "Contoso", "NB16", "SYSTEM", "NB16", "Contoso.cs" });
+		string text = File.ReadAllText(xml);
+		Assert.Contains("NB16", text);
+		Assert.DoesNotContain("NB15", text);
+	}
+}
