@@ -199,10 +199,12 @@ namespace DORDEREX
 
             /// <summary>
             /// Makes the scheme with this GUID the active one; on success it is recorded at this
-            /// index.
+            /// index. Nothing is activated while no scheme list is loaded.
             /// </summary>
             private static bool azk(int index, string guid)
             {
+                if (schemeActive == false) return false;
+
                 if (NativeMethods.PowerApi.PowerSetActiveScheme(IntPtr.Zero, new Guid(guid).ToByteArray()) != 0) return false;
 
                 profiles.__n8576b98953eada9d854c97dd = index;

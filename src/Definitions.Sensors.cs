@@ -9,8 +9,9 @@ namespace NHC_DEFINITION
     {
         /// <summary>
         /// The top byte is the sensor group: 0x01 processor, 0x02 battery, 0x03 ACPI, 0x04 system.
+        /// The values fit an int, so a host may pass a plain number.
         /// </summary>
-        public enum SensorId : uint
+        public enum SensorId
         {
             ProcessorClock = 0x01000001, ProcessorLoad = 0x01000002, ProcessorMultiplier = 0x01000003, ProcessorVoltage = 0x01000004,
             ProcessorPower = 0x01000005, ProcessorCoreTemperature = 0x01000006, ProcessorAcpiTemperature = 0x01000007,

@@ -229,10 +229,9 @@ namespace DORDEREX
                             step = 1;
                         }
 
-                        // The loop bound is Cpu2.ProcessorCount while the step is computed from Cpu2.ProcessorCount, and
-                        // index grows once per pass; the two counts and the array length must
-                        // agree or index runs past the end of samples.
-                        for (int core = 0; core < Cpu2.ProcessorCount; core += step)
+                        // index grows once per pass, so the loop also stops when every slot is
+                        // filled (5 processors over 2 slots give step 2 and three cores).
+                        for (int core = 0; core < Cpu2.ProcessorCount && index < samples.Length; core += step)
                         {
                             samples[index] = (double)
                                 Cpu.CodeGenerator.OverrideStep(

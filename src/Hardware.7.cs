@@ -235,10 +235,10 @@ namespace DORDEREX
 
                         item.StatusValue = Settings.Saved.Entries[i].StatusValue;
 
-                        // Active.Count is not changed here, so it keeps whatever value it had
-                        // before this call.
                         Settings.Active.Entries.Add(item);
                     }
+
+                    Settings.Active.Count = (uint)Settings.Active.Entries.Count;
 
                     bool started = DeviceControl.TryStart();
 

@@ -20,7 +20,7 @@ namespace DORDEREX
                 /// value the program restarts.
                 /// </summary>
                 private const int MaxOldDllCount = 5;              // the dll may be called many times in the program, so after a certain time delete it for freigen memory
-                private const string AcpiFolderName = "acpi\\";        // path of file xml
+                private static readonly string AcpiFolderName = "acpi" + Path.DirectorySeparatorChar;        // path of file xml
                 private static string CachedRoot;
                 private static string CachedName;
                 private static string CachedLocation;
@@ -92,9 +92,7 @@ namespace DORDEREX
                             strArray = new string[7];
                             strArray[0] = Language.GetText("ERROR_ACPIDLL_PRODUCT_CLASS_NOT_FOUND");
                             strArray[1] = " ";
-                            // The message prints ModuleName even though the lookup used
-                            // ComponentName.
-                            strArray[2] = Interop.Acpi.AcpiDevice.ModuleName;
+                            strArray[2] = Interop.Acpi.AcpiDevice.ComponentName;
                             strArray[3] = "\r\n\r\n";
                             strArray[4] = Language.GetText("ERROR_ACPIDLL_SOURCE_FILE");
                             strArray[5] = " ";

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using System.Xml;
 using System.CodeDom.Compiler;
+using Engine = DORDEREX.Hardware;
 
 namespace DORDEREX
 {

@@ -454,9 +454,9 @@ namespace DORDEREX
                         CacheTables.fallbackValue = fallback;
                     }
 
-                    // The caller's list is stored as is, not copied. Later changes the caller
-                    // makes to names will show up in the cache keys.
-                    CacheTables.keys = names;
+                    // The cache keeps its own copy of the names, so the next call's Clear leaves
+                    // the caller's list alone.
+                    CacheTables.keys = new List<string>(names);
                     return true;
                 }
             }

@@ -249,6 +249,8 @@ namespace DORDEREX
                     return;
                 }
 
+                bool save = false;
+
                 // With nothing loaded, every saved entry is taken as is at the end.
                 if( cfu == null )
                 {
@@ -256,7 +258,6 @@ namespace DORDEREX
                 }
                 else
                 {
-                    bool save = false;
                     int matches = 0;
                     // Taken before the loop, so removals below do not alter the count compared
                     // against matches.
@@ -309,13 +310,6 @@ namespace DORDEREX
                     {
                         save = true;
                     }
-
-                    if( save )
-                    {
-                        // Written before the newer saved entries are appended, so storage gets
-                        // only the loaded set minus replaced entries.
-                        Application.SettingsStore.LogWriter.cgr( "ACPI", cfu.ა, cfu.ბ, cfu.გ, cfu.დ, Application.SettingsStore.WriteMode.Direct );
-                    }
                 }
 
                 if( _ა.Count > 0 )
@@ -325,6 +319,13 @@ namespace DORDEREX
                     cfu.ბ.AddRange( _ბ );
                     cfu.გ.AddRange( _გ );
                     cfu.დ.AddRange( _დ );
+                }
+
+                if( save )
+                {
+                    // Written after the newer saved entries are appended, so storage gets the
+                    // merged set.
+                    Application.SettingsStore.LogWriter.cgr( "ACPI", cfu.ა, cfu.ბ, cfu.გ, cfu.დ, Application.SettingsStore.WriteMode.Direct );
                 }
             }
             #endregion

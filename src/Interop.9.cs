@@ -264,17 +264,18 @@ namespace DORDEREX
                                                                         // Increment before inserting so that each new table
                                                                         // lands directly after the current one, and several
                                                                         // tables from one package keep their listed order.
-                                                                        // All five lists are inserted at the same index to
-                                                                        // keep them aligned. On return, index points at the
-                                                                        // last table inserted.
+                                                                        // labels and texts hold only the tables that
+                                                                        // disassembled, ending with the current one, so the
+                                                                        // new table is appended there. On return, index
+                                                                        // points at the last table inserted.
                                                                         index = index + 1;
 
                                                                         table.Addresses.Insert(index, address);
                                                                         table.Blobs.Insert(index, data);
                                                                         table.Labels.Insert(index, Interop.AcpiTools.IaslDriver.GetSignature(data));
 
-                                                                        labels.Insert(index, tableName);
-                                                                        texts.Insert(index, text);
+                                                                        labels.Add(tableName);
+                                                                        texts.Add(text);
                                                                     }
                                                                 }
                                                             }

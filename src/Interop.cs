@@ -133,13 +133,11 @@ namespace DORDEREX
 				{
 					if (log) AppCore.Logging.Log.WriteCode(AppCore.Logging.LogCode.AcpiLoadLibrary);
 					// Only 等同销毁 reloads the library from disk; other modes reuse the assembly
-					// already held, and fail if Release has cleared it.
+					// already held, which Release keeps.
 					ready = AcpiDllLoader.TryLoadAcpiDll(paths);
 				}
 				else
 				{
-					// Release sets LoadedAssembly to null, so a non-reload Apply after a full
-					// release returns false here.
 					ready = AcpiDevice.LoadedAssembly != null;
 				}
 				
@@ -212,8 +210,6 @@ namespace DORDEREX
 					ErrorNotifier.Unload();
 					Registry2.Unload(fanMode);
 					loaded = false;
-					// Clearing the assembly forces the next Apply to use 等同销毁 to succeed.
-					AcpiDevice.LoadedAssembly = null;
 				}
 			}
 			

@@ -5,8 +5,8 @@ namespace DORDEREX
     /// </summary>
     public enum Level
     {
-        Lowest = -1, None = 0, Low = 1, Medium = 2, High = 3, Higher = 4, Highest = 5,
         // OperatingSystemInfo.CurrentVersion
-        Undetermined = Lowest, Windows2000 = Low, WindowsXP = Medium, WindowsServer2003 = High, WindowsVista = Higher, Windows7 = Highest
+        Undetermined = -1, Windows2000 = 1, WindowsXP = 2, WindowsServer2003 = 3, WindowsVista = 4, Windows7 = 5,
+        Lowest = -1, None = 0, Low = 1, Medium = 2, High = 3, Higher = 4, Highest = 5
     }
 }

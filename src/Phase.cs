@@ -7,8 +7,8 @@ namespace DORDEREX
     /// </summary>
     public enum Phase
     {
-        Initial = 0, Running = 1, Finished = 2,
         // OperatingSystemInfo.Architecture
-        Undetermined = Initial, Bit32 = Running, X86 = Running, Bit64 = Finished
+        Undetermined = 0, Bit32 = 1, X86 = 1, Bit64 = 2,
+        Initial = 0, Running = 1, Finished = 2
     }
 }

@@ -5,8 +5,8 @@ namespace DORDEREX
     /// </summary>
     public enum Rank
     {
-        Invalid = -1, Empty = 0, First = 1, Second = 2, Third = 3, Fourth = 4, Fifth = 5, Sixth = 6, Seventh = 7, Eighth = 8, Ninth = 9,
         // OperatingSystemInfo.ServicePack
-        Undetermined = Invalid, None = Empty
+        Undetermined = -1, None = 0,
+        Invalid = -1, Empty = 0, First = 1, Second = 2, Third = 3, Fourth = 4, Fifth = 5, Sixth = 6, Seventh = 7, Eighth = 8, Ninth = 9
     }
 }

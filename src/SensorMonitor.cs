@@ -325,10 +325,9 @@ namespace DORDEREX
             SensorMonitor.started = false;
             SensorMonitor.UpdateCpuSensorsReady();
             SensorMonitor.enabled = Application.SettingsStore.ReadBool("Monitoring", null, "Enabled", false, Application.SettingsStore.ReadMode.Cached);
-            // sensors is cleared but sources is not, so sources keeps growing across restarts.
-            // SaveSensor looks up sources[index], so after a restart that index reaches an entry
-            // from the first build.
+            // sources is cleared with sensors, so SaveSensor's sources[index] is this build's.
             SensorMonitor.sensors.Clear();
+            SensorMonitor.sources.Clear();
             // The order of these calls fixes each sensor's Index: processor, then ACPI, then
             // battery, then memory.
             SensorMonitor.AddProcessorSensors();

@@ -454,11 +454,11 @@ namespace DORDEREX
                 {
                     switch (status)
                     {
-                        case 1:
+                        case 0:
                             return "Disabled";
-                        case 2:
+                        case 1:
                             return "Enabled";
-                        case 3:
+                        case 2:
                             return "Not Implemented";
                         default:
                             break;

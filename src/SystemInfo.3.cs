@@ -791,9 +791,7 @@ namespace DORDEREX
                     // reaches that far.
                     if (offset + 41 < data.Length)
                     {
-                        // The family2 value is read from offsets 28 and 29, not 40 and 41, even
-                        // though the guard is on offset 41.
-                        family2 = (ushort)(data[offset + 28] | data[offset + 29] << 8);
+                        family2 = (ushort)(data[offset + 40] | data[offset + 41] << 8);
                     }
                     socket.ຑ = ProcessorFamilyName(data[offset + 6], family2);
                     socket.ຓ = ProcessorIdString(data, offset);

@@ -34,12 +34,10 @@ namespace DORDEREX
                                                 {
                                                         Handles.Add(handle);
                                                         int last = Handles.Count - 1;
-                                                        // The table slot is the position in Handles, but the
-                                                        // id comes from ids at that same position, not from
-                                                        // ids[index]. When an earlier name fails to resolve,
-                                                        // these two indices differ, so the id written is not
-                                                        // the one belonging to the name that resolved.
-                                                        WriteTableEntry((uint)last, ids[last]);
+                                                        // The table slot is the position in Handles and the
+                                                        // id is the one of the name that resolved, so a name
+                                                        // that failed earlier shifts no id into this slot.
+                                                        WriteTableEntry((uint)last, ids[index]);
                                                         found = true;
                                                 }
                                         }

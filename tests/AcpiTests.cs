@@ -21,7 +21,14 @@ public class AcpiTests
 		Session.Start();
 	}
 
-	static Device[] Devices() { return (Device[])Session.Menu(M.Menu049); }
+	// A menu command takes its argument from the context the host set before it.
+	static object Menu(M command, object argument = null)
+	{
+		Session.State(S.SetContext, argument);
+		return Session.Menu(command);
+	}
+
+	static Device[] Devices() { return (Device[])Menu(M.Menu049); }
 
 	[Fact]
 	public void ModelPluginIsCompiledLoadedAndItsDevicesBuilt()
@@ -38,7 +45,7 @@ public class AcpiTests
 		Assert.Equal("LEVEL", fan.ๅ.__n3af242a15d4b9d3bb2e4b13f[0].ӛ);
 		Assert.Equal(7.0, fan.ๅ.__n3af242a15d4b9d3bb2e4b13f[0].Ⴎ.Ⴒ);
 		// the getter ran at start and read the temperature of the embedded controller
-		Assert.True((double)Session.Menu(M.Menu050, new[] { 1, 0 }) > 0);
+		Assert.True((double)Menu(M.Menu050, new[] { 1, 0 }) > 0);
 	}
 
 	[Fact]
@@ -56,13 +63,13 @@ public class AcpiTests
 	[Fact]
 	public void ListsAndValuesAnswerForValidIndexesOnly()
 	{
-		Assert.Equal("FAN", ((Device)Session.Menu(M.Menu048, 0)).ๅ.ӛ);
-		Assert.Null(Session.Menu(M.Menu048, 5));
-		Assert.Null(Session.Menu(M.Menu050, new[] { 0, 3 }));
-		Assert.Single((double[])Session.Menu(M.Menu051, 0));
-		Assert.Null(Session.Menu(M.Menu051, -1));
-		Assert.Equal("EC fan", Session.Menu(M.Menu052, 0));
-		Assert.Null(Session.Menu(M.Menu052, 1));
+		Assert.Equal("FAN", ((Device)Menu(M.Menu048, 0)).ๅ.ӛ);
+		Assert.Null(Menu(M.Menu048, 5));
+		Assert.Null(Menu(M.Menu050, new[] { 0, 3 }));
+		Assert.Single((double[])Menu(M.Menu051, 0));
+		Assert.Null(Menu(M.Menu051, -1));
+		Assert.Equal("EC fan", Menu(M.Menu052, 0));
+		Assert.Null(Menu(M.Menu052, 1));
 	}
 
 	[Fact]
@@ -71,7 +78,7 @@ public class AcpiTests
 		Session.State(S.State31, new object[] { 0, 0, 5.0 });
 		// a reload applies the stored value and the getter reads it back from the namespace
 		Session.State(S.State38, null);
-		Assert.Equal(5.0, (double)Session.Menu(M.Menu050, new[] { 0, 0 }));
+		Assert.Equal(5.0, (double)Menu(M.Menu050, new[] { 0, 0 }));
 
 		Session.State(S.State32, new[] { 1, 0 });
 		Assert.False(Devices()[1].ๅ.ݢ);
@@ -87,9 +94,9 @@ public class AcpiTests
 		Session.State(S.State34, true);
 		try
 		{
-			int start = ((TraceEntry[])Session.Menu(M.Menu057, 0)).Length;
+			int start = ((TraceEntry[])Menu(M.Menu057, 0)).Length;
 			Session.State(S.State31, new object[] { 0, 0, 4.0 });
-			TraceEntry[] entries = (TraceEntry[])Session.Menu(M.Menu057, start);
+			TraceEntry[] entries = (TraceEntry[])Menu(M.Menu057, start);
 			Assert.Contains(entries, e => e.Id == HookId.FieldWrite && e.Success && e.Value == 4);
 			Assert.Contains(entries, e => e.Id == HookId.AcpiCallFunction && e.Names.EndsWith("FAN.LEVEL.NHC_WRITE"));
 			Assert.True(((Flags)Session.Menu(M.Menu044)).HasFlag(Flags.StateReady));
@@ -97,7 +104,7 @@ public class AcpiTests
 			Session.State(S.State36, true);
 			start += entries.Length;
 			Session.State(S.State31, new object[] { 0, 0, 3.0 });
-			Assert.Empty((TraceEntry[])Session.Menu(M.Menu057, start));
+			Assert.Empty((TraceEntry[])Menu(M.Menu057, start));
 		}
 		finally
 		{
@@ -111,7 +118,7 @@ public class AcpiTests
 	{
 		string source = Path.Combine(Path.GetTempPath(), "acpi-test-broken.cs");
 		File.WriteAllText(source, "public class Broken\r\n{\r\n\tint x = ;\r\n}\r\n");
-		var errors = (List<CompilerError>)Session.Menu(M.Menu058, new[] { source, Path.Combine(Path.GetTempPath(), "acpi-test-broken.dll") });
+		var errors = (List<CompilerError>)Menu(M.Menu058, new[] { source, Path.Combine(Path.GetTempPath(), "acpi-test-broken.dll") });
 		Assert.Contains(errors, e => !e.IsWarning && e.Line == 3);
 	}
 
@@ -125,5 +132,26 @@ public class AcpiTests
 		string text = File.ReadAllText(xml);
 		Assert.Contains("NB16", text);
 		Assert.DoesNotContain("NB15", text);
+	}
+
+	[Fact]
+	public void RegisteringVirtualMethodsLeavesTheEarlierCallersList()
+	{
+		byte[] returnSeven = { 0x00, 0xA4, 0x0A, 0x07 };
+		List<string> first = new List<string> { "VMA" };
+		try
+		{
+			Assert.True(Interop.Caches.ParseArrayHandler(first, new List<byte[]> { returnSeven }));
+			Assert.True(Interop.Caches.ParseArrayHandler(new List<string> { "VMB" }, new List<byte[]> { returnSeven }));
+			Assert.Equal(new[] { "VMA" }, first);
+			int value = 0;
+			Assert.True(Interop.Caches.ReadIntHandler("VMB", ref value));
+			Assert.Equal(7, value);
+		}
+		finally
+		{
+			// the model's own virtual method comes back with a reload
+			Session.State(S.State38, null);
+		}
 	}
 }

@@ -35,7 +35,9 @@ public class CpuTests
 		// The extended family is shown only for family 0xF.
 		Assert.DoesNotContain(eax.BitFields, b => b.Name == "Extended family");
 		var edx = leaf1.Registers.First(r => r.Kind == FeatureSet.FeatureFunction.RegisterInfo.RegisterKind.Edx);
-		Assert.Equal("1   (yes)", edx.BitFields.First(b => b.Name == "SSE2").Value);
+		// A decoded field with a description gets the text appended, one without takes it as description.
+		Assert.Equal("1   (yes)", edx.BitFields.First(b => b.Name == "TSC").Value);
+		Assert.Equal("yes", edx.BitFields.First(b => b.Name == "SSE2").Description);
 		var vendor = set.Functions.First(f => f.Input == "0x0").Registers[1].BitFields[0];
 		Assert.Equal("Genu", vendor.Value);
 	}
@@ -50,7 +52,7 @@ public class CpuTests
 			{
 				Session.State(Bridges.StateCommand.State27, mode);
 				Assert.Equal(mode, (int)Session.Menu(Bridges.MenuCommand.Menu028));
-				Assert.Equal(mode, Application.SettingsStore.ReadInt("Processor", null, "ClockCalculation", -1, Application.SettingsStore.ReadMode.Cached));
+				Assert.Equal(mode, DORDEREX.Application.SettingsStore.ReadInt("Processor", null, "ClockCalculation", -1, DORDEREX.Application.SettingsStore.ReadMode.Cached));
 				Hardware.Flush();
 				object[] clock = (object[])Session.Menu(Bridges.MenuCommand.Menu027);
 				Assert.InRange((int)clock[0], 2500, 2700);
@@ -87,6 +89,7 @@ public class CpuTests
 	[Fact]
 	public void SensorReaderStaysWithinItsSlotsWhenTheCountIsUneven()
 	{
+		Session.Start();
 		int count = Hardware.Cpu2.ProcessorCount;
 		try
 		{
@@ -117,6 +120,7 @@ public class CpuTests
 		try
 		{
 			Session.State(Bridges.StateCommand.RunFromArray, new uint[] { 0x199, 0x1800, 0 });
+			Session.State(Bridges.StateCommand.SetContext, new uint[] { 0x1A2, 0x199 });
 			object[] after = (object[])Session.Menu(Bridges.MenuCommand.Menu035);
 			Assert.Equal(0x1800u, ((uint[])after[0])[1]);
 		}

@@ -124,6 +124,11 @@ public class PowerTests
 				state = Speeds();
 				Assert.Equal(1, (int)state.__n04434f8ee512dd98b83ed8a7);
 				Assert.Equal(2, (int)state.__nf13206c675faab697b9fcb3c);
+
+				// After a power event the state follows a scheme that became active meanwhile.
+				ActivateScheme(HighPerformance);
+				CodecHost.PowerDispatcher.SaveScheme();
+				Assert.Equal(0, (int)Speeds().__n04434f8ee512dd98b83ed8a7);
 			}
 			finally
 			{

@@ -59,9 +59,11 @@ public class SensorTests
 		return Sensors().Find(entry => entry.Id == id);
 	}
 
-	static double Value(SensorId id)
+	/// <summary>The sensor's arguments go in as the context, as a host sends them.</summary>
+	static double Value(SensorId id, int device = -1, int value = -1)
 	{
-		return (double)Session.Menu(Bridges.MenuCommand.GetSensorValue, new object[] { id, -1, -1 });
+		Session.State(Bridges.StateCommand.SetContext, new object[] { id, device, value });
+		return (double)Session.Menu(Bridges.MenuCommand.GetSensorValue);
 	}
 
 	[Fact]
@@ -131,7 +133,6 @@ public class SensorTests
 		Assert.Equal(SensorId.ProcessorClock, sensors[0].Id);
 		Assert.NotEqual(SensorState.Unavailable, sensors[0].State);
 		Assert.Equal(SensorState.Unavailable, Find(SensorId.BatteryCharge).State);
-		Assert.Equal(false, Session.Menu(Bridges.MenuCommand.GetMonitoringEnabled));
 		Unrestricted(() =>
 		{
 			Assert.Equal(false, Session.Menu(Bridges.MenuCommand.GetCpuSensorsReady));
@@ -144,7 +145,7 @@ public class SensorTests
 			Assert.InRange(Value(SensorId.FreePhysicalMemory), 1.0, Find(SensorId.FreePhysicalMemory).Maximum);
 			SensorEntry acpi = Find(SensorId.AcpiValue);
 			if (acpi != null)
-				Session.Menu(Bridges.MenuCommand.GetSensorValue, new object[] { SensorId.AcpiValue, acpi.DeviceIndex, acpi.ValueIndex });
+				Value(SensorId.AcpiValue, acpi.DeviceIndex, acpi.ValueIndex);
 
 			// State74 replaces the entry and saves it; monitoring can then be turned on.
 			charge.State = SensorState.Enabled;

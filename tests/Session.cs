@@ -1,3 +1,4 @@
+global using Application = DORDEREX.Application;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -46,6 +47,7 @@ public static class Session
 		if (started)
 			return;
 		started = true;
+		RegistrySeed.Seeder.Seed(Folder + "machine");
 		Process process = Process.GetCurrentProcess();
 		using (FileStream log = new FileStream(LogPath, FileMode.Create, FileAccess.Write))
 			new HookController(false, typeof(TestHost), process, Folder, log);

@@ -127,6 +127,6 @@ public class SysInfoTests
 		Session.State(S.ShutDownWithComment, new object[] { (uint)(ShutdownOptions.Restart | ShutdownOptions.Force), "bye \"now\"\\" });
 		for (int i = 0; i < 100 && !File.Exists(log); i++)
 			Thread.Sleep(50);
-		Assert.Equal("-r -f  -c bye 'now'", File.ReadAllText(log).TrimEnd('\n'));
+		Assert.Equal("-r -f -c bye 'now'", File.ReadAllText(log).TrimEnd('\n'));
 	}
 }

@@ -809,9 +809,9 @@ static void build_tables(void)
 	put32(t + 36, (uint32_t)facs);
 	put32(t + 40, (uint32_t)dsdt);
 	t[45] = 2;                                   /* preferred profile: mobile */
-	put32(t + 76, (uint32_t)machine_get_u64("acpi tables", "pm1a_event", 0x400));
-	put32(t + 84, (uint32_t)machine_get_u64("acpi tables", "pm1a_control", 0x404));
-	put32(t + 108, (uint32_t)machine_get_u64("acpi tables", "pm_timer", 0x408));
+	put32(t + 56, (uint32_t)machine_get_u64("acpi tables", "pm1a_event", 0x400));
+	put32(t + 64, (uint32_t)machine_get_u64("acpi tables", "pm1a_control", 0x404));
+	put32(t + 76, (uint32_t)machine_get_u64("acpi tables", "pm_timer", 0x408));
 	t[88] = 4; t[89] = 2; t[91] = 4;            /* PM1 event, PM1 control, PM timer lengths */
 	put64(t + 132, facs);
 	put64(t + 140, dsdt);

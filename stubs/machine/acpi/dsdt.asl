@@ -1,3 +1,5 @@
+/* DSDT of the stand-in machine (Contoso Notebook 14): compiled with iasl into [acpi tables] dsdt
+ * of stubs/machine/acpi.ini; the namespace the driver stand-in answers mirrors it in [acpi namespace]. */
 DefinitionBlock ("", "DSDT", 2, "CONTSO", "NB14", 0x00000107)
 {
     Scope (\_PR)

@@ -1,3 +1,5 @@
+/* First SSDT of the stand-in machine ([acpi tables] table2 of stubs/machine/acpi.ini): it lists the
+ * SSDT "CPU0IST" (table3, not in RSDT/XSDT) by its address and length, as firmware does. */
 DefinitionBlock ("", "SSDT", 2, "CONTSO", "CPUPM", 0x00003000)
 {
     External (\_PR_.CPU0, ProcessorObj)
