@@ -30,7 +30,7 @@ public partial class Utilities
 		public static double Round(double value) { return Math.Round(value, MidpointRounding.AwayFromZero); }
 	}
 
-	public class Conversions
+	public partial class Conversions
 	{
 		public class Number
 		{
@@ -96,7 +96,7 @@ public partial class Utilities
 			public static uint ToUInt32(byte b0, byte b1, byte b2, byte b3) { return (uint)(b0 | b1 << 8 | b2 << 16 | b3 << 24); }
 		}
 
-		public class ԭ
+		public partial class ԭ
 		{
 			/// <summary>
 			/// AML code is kept as hexadecimal text; null when the text is not such.

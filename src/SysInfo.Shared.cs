@@ -2,13 +2,9 @@ using System.Text;
 
 public partial class Utilities
 {
-	/// <summary>
-	/// The helper set's Conversions as the identity reader calls it (SystemInfo.cs names it
-	/// Conversions): with ԭ.aya added.
-	/// </summary>
-	public class IdentityConversions : Conversions
+	public partial class Conversions
 	{
-		public new class ԭ : Conversions.ԭ
+		public partial class ԭ
 		{
 			/// <summary>
 			/// Turns text into a token that is safe in a file name: every character other than a

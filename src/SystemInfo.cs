@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Management;
-using Conversions = Utilities.IdentityConversions;
+using Conversions = Utilities.Conversions;
 
 namespace DORDEREX
 {
