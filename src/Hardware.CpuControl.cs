@@ -329,7 +329,7 @@ namespace DORDEREX
             public static partial class PreProcessor
             {
                 private static string ErrorMessage;
-                private static readonly string[] ReservedWords = { "unsafe", "fixed", "stackalloc", "extern", "using", "namespace", "class", "struct", "interface", "delegate", "event", "operator", "goto", "lock", "typeof", "sizeof", "volatile", "dynamic", "__arglist", "__makeref", "__reftype", "__refvalue" };
+                private static readonly string[] ReservedWords = { "unsafe", "fixed", "stackalloc", "extern", "using", "namespace", "struct", "interface", "delegate", "event", "operator", "goto", "lock", "typeof", "sizeof", "volatile", "dynamic", "__arglist", "__makeref", "__reftype", "__refvalue" };
                 private static readonly string[] ForbiddenNamespaces = { "global", "Microsoft", "Mono" };
                 private static readonly string[] AllowedSystemMembers = { "Math", "Convert", "String", "Byte", "SByte", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Single", "Double", "Decimal", "Boolean", "Char", "BitConverter" };
 

@@ -281,20 +281,23 @@ namespace DORDEREX
 
             public enum ControlMode : int
             {
-                Off = 0, 无动作 = 0,
-                On = 1, 等同销毁 = 1
+                无动作 = 0, 等同销毁 = 1,
+                Off = 0,
+                On = 1
             }
 
             public enum ActionKind : int
             {
-                Low = 0, 无 = 0,
-                High = 1, 重新初始化 = 1
+                无 = 0, 重新初始化 = 1,
+                Low = 0,
+                High = 1
             }
 
             public enum FanMode : int
             {
-                Normal = 0, 无 = 0,
-                Extended = 1, 无提示 = 1
+                无 = 0, 无提示 = 1,
+                Normal = 0,
+                Extended = 1
             }
         }
 

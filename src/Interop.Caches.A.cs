@@ -51,7 +51,7 @@ namespace DORDEREX
 				public static bool TryGetCached(string name, ref uint first, ref uint second, ref uint third)
 				{
 					int index = CacheTables.keys.IndexOf(name);
-					if (index < 0 || index >= CacheTables.primaryValues.Count) return false;
+					if (index < 0) return false;
 					first = CacheTables.fallbackValue;
 					second = CacheTables.primaryValues[index];
 					third = CacheTables.secondaryValues[index];

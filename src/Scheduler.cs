@@ -4,10 +4,11 @@ using PowerSource = NHC_DEFINITION.Power.PowerSource;
 namespace DORDEREX
 {
     /// <summary>
-    /// The background worker. Once a cycle, under the guard, it drops the cached readings
-    /// (clock, loads, core and ACPI temperature) so the next reads are fresh, records the
-    /// loads, updates ACPI, refreshes the power source and battery, and reports a power-source
-    /// change to PowerSettings.
+    /// The background worker. It starts the hardware and brings ACPI up to its stored state
+    /// once; then, once a cycle and under the guard, it drops the cached readings (clock, loads,
+    /// core and ACPI temperature) so the next reads are fresh, records the loads, refreshes the
+    /// ACPI state, refreshes the power source and battery, and reports a power-source change to
+    /// PowerSettings.
     /// </summary>
     public static class Scheduler
     {
@@ -27,7 +28,7 @@ namespace DORDEREX
         public static void RunWorkerLoop()
         {
             Hardware.Start();
-            Interop.ReloadState();
+            Interop.Update();
             Scheduler.worker = new Thread(Scheduler.WorkerLoop);
             Scheduler.worker.IsBackground = true;
             Scheduler.worker.Start();
@@ -50,7 +51,8 @@ namespace DORDEREX
             // Reading the average takes this cycle's loads into the sample history.
             double load = Hardware.SampleBuffer.Average;
             Interop.BlockDecoder.ResetTemperature();
-            Interop.Update();
+            // Reloads the thermal zones and runs the periodic device checks.
+            Interop.ReloadState();
             Monitor2.ForceRefresh();
             if (Monitor2.CurrentMode != Scheduler.lastSource)
             {

@@ -30,6 +30,14 @@ public class AcpiTests
 
 	static Device[] Devices() { return (Device[])Menu(M.Menu049); }
 
+	// the fan level as the embedded controller holds it
+	static int Fans()
+	{
+		int value = -1;
+		Assert.True(Interop.Caches.ReadModeHandler("\\_SB.PCI0.LPCB.EC0.FANS", ref value, 1, 0, 8));
+		return value;
+	}
+
 	[Fact]
 	public void ModelPluginIsCompiledLoadedAndItsDevicesBuilt()
 	{
@@ -51,13 +59,17 @@ public class AcpiTests
 	[Fact]
 	public void AcpiControlCanBeDisabledAndEnabledAgain()
 	{
+		Session.State(S.State31, new object[] { 0, 0, 6.0 });
 		Session.State(S.State30, false);
 		Assert.False((bool)Session.Menu(M.Menu042));
 		Assert.Equal((Flags)0, ((Flags)Session.Menu(M.Menu044)) & Flags.Enabled);
+		// releasing closed the fan device
+		Assert.Equal(0, Fans());
 		Session.State(S.State30, true);
 		Assert.True((bool)Session.Menu(M.Menu042));
 		Assert.True((bool)Session.Menu(M.Menu043));
 		Assert.Equal(2, (int)Session.Menu(M.Menu047));
+		Assert.Equal(6, Fans());
 	}
 
 	[Fact]
@@ -73,17 +85,20 @@ public class AcpiTests
 	}
 
 	[Fact]
-	public void ElementValueIsWrittenThroughTheModelAndStoredDevicesSwitchOff()
+	public void ElementValueIsWrittenAndStoredAndADisabledDeviceIsClosed()
 	{
 		Session.State(S.State31, new object[] { 0, 0, 5.0 });
+		Assert.Equal(5, Fans());
 		// a reload applies the stored value and the getter reads it back from the namespace
 		Session.State(S.State38, null);
 		Assert.Equal(5.0, (double)Menu(M.Menu050, new[] { 0, 0 }));
 
-		Session.State(S.State32, new[] { 1, 0 });
-		Assert.False(Devices()[1].ๅ.ݢ);
-		Session.State(S.State32, new[] { 1, 1 });
-		Assert.True(Devices()[1].ๅ.ݢ);
+		Session.State(S.State32, new[] { 0, 0 });
+		Assert.False(Devices()[0].ๅ.ݢ);
+		Assert.Equal(0, Fans());
+		Session.State(S.State32, new[] { 0, 1 });
+		Assert.True(Devices()[0].ๅ.ݢ);
+		Assert.Equal(5, Fans());
 		Assert.False(HookController.TryDispatchValue(S.State32, new[] { 9, 1 }));
 	}
 

@@ -97,7 +97,7 @@ public class CpuControlTests
 		Assert.False(Hardware.Cpu.PreProcessor.ValidateSource("global::CPU.MSR.Write(1, 0, 8, 0, 0);"));
 		Assert.EndsWith("global", Hardware.Cpu.PreProcessor.LastError);
 		// Allowed: plain System value types and Math, a keyword inside a string, a forbidden word in a comment.
-		Assert.True(Hardware.Cpu.PreProcessor.ValidateSource("value = System.Math.Abs(value); string s = \"class\"; /* unsafe */"));
+		Assert.True(Hardware.Cpu.PreProcessor.ValidateSource("value = System.Math.Abs(value); string s = \"unsafe\"; /* unsafe */"));
 		Assert.Null(Hardware.Cpu.PreProcessor.LastError);
 	}
 

@@ -14,6 +14,12 @@ public class Contoso
 				return ACPI.FIELD.ReadByOffset("\\_SB.PCI0.LPCB.EC0.FANS", ref LEVEL.value, 0, 8);
 			}
 
+			// closing hands the fan back to the firmware
+			public static bool nhc_on_close()
+			{
+				return ACPI.FIELD.Write("\\_SB.PCI0.LPCB.EC0.FANS", 0);
+			}
+
 			public class LEVEL
 			{
 				public static int value;

@@ -69,28 +69,27 @@ static service *add(const char *name)
 }
 
 /* `[service NAME]` sections name services installed before the program starts. */
+static void seed_section(const char *section)
+{
+	const char *v, *name = section + 8;
+	service *s;
+	if ((v = machine_get(section, "binary")) == NULL)
+		return;
+	s = add(name);
+	snprintf(s->binary, sizeof s->binary, "%s", v);
+	snprintf(s->display, sizeof s->display, "%s", (v = machine_get(section, "display")) ? v : name);
+	s->type = (unsigned int)machine_get_u64(section, "type", 1);
+	s->start = (unsigned int)machine_get_u64(section, "start", 0);
+	v = machine_get(section, "state");
+	s->state = v && strcasecmp(v, "running") == 0 ? SERVICE_RUNNING : SERVICE_STOPPED;
+}
+
 static void seed(void)
 {
-	static const char *names[] = { "nhcDriverDevice" };
-	unsigned int i;
 	if (seeded)
 		return;
 	seeded = 1;
-	for (i = 0; i < sizeof names / sizeof names[0]; i++) {
-		char section[300];
-		const char *v;
-		service *s;
-		snprintf(section, sizeof section, "service %s", names[i]);
-		if ((v = machine_get(section, "binary")) == NULL)
-			continue;
-		s = add(names[i]);
-		snprintf(s->binary, sizeof s->binary, "%s", v);
-		snprintf(s->display, sizeof s->display, "%s", (v = machine_get(section, "display")) ? v : names[i]);
-		s->type = (unsigned int)machine_get_u64(section, "type", 1);
-		s->start = (unsigned int)machine_get_u64(section, "start", 0);
-		v = machine_get(section, "state");
-		s->state = v && strcasecmp(v, "running") == 0 ? SERVICE_RUNNING : SERVICE_STOPPED;
-	}
+	stub_each_section("service ", seed_section);
 }
 
 int service_running(const char *name)

@@ -166,6 +166,23 @@ void machine_set(const char *section, const char *key, const char *value)
 	pthread_mutex_unlock(&machine_lock);
 }
 
+void stub_each_section(const char *prefix, void (*fn)(const char *section))
+{
+	entry *e, *f;
+	size_t n = strlen(prefix);
+	pthread_mutex_lock(&machine_lock);
+	ensure_loaded();
+	pthread_mutex_unlock(&machine_lock);
+	for (e = entries; e; e = e->next) {
+		if (strncasecmp(e->section, prefix, n) != 0)
+			continue;
+		for (f = entries; f != e && strcasecmp(f->section, e->section) != 0; f = f->next)
+			;
+		if (f == e)
+			fn(e->section);
+	}
+}
+
 /* ---- helpers shared with the other stand-in files ---- */
 
 static __thread unsigned int last_error;

@@ -24,6 +24,9 @@
 /* service.c: 1 while the named service is installed and running */
 int service_running(const char *name);
 
+/* stub.c: calls fn once for every machine section whose name starts with prefix */
+void stub_each_section(const char *prefix, void (*fn)(const char *section));
+
 /* a Windows path ("C:\x\y", "\x\y") as the Linux path Mono's IOMAP gives it ("/x/y") */
 void stub_windows_path(const char *in, char *out, unsigned int size);
 
