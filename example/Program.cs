@@ -2,7 +2,8 @@
 // type the bridge binds, starts the program through HookController, and reads typed commands:
 //   menu NAME [value]   state NAME value   signal NAME   quit
 // A value is a C# literal (5, 2.5, true, "text", null); several values make an object[];
-// int[]{...} and string[]{...} make typed arrays.
+// int[]{...} and string[]{...} make typed arrays; new Type{Field=value, ...} makes an object of a
+// type of the program (a list or array field takes {value, ...}).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -131,12 +132,49 @@ public static class Example
 			return Items(text).Select(item => (int)ParseValue(item)).ToArray();
 		if (text.StartsWith("string[]{") && text.EndsWith("}"))
 			return Items(text).Select(item => (string)ParseValue(item)).ToArray();
+		if (text.StartsWith("new ") && text.EndsWith("}"))
+			return ParseObject(text.Substring(4));
 		int number;
 		if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
 			return number;
 		if (text.StartsWith("0x") && int.TryParse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out number))
 			return number;
 		return double.Parse(text.TrimEnd('d', 'D'), CultureInfo.InvariantCulture);
+	}
+
+	// new Name{Field=value, ...}: the type is found by its name among the program's types.
+	static object ParseObject(string text)
+	{
+		string name = text.Substring(0, text.IndexOf('{')).Trim();
+		Type type = typeof(HookController).Assembly.GetTypes().First(t => t.Name == name);
+		object result = Activator.CreateInstance(type);
+		foreach (string item in Items(text))
+		{
+			int split = item.IndexOf('=');
+			FieldInfo field = type.GetField(item.Substring(0, split).Trim());
+			field.SetValue(result, Convert(item.Substring(split + 1).Trim(), field.FieldType));
+		}
+		return result;
+	}
+
+	static object Convert(string text, Type type)
+	{
+		if (text.StartsWith("{") && (type.IsArray || type.IsGenericType))
+		{
+			Type element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+			IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
+			foreach (string item in Items(text))
+				list.Add(Convert(item, element));
+			if (!type.IsArray)
+				return list;
+			Array array = Array.CreateInstance(element, list.Count);
+			list.CopyTo(array, 0);
+			return array;
+		}
+		object value = ParseValue(text);
+		if (value == null || type.IsInstanceOfType(value))
+			return value;
+		return type.IsEnum ? Enum.ToObject(type, value) : System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 	}
 
 	static IEnumerable<string> Items(string text)
