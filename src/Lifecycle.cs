@@ -107,6 +107,7 @@ namespace DORDEREX
                     AppCore.RestartLauncher.StartupChecker.CompleteStartupCheck();
                     Interop.ResetDevices();
                     HardwareWatcher.Stop();
+                    DriverSession.Stop();
                     Interop.NoOp();
                     SemaphoreGuard.Uninitialize();
                     NativeMethods.Detach();
