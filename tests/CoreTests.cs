@@ -73,6 +73,14 @@ public class CoreTests
 		Session.State(Bridges.StateCommand.WriteSetting, new object[] { "Test", null, "Number", 7 });
 		Assert.Equal(7, Session.Menu(Bridges.MenuCommand.ReadSetting, new object[] { "Test", null, "Number", 0 }));
 
+		// SetContext hands its value (here the CPUID leaf) to the next menu command; any other
+		// state command clears it.
+		Session.State(Bridges.StateCommand.SetContext, 0);
+		Assert.Equal(0x756E6547u, ((uint[])Session.Menu(Bridges.MenuCommand.Menu034))[1]);
+		Session.State(Bridges.StateCommand.WriteSetting, new object[] { "Test", null, "Number", 7 });
+		object cleared = null;
+		Assert.False(HookController.TryDispatch(Bridges.MenuCommand.Menu034, ref cleared));
+
 		bool held = false;
 		Thread holder = new Thread(() => { SemaphoreGuard.Enter(); held = true; Thread.Sleep(2000); SemaphoreGuard.Exit(true); });
 		holder.Start();
