@@ -2,8 +2,9 @@
 // type the bridge binds, starts the program through HookController, and reads typed commands:
 //   menu NAME [value]   state NAME value   signal NAME   quit
 // A value is a C# literal (5, 2.5, true, "text", null); several values make an object[];
-// int[]{...} and string[]{...} make typed arrays; new Type{Field=value, ...} makes an object of a
-// type of the program (a list or array field takes {value, ...}).
+// a hex literal (0x...) takes int, uint, long or ulong by its size, as in C#; int[]{...} and
+// string[]{...} make typed arrays, List<string>{...} a list of strings; new Type{Field=value, ...}
+// makes an object of a type of the program (a list or array field takes {value, ...}).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -132,13 +133,16 @@ public static class Example
 			return Items(text).Select(item => (int)ParseValue(item)).ToArray();
 		if (text.StartsWith("string[]{") && text.EndsWith("}"))
 			return Items(text).Select(item => (string)ParseValue(item)).ToArray();
+		if (text.StartsWith("List<string>{") && text.EndsWith("}"))
+			return Items(text).Select(item => (string)ParseValue(item)).ToList();
 		if (text.StartsWith("new ") && text.EndsWith("}"))
 			return ParseObject(text.Substring(4));
 		int number;
 		if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
 			return number;
-		if (text.StartsWith("0x") && int.TryParse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out number))
-			return number;
+		ulong hex;
+		if (text.StartsWith("0x") && ulong.TryParse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hex))
+			return hex <= int.MaxValue ? (object)(int)hex : hex <= uint.MaxValue ? (object)(uint)hex : hex <= long.MaxValue ? (object)(long)hex : hex;
 		return double.Parse(text.TrimEnd('d', 'D'), CultureInfo.InvariantCulture);
 	}
 
@@ -183,7 +187,8 @@ public static class Example
 		return inner.Length == 0 ? new string[0] : (IEnumerable<string>)Split(inner);
 	}
 
-	// Prints a value: plain values as they are, lists item by item, objects by their public fields.
+	// Prints a value: plain values as they are, lists item by item, objects by their public fields,
+	// or by their public properties when they have no public fields.
 	static void Print(string name, object value, int depth)
 	{
 		string indent = new string(' ', depth * 2);
@@ -209,5 +214,8 @@ public static class Example
 		Console.WriteLine(indent + name + ": " + value.GetType().Name);
 		foreach (FieldInfo field in fields)
 			Print(field.Name, field.GetValue(value), depth + 1);
+		if (fields.Length == 0)
+			foreach (PropertyInfo property in value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0))
+				Print(property.Name, property.GetValue(value, null), depth + 1);
 	}
 }

@@ -35,11 +35,14 @@ namespace DORDEREX
 			// a SetContext and the call that reads it. Exit receives the flag from Enter, so the
 			// release matches what was actually taken.
 			bool taken = SemaphoreGuard.Enter();
-			bool result = Instance.RouteCall(command, ref value);
-			// There is no try/finally here, so if a handler throws, Exit is skipped and the guard
-			// stays held.
-			SemaphoreGuard.Exit(taken);
-			return result;
+			try
+			{
+				return Instance.RouteCall(command, ref value);
+			}
+			finally
+			{
+				SemaphoreGuard.Exit(taken);
+			}
 		}
 
 		public static bool TryDispatchValue(Hooking.StateCommand command, object value)
@@ -53,9 +56,14 @@ namespace DORDEREX
 				return false;
 			}
 			bool taken = SemaphoreGuard.Enter();
-			bool result = Instance.RouteValue(command, value);
-			SemaphoreGuard.Exit(taken);
-			return result;
+			try
+			{
+				return Instance.RouteValue(command, value);
+			}
+			finally
+			{
+				SemaphoreGuard.Exit(taken);
+			}
 		}
 
 		public static bool TryDispatchSignal(Hooking.PlayerCommand command)
@@ -69,9 +77,14 @@ namespace DORDEREX
 				return false;
 			}
 			bool taken = SemaphoreGuard.Enter();
-			bool result = Instance.RouteSignal(command);
-			SemaphoreGuard.Exit(taken);
-			return result;
+			try
+			{
+				return Instance.RouteSignal(command);
+			}
+			finally
+			{
+				SemaphoreGuard.Exit(taken);
+			}
 		}
 
 		public bool RouteCall(Hooking.MenuCommand command, ref object value)

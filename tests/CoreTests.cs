@@ -94,6 +94,20 @@ public class CoreTests
 	}
 
 	[Fact]
+	public void AFailingHandlerReleasesTheGuardSoTheWorkerGoesOn()
+	{
+		Session.Start();
+		object value = null;
+		// The state command clears the context, and Menu048 throws without one.
+		Assert.ThrowsAny<Exception>(() => HookController.TryDispatchValue(Bridges.StateCommand.ValidateProcessorSpeed, -1));
+		Assert.ThrowsAny<Exception>(() => HookController.TryDispatch(Bridges.MenuCommand.Menu048, ref value));
+		Func<double> writeIndex = () => ((System.Collections.Generic.List<double[]>)Session.Menu(Bridges.MenuCommand.Menu030))[4][0];
+		double before = writeIndex();
+		Thread.Sleep(2200);
+		Assert.NotEqual(before, writeIndex());
+	}
+
+	[Fact]
 	public void SettingsSurviveARestartAndReadsAreClamped()
 	{
 		Session.Start();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using DORDEREX;
@@ -13,7 +14,7 @@ using SensorState = NHC_DEFINITION.MonitoringTypes.SensorState;
 /// <summary>
 /// Sensors, battery and power source, power events and the background worker. The machine's
 /// battery (stubs/machine/battery.ini) holds 36000 of 48000 mWh and charges or discharges at
-/// 12000 mW; a test that unplugs it plugs it back in.
+/// 12000 mW; a test that unplugs it, in memory or in that file, plugs it back in.
 /// </summary>
 public class SensorTests
 {
@@ -101,6 +102,8 @@ public class SensorTests
 	{
 		List<string> profiles = Application.SettingsStore.ProfileManager.ProfileStore.Profiles;
 		int[] supply = PowerSettings.PowerSupplyProfile.ReadValues();
+		string battery = Session.Folder + "machine" + Path.DirectorySeparatorChar + "battery.ini";
+		string text = File.ReadAllText(battery);
 		Session.Start();
 		Application.SettingsStore.ProfileManager.ProfileStore.Profiles = new List<string> { "Plugged", "Unplugged" };
 		PowerSettings.flagObserver(false);
@@ -108,16 +111,17 @@ public class SensorTests
 		{
 			PowerSettings.ApplyProfile(0);
 			PowerSettings.PowerSupplyProfile.WriteValues(new int[] { 1, 0, 1 });
-			OnBattery(() =>
-			{
-				// No call: the worker notices the change within a cycle or two.
-				Thread.Sleep(2500);
-				Assert.Equal(PowerSource.DC, Monitor2.CurrentMode);
-				Assert.Equal(1, PowerSettings.ActiveProfileIndex);
-			});
+			// The adapter is unplugged: the machine description changes on disk and no call
+			// follows; the worker notices the change within a cycle or two.
+			File.WriteAllText(battery, text.Replace("ac_online = 1", "ac_online = 0"));
+			Thread.Sleep(2500);
+			Assert.Equal(PowerSource.DC, Monitor2.CurrentMode);
+			Assert.Equal(1, PowerSettings.ActiveProfileIndex);
 		}
 		finally
 		{
+			File.WriteAllText(battery, text);
+			PowerModeHandler.HandlePowerMode(Microsoft.Win32.PowerModes.StatusChange);
 			PowerSettings.PowerSupplyProfile.WriteValues(supply);
 			PowerSettings.flagObserver(true);
 			Application.SettingsStore.ProfileManager.ProfileStore.Profiles = profiles;

@@ -1,6 +1,7 @@
 /* Stand-in for the Windows power-status and battery calls: GetSystemPowerStatus (kernel32)
  * and CallNtPowerInformation(SystemBatteryState) (powrprof), answered from [battery] in
- * stubs/machine/battery.ini. Charging/discharging, percent and remaining time are worked out
+ * stubs/machine/battery.ini, read again when that file changes (the adapter plugged in or out).
+ * Charging/discharging, percent and remaining time are worked out
  * from the power source, capacities and rate there. */
 #include <string.h>
 #include "stub.h"
@@ -22,9 +23,12 @@ typedef struct {
 #define STATUS_INVALID_PARAMETER 0xC000000Du
 #define STATUS_BUFFER_TOO_SMALL 0xC0000023u
 
+static long long battery_stamp;
+
 static void read_battery(SYSTEM_BATTERY_STATE *b)
 {
 	unsigned long long full, left, rate;
+	machine_reload("battery.ini", &battery_stamp);
 	memset(b, 0, sizeof *b);
 	b->AcOnLine = machine_get_u64("battery", "ac_online", 1) != 0;
 	b->BatteryPresent = machine_get_u64("battery", "present", 1) != 0;
@@ -56,7 +60,7 @@ int GetSystemPowerStatus(SYSTEM_POWER_STATUS *s)
 	SYSTEM_BATTERY_STATE b;
 	read_battery(&b);
 	memset(s, 0, sizeof *s);
-	s->ACLineStatus = b.AcOnLine;
+	s->ACLineStatus = (unsigned char)machine_get_u64("battery", "ac_online", 1);
 	s->BatteryLifeTime = -1;
 	s->BatteryFullLifeTime = -1;
 	if (!b.BatteryPresent || b.MaxCapacity == 0) {

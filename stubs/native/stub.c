@@ -23,6 +23,7 @@ static entry *entries;
 static entry *last_entry;
 static pthread_mutex_t machine_lock = PTHREAD_MUTEX_INITIALIZER;
 static int machine_loaded;
+static char machine_dir[4096];
 
 static char *trim(char *s)
 {
@@ -97,25 +98,25 @@ static int ini_filter(const struct dirent *d)
 
 static void load_machine(void)
 {
-	char dir[4096];
+	char *dir = machine_dir;
 	const char *env = getenv("NHC_MACHINE");
 	struct dirent **list;
 	int n, i;
 
 	if (env && *env) {
-		snprintf(dir, sizeof dir, "%s", env);
+		snprintf(dir, sizeof machine_dir, "%s", env);
 	} else {
 		Dl_info info;
 		char *slash;
 		if (dladdr((void *)load_machine, &info) == 0 || info.dli_fname == NULL)
 			return;
-		snprintf(dir, sizeof dir, "%s", info.dli_fname);
+		snprintf(dir, sizeof machine_dir, "%s", info.dli_fname);
 		slash = strrchr(dir, '/');
 		if (slash)
 			slash[1] = 0;
 		else
 			strcpy(dir, "./");
-		strncat(dir, "machine", sizeof dir - strlen(dir) - 1);
+		strncat(dir, "machine", sizeof machine_dir - strlen(dir) - 1);
 	}
 	n = scandir(dir, &list, ini_filter, alphasort);
 	for (i = 0; i < n; i++) {
@@ -163,6 +164,20 @@ void machine_set(const char *section, const char *key, const char *value)
 	pthread_mutex_lock(&machine_lock);
 	ensure_loaded();
 	add_entry(section, key, value);
+	pthread_mutex_unlock(&machine_lock);
+}
+
+void machine_reload(const char *file, long long *stamp)
+{
+	char path[8192];
+	struct stat st;
+	pthread_mutex_lock(&machine_lock);
+	ensure_loaded();
+	snprintf(path, sizeof path, "%s/%s", machine_dir, file);
+	if (stat(path, &st) == 0 && st.st_mtim.tv_sec * 1000000000LL + st.st_mtim.tv_nsec != *stamp) {
+		*stamp = st.st_mtim.tv_sec * 1000000000LL + st.st_mtim.tv_nsec;
+		load_file(path);
+	}
 	pthread_mutex_unlock(&machine_lock);
 }
 

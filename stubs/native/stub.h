@@ -32,6 +32,10 @@ unsigned long long machine_get_u64(const char *section, const char *key, unsigne
 /* In-memory write: a later machine_get returns it. */
 void machine_set(const char *section, const char *key, const char *value);
 
+/* Reads `file` of the machine description again when its modification time differs from
+ * *stamp (kept by the caller, 0 at first), as a changed machine would; other entries stay. */
+void machine_reload(const char *file, long long *stamp);
+
 /* A DeviceIoControl handler for the driver device: returns 1 when it handled `code`
  * (and set *returned), 0 when the request is not its own. */
 typedef int (*ioctl_handler)(unsigned int code, const void *in, unsigned int inlen, void *out, unsigned int outlen, unsigned int *returned);
