@@ -24,13 +24,13 @@ namespace DORDEREX
 
                         controlValue = Hardware.Settings.Definition.States[index].ControlValue;
 
-                        multiplier = Hardware.Cpu.CodeGenerator.OverrideMultiplier(ExtractBits(controlValue, Hardware.ConfigRoot.Processor.BitLayout.Control.LowBit, Hardware.ConfigRoot.Processor.BitLayout.Control.HighBit));
+                        multiplier = Hardware.Cpu.CodeGenerator.OverrideMultiplier(ExtractBits(controlValue, Hardware.ConfigRoot.Processor.BitLayout.Control.LowBit, Hardware.ConfigRoot.Processor.BitLayout.Control.HighBit - Hardware.ConfigRoot.Processor.BitLayout.Control.LowBit + 1));
 
                         ratio = Hardware.ConfigRoot.Processor.Conversions.Multiplier.ToValue(multiplier);
 
                         referenceControlValue = Hardware.Settings.Definition.States[referenceIndex].ControlValue;
 
-                        referenceMultiplier = Hardware.Cpu.CodeGenerator.OverrideMultiplier(ExtractBits(referenceControlValue, Hardware.ConfigRoot.Processor.BitLayout.Control.LowBit, Hardware.ConfigRoot.Processor.BitLayout.Control.HighBit));
+                        referenceMultiplier = Hardware.Cpu.CodeGenerator.OverrideMultiplier(ExtractBits(referenceControlValue, Hardware.ConfigRoot.Processor.BitLayout.Control.LowBit, Hardware.ConfigRoot.Processor.BitLayout.Control.HighBit - Hardware.ConfigRoot.Processor.BitLayout.Control.LowBit + 1));
 
                         referenceRatio = Hardware.ConfigRoot.Processor.Conversions.Multiplier.ToValue(referenceMultiplier);
 

@@ -95,12 +95,29 @@ namespace DORDEREX
 				return values;
 			}
 
-			/// <summary>The MPERF (0xE7) and APERF (0xE8) counts of a core.</summary>
+			/// <summary>
+			/// The MPERF (0xE7) and APERF (0xE8) counts, from the driver's pair request. The request
+			/// names no processor, so the core is not passed on.
+			/// </summary>
 			public static bool TryFetch(ref uint mperf, ref uint aperf, int core)
 			{
-				uint high = 0;
-				return DriverDeviceState.Io.TryRead(0xE7u, ref mperf, ref high, core)
-					&& DriverDeviceState.Io.TryRead(0xE8u, ref aperf, ref high, core);
+				return DeviceCall.Fetch(ref mperf, ref aperf);
+			}
+
+			private static partial class DeviceCall
+			{
+				internal static bool Fetch(ref uint firstValue, ref uint secondValue)
+				{
+					nint buffer = Marshal.AllocHGlobal(12);
+					try
+					{
+						return SendMsrRequest(ref firstValue, ref secondValue, buffer);
+					}
+					finally
+					{
+						Marshal.FreeHGlobal(buffer);
+					}
+				}
 			}
 
 			/// <summary>

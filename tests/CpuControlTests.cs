@@ -195,6 +195,52 @@ public class CpuControlTests
 	}
 
 	[Fact]
+	public void TheMeasuredClockFollowsTheCommittedRatioOnEveryCycle()
+	{
+		Session.Start();
+		object saved = Session.Menu(Bridges.MenuCommand.Menu028);
+		try
+		{
+			Session.State(Bridges.StateCommand.State27, 0);
+			// Below the base ratio the counters' ratio is under 1; at the base ratio it is 1.
+			foreach (uint ratio in new uint[] { 25, 26 })
+			{
+				Session.State(Bridges.StateCommand.CommitState, new PowerStates.CoreState { Index = Index(ratio), VoltageId = Row(ratio).DefaultVoltageId });
+				for (int cycle = 0; cycle < 8; cycle++)
+				{
+					Hardware.Flush();
+					Assert.Equal((int)ratio * 100, (int)((object[])Session.Menu(Bridges.MenuCommand.Menu027))[0]);
+				}
+			}
+		}
+		finally
+		{
+			Session.State(Bridges.StateCommand.State27, saved);
+			Session.Signal(Bridges.PlayerCommand.SyncStates);
+		}
+	}
+
+	[Fact]
+	public void ARowsPowerComesFromTheMultiplierFieldOfTheStatesControl()
+	{
+		Session.Start();
+		ulong control = Hardware.Settings.Definition.States[0].ControlValue;
+		try
+		{
+			// Bit 20 lies outside the multiplier field (bits 8-15).
+			Hardware.Settings.Definition.States[0].ControlValue = 0x101A2C;
+			Assert.True(Hardware.Cpu.CpuPerformanceControl.Load());
+			Assert.Equal(35000u, Row(26).BasePower);
+		}
+		finally
+		{
+			Hardware.Settings.Definition.States[0].ControlValue = control;
+			Assert.True(Hardware.Cpu.CpuPerformanceControl.Load());
+			Session.Signal(Bridges.PlayerCommand.SyncStates);
+		}
+	}
+
+	[Fact]
 	public void TheSavedTableIsReadBackWhenTheTableIsBuilt()
 	{
 		Session.Start();

@@ -66,23 +66,44 @@ static unsigned long long stored_msr(unsigned int cpu, unsigned int msr, int *fo
 	return strtoull(v, NULL, 0);
 }
 
+static pthread_mutex_t perf_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_mutex_t pair_lock = PTHREAD_MUTEX_INITIALIZER;
+
+/* IA32_MPERF and IA32_APERF of a processor at one moment: MPERF counts with the TSC, APERF at
+ * the current ratio (0x198) against the nominal one (0xCE), added up since its first read. */
+static void perf_counts(unsigned int cpu, unsigned long long *mperf, unsigned long long *aperf)
+{
+	static unsigned long long last[MAX_CPUS], count[MAX_CPUS];
+	int found;
+	unsigned long long tsc, ratio, base;
+	if (cpu >= cpu_count())
+		cpu = 0;
+	ratio = (stored_msr(cpu, 0x198, &found) >> 8) & 0xFF;
+	base = (stored_msr(cpu, 0xCE, &found) >> 8) & 0xFF;
+	pthread_mutex_lock(&perf_lock);
+	tsc = tsc_now();
+	if (last[cpu] == 0)
+		count[cpu] = last[cpu] = tsc;
+	count[cpu] += ratio == 0 || base == 0 ? tsc - last[cpu] : (tsc - last[cpu]) * ratio / base;
+	last[cpu] = tsc;
+	*mperf = tsc;
+	*aperf = count[cpu];
+	pthread_mutex_unlock(&perf_lock);
+}
+
 unsigned long long cpu_msr_read(unsigned int cpu, unsigned int msr)
 {
 	int found;
-	unsigned long long tsc, ratio, base;
+	unsigned long long mperf, aperf;
 	if (cpu >= cpu_count())
 		cpu = 0;
 	switch (msr) {
 	case 0x10:   /* IA32_TIME_STAMP_COUNTER */
 	case 0xE7:   /* IA32_MPERF */
 		return tsc_now();
-	case 0xE8:   /* IA32_APERF: current ratio against the nominal one */
-		tsc = tsc_now();
-		ratio = (stored_msr(cpu, 0x198, &found) >> 8) & 0xFF;
-		base = (stored_msr(cpu, 0xCE, &found) >> 8) & 0xFF;
-		if (ratio == 0 || base == 0)
-			return tsc;
-		return tsc / base * ratio;
+	case 0xE8:   /* IA32_APERF */
+		perf_counts(cpu, &mperf, &aperf);
+		return aperf;
 	}
 	return stored_msr(cpu, msr, &found);
 }
@@ -215,9 +236,18 @@ int cpu_ioctl(unsigned int code, const void *in, unsigned int inlen, void *out, 
 		return 1;
 	}
 	if (fn == NHC_FN_READ_MSR_PAIR && inlen >= 12 && outlen >= 8) {
-		unsigned int first = a[1], second = a[2];
-		o[0] = (unsigned int)cpu_msr_read(0, first);
-		o[1] = (unsigned int)cpu_msr_read(0, second);
+		/* The MPERF and APERF counts over the interval since the previous pair request (none
+		 * at the first one), taken at one moment. */
+		static unsigned long long previous[2];
+		unsigned long long now[2];
+		pthread_mutex_lock(&pair_lock);
+		perf_counts(0, &now[0], &now[1]);
+		if (previous[0] == 0)
+			memcpy(previous, now, sizeof now);
+		o[0] = (unsigned int)(now[0] - previous[0]);
+		o[1] = (unsigned int)(now[1] - previous[1]);
+		memcpy(previous, now, sizeof now);
+		pthread_mutex_unlock(&pair_lock);
 		*returned = 8;
 		return 1;
 	}

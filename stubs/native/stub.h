@@ -20,7 +20,8 @@
 /* DriverConstants.Function (first dword of a Request request); ACPI uses 0x100..0x1FF */
 #define NHC_FN_MEASURE_TIMER   1u  /* in {fn(8 bytes), 100000000, 4000} 24 -> out 64 (Hardware.8.cs) */
 #define NHC_FN_READ_COUNTERS   2u  /* in {fn} 4 -> out 24 (Hardware.8.cs) */
-#define NHC_FN_READ_MSR_PAIR   3u  /* ReadMsr: in {fn, msrA, msrB} 12 -> out {low(msrA), low(msrB)} 8 (Hardware.4.cs) */
+#define NHC_FN_READ_MSR_PAIR   3u  /* ReadMsr: in {fn, 0xE7, 0xE8} 12 -> out {MPERF, APERF} 8, the counts since the
+                                      previous pair request (Hardware.4.cs) */
 #define NHC_FN_READ_MSR        4u  /* ReadMsrOnCpu: in {fn, msr, cpu (-1 = default)} 12 -> out {low, high} 8
                                       (DriverDeviceState.Io.TryRead, used by Hardware.7.cs) */
 #define NHC_FN_ACPI_FIRST      0x100u
