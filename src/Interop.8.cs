@@ -338,9 +338,19 @@ namespace DORDEREX
                 LoadThermalZones();
             }
 
+            /// <summary>
+            /// Reads the firmware's zones again; the entries that the model's devices added are put
+            /// back, in their order, so their zones and the chosen zone stay. A zone that was kept
+            /// (the firmware gave none) keeps its entries as it is.
+            /// </summary>
             public static void Reload()
             {
+                List<NHC_SENSOR_DESC_TREE_ROOT> previous = new List<NHC_SENSOR_DESC_TREE_ROOT>(Nodes);
                 LoadThermalZones();
+                foreach (NHC_SENSOR_DESC_TREE_ROOT node in previous)
+                    foreach (EntryRecord entry in node.Entries)
+                        if (entry.Kind == EntryKind.SensorTemperature && !Nodes.Contains(node))
+                            AddEntry(node.Name, node.DisplayName, node.Source, entry.Name, entry.Caption, entry.Key, entry.DeviceIndex, entry.ElementIndex);
             }
 
             /// <summary>

@@ -114,6 +114,9 @@ namespace DORDEREX
 				if (Interop.initialized == false) return false;
 			
 				bool log = AppCore.Logging.Log.Enabled;
+				// The teardown below clears the assembly; an Apply without a reload goes on with
+				// the one held before it.
+				Assembly held = AcpiDevice.LoadedAssembly;
 				
 				if (loaded)
 				{
@@ -133,11 +136,14 @@ namespace DORDEREX
 				{
 					if (log) AppCore.Logging.Log.WriteCode(AppCore.Logging.LogCode.AcpiLoadLibrary);
 					// Only 等同销毁 reloads the library from disk; other modes reuse the assembly
-					// already held, which Release keeps.
+					// already held, and fail if Release has cleared it.
 					ready = AcpiDllLoader.TryLoadAcpiDll(paths);
 				}
 				else
 				{
+					// Release sets LoadedAssembly to null, so a non-reload Apply after a full
+					// release returns false here.
+					AcpiDevice.LoadedAssembly = held;
 					ready = AcpiDevice.LoadedAssembly != null;
 				}
 				
@@ -210,6 +216,8 @@ namespace DORDEREX
 					ErrorNotifier.Unload();
 					Registry2.Unload(fanMode);
 					loaded = false;
+					// Clearing the assembly forces the next Apply to use 等同销毁 to succeed.
+					AcpiDevice.LoadedAssembly = null;
 				}
 			}
 			

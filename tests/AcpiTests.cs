@@ -150,6 +150,31 @@ public class AcpiTests
 	}
 
 	[Fact]
+	public void AFullReloadLoadsTheModelThatTheEntryNames()
+	{
+		string folder = Session.Folder + "acpi" + Path.DirectorySeparatorChar, xml = folder + "Contoso.xml", text = File.ReadAllText(xml);
+		File.WriteAllText(folder + "Other.cs", File.ReadAllText(folder + "Contoso.cs").Replace("class FAN", "class FAN2"));
+		try
+		{
+			Session.State(S.State37, new[] { xml, "Contoso", "NB14", "MAINBOARD", "NB14", "Other.cs" });
+			Session.State(S.State38, null);
+			Assert.Equal("FAN2", Devices()[0].ๅ.ӛ);
+			// back to the shipped source, whose DLL is already built
+			Session.State(S.State37, new[] { xml, "Contoso", "NB14", "MAINBOARD", "NB14", "Contoso.cs" });
+			Session.State(S.State38, null);
+			Assert.Equal("Contoso.cs", ((string[])Session.Menu(M.Menu045))[2]);
+			Assert.Equal("FAN", Devices()[0].ๅ.ӛ);
+		}
+		finally
+		{
+			File.WriteAllText(xml, text);
+			File.Delete(folder + "Other.cs");
+			File.Delete(folder + "Other.dll");
+			Session.State(S.State38, null);
+		}
+	}
+
+	[Fact]
 	public void RegisteringVirtualMethodsLeavesTheEarlierCallersList()
 	{
 		byte[] returnSeven = { 0x00, 0xA4, 0x0A, 0x07 };

@@ -122,6 +122,28 @@ public class AcpiToolsTests
 	}
 
 	[Fact]
+	public void TheModelsSensorZoneStaysChosenThroughTheWorkersReload()
+	{
+		Func<int> sensorZone = () => ((List<NHC_SENSOR_DESC_TREE_ROOT>)Menu(M.GetThermalZones, null))
+			.FindIndex(z => z.Entries.Exists(e => e.Kind == NHC_SENSOR_DESC_TREE_ROOT.EntryKind.SensorTemperature));
+		int sensor = sensorZone(), saved = (int)Menu(M.GetActiveThermalZone, null);
+		Assert.True(sensor >= 0);
+		try
+		{
+			Session.State(S.SetActiveThermalZone, sensor);
+			// What the worker runs once a cycle.
+			Interop.ReloadState();
+			Interop.ReloadState();
+			Assert.Equal(sensor, sensorZone());
+			Assert.Equal(sensor, (int)Menu(M.GetActiveThermalZone, null));
+		}
+		finally
+		{
+			Session.State(S.SetActiveThermalZone, saved);
+		}
+	}
+
+	[Fact]
 	public void FirmwareTablesAreDisassembledWithTheLinkedSsdt()
 	{
 		object[] result = (object[])Menu(M.DisassembleAcpiTables, false);

@@ -739,16 +739,26 @@ static int ntables, tables_built;
 static void put32(uint8_t *p, uint32_t v) { memcpy(p, &v, 4); }
 static void put64(uint8_t *p, uint64_t v) { memcpy(p, &v, 8); }
 
+/* a text field of the header from [acpi tables] <key>, padded with spaces to n bytes */
+static void put_id(uint8_t *p, const char *key, int n)
+{
+	const char *v = machine_get("acpi tables", key);
+	size_t len = v ? strlen(v) : 0;
+	memset(p, ' ', n);
+	memcpy(p, v ? v : "", len < (size_t)n ? len : (size_t)n);
+}
+
+/* the header of a table built here; its OEM and creator fields come from [acpi tables] */
 static void header(uint8_t *t, const char *sig, int len, int rev)
 {
 	memcpy(t, sig, 4);
 	put32(t + 4, (uint32_t)len);
 	t[8] = (uint8_t)rev;
-	memcpy(t + 10, "CONTSO", 6);
-	memcpy(t + 16, "NB14    ", 8);
-	put32(t + 24, 0x107);
-	memcpy(t + 28, "NHCS", 4);
-	put32(t + 32, 1);
+	put_id(t + 10, "oem_id", 6);
+	put_id(t + 16, "oem_table_id", 8);
+	put32(t + 24, (uint32_t)machine_get_u64("acpi tables", "oem_revision", 0));
+	put_id(t + 28, "creator_id", 4);
+	put32(t + 32, (uint32_t)machine_get_u64("acpi tables", "creator_revision", 0));
 }
 
 static void checksum(uint8_t *t, int len, int at)
