@@ -347,9 +347,9 @@ namespace DORDEREX
             {
                 List<NHC_SENSOR_DESC_TREE_ROOT> previous = new List<NHC_SENSOR_DESC_TREE_ROOT>(Nodes);
                 LoadThermalZones();
-                foreach (NHC_SENSOR_DESC_TREE_ROOT node in previous)
+                foreach (NHC_SENSOR_DESC_TREE_ROOT node in previous.FindAll(node => !Nodes.Contains(node)))
                     foreach (EntryRecord entry in node.Entries)
-                        if (entry.Kind == EntryKind.SensorTemperature && !Nodes.Contains(node))
+                        if (entry.Kind == EntryKind.SensorTemperature)
                             AddEntry(node.Name, node.DisplayName, node.Source, entry.Name, entry.Caption, entry.Key, entry.DeviceIndex, entry.ElementIndex);
             }
 
