@@ -626,9 +626,10 @@ namespace DORDEREX
                 schemeActive = false;
                 profiles.__nb23f9a7664f6aa6e3b4cc43e.Clear();
 
+                Microsoft.Win32.RegistryKey key = null;
                 try
                 {
-                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Power\\User\\Default\\PowerSchemes");
+                    key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Power\\User\\Default\\PowerSchemes");
 
                     // The default active scheme comes from the Default subtree and the current
                     // active scheme from the user subtree. Their indexes are recorded while the
@@ -714,6 +715,8 @@ namespace DORDEREX
                 }
                 catch (Exception ex)
                 {
+                    if (key != null)
+                        key.Close();
                     string message = Ӥ.ӫ("ERROR_POWEROPTIONS_READ") + "\r\n\r\n" + ex.Message;
 
                     Ӥ.Ԁ.Ԉ(message, Ӥ.Ԁ.ԉ.Ӕ);
