@@ -132,7 +132,9 @@ namespace DORDEREX
                         case Level.WindowsVista:
                             OperatingSystemInfo.detectedName = "Windows Vista " + Environment.OSVersion.ServicePack;
                             break;
-                        // Windows7 has no case of its own, so it also ends up here.
+                        case Level.Windows7:
+                            OperatingSystemInfo.detectedName = "Windows 7 or later " + Environment.OSVersion.ServicePack;
+                            break;
                         default: // indicate that we failed to determined the OS name
 							OperatingSystemInfo.detectedName = "unknown operating system";
 							break;
