@@ -15,9 +15,9 @@ namespace DORDEREX
         public class SmbiosParser
         {
             /// <summary>
-            /// Returns null when no table data is available. If a type appears more than once, each
-            /// later structure replaces the earlier one, because every parser starts with a new
-            /// object.
+            /// Returns null when no table data is available. If a type appears more than once, the
+            /// base board and processor parsers add to the object of the earlier structure, and
+            /// every other parser starts with a new object, so the later structure replaces it.
             /// </summary>
             public static ฤ.ร ParseSmbiosTables()
             {
@@ -405,7 +405,7 @@ namespace DORDEREX
             /// </summary>
             private static void ParseBaseBoard(int offset, ref byte[] data, ref ฤ.ร.SlotTable boards)
             {
-                boards = new ฤ.ร.SlotTable();
+                boards = boards ?? new ฤ.ร.SlotTable();
                 if (offset + 8 >= data.Length)
                 {
                     return;
@@ -755,11 +755,11 @@ namespace DORDEREX
 
             /// <summary>
             /// Type 4. Requires at least 26 bytes; every processor structure adds a new socket
-            /// entry, but only the latest call's object is kept.
+            /// entry to the table of the earlier ones.
             /// </summary>
             private static void ParseProcessor(int offset, ref byte[] data, ref ฤ.ร.ProcessorTable processors)
             {
-                processors = new ฤ.ร.ProcessorTable();
+                processors = processors ?? new ฤ.ร.ProcessorTable();
                 if (offset + 26 >= data.Length)
                 {
                     return;

@@ -91,6 +91,26 @@ public class SysInfoTests
 	}
 
 	[Fact]
+	public void EveryProcessorSocketIsListed()
+	{
+		// a second processor structure takes the end marker's place; the marker moves one on
+		machine_set("smbios 6", "type", "127");
+		foreach (string field in new[] { "SocketDesignation", "ProcessorManufacturer", "ProcessorVersion", "SerialNumber", "AssetTag", "PartNumber" })
+			machine_set("smbios 5", field, "CPU 2");
+		machine_set("smbios 5", "type", "4");
+		try
+		{
+			ฤ.ร tables = (ฤ.ร)Session.Menu(M.SmbiosTables);
+			Assert.Equal(2, tables.__n55817400214ad4fefe628753.ຍ.Count);
+			Assert.Equal("CPU 2", tables.__n55817400214ad4fefe628753.ຍ[1].ຏ);
+		}
+		finally
+		{
+			machine_set("smbios 5", "type", "127");
+		}
+	}
+
+	[Fact]
 	public void IdentityIsReadOnceAndNormalised()
 	{
 		// the ACPI model selection at start has read it
