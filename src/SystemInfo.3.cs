@@ -606,9 +606,8 @@ namespace DORDEREX
                     string typeName = ChassisTypeName(chassisType);
                     if (typeName != null)
                     {
-                        // A known chassis type overwrites the lock text in the same field, so the
-                        // lock text survives only when the type is not listed.
-                        chassis.__nd45dae376f69e1af4b450bc7 = typeName;
+                        // A known chassis type goes before the lock text in the same field.
+                        chassis.__nd45dae376f69e1af4b450bc7 = typeName + "\r\n" + chassis.__nd45dae376f69e1af4b450bc7;
                     }
                 }
 
@@ -1311,10 +1310,9 @@ namespace DORDEREX
 
             /// <summary>
             /// Appends one zero-terminated string to value, starting at offset, and leaves offset
-            /// just past the terminator. After 64 characters it stops and skips one more byte even
-            /// if that byte is not the terminator, so a longer string is cut short and its
-            /// remaining bytes shift into the next slot. Returns false when the data ends before a
-            /// terminator is found.
+            /// just past the terminator. Only the first 64 characters are kept; the rest of a
+            /// longer string is skipped up to its terminator. Returns false when the data ends
+            /// before a terminator is found.
             /// </summary>
             private static bool ReadString(ref int offset, ref byte[] data, ref string value)
             {
@@ -1325,14 +1323,17 @@ namespace DORDEREX
                 int count = 0;
                 while (offset < data.Length)
                 {
-                    if (data[offset] == 0 || count >= 64)
+                    if (data[offset] == 0)
                     {
                         offset = offset + 1;
                         return true;
                     }
                     // Each byte becomes one char, so only single-byte text comes through
                     // unchanged.
-                    value = value + (char)data[offset];
+                    if (count < 64)
+                    {
+                        value = value + (char)data[offset];
+                    }
                     count++;
                     offset = offset + 1;
                 }

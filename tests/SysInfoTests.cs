@@ -61,7 +61,7 @@ public class SysInfoTests
 		Assert.Equal("Notebook", tables.__nd3d8a88a8efdb5f8e5d07539.__n6b0f11a4f8380ab58316fdf8);
 		Assert.True(tables.__nf3625b8c7a1e2e0c0334d1cd.__ne06bfc69152649f2410ec631);
 		Assert.Equal("NB14", tables.__nf3625b8c7a1e2e0c0334d1cd.__n0d378c53b0c9bb337e5cc527);
-		Assert.Equal("Notebook", tables.__n10d1986bfb043add3db6529b.__nd45dae376f69e1af4b450bc7);
+		Assert.Equal("Notebook\r\nLock is not present or it is unknown", tables.__n10d1986bfb043add3db6529b.__nd45dae376f69e1af4b450bc7);
 		ฤ.ร.ProcessorSocket socket = tables.__n55817400214ad4fefe628753.ຍ[0];
 		Assert.Equal("BFEBFBFF000306A9", socket.ຓ);
 		Assert.Equal("Example Mobile CPU @ 2.60GHz", socket.ດ);
