@@ -53,8 +53,9 @@ namespace DORDEREX
                         UInt64 capacity = 0;
 
                         using (var searcher = new ManagementObjectSearcher(query))
+                        using (var results = searcher.Get())
                         {
-                            foreach (ManagementObject m_leak0 in searcher.Get())
+                            foreach (ManagementObject m_leak0 in results)
                             {
                                 try
                                 {
@@ -90,9 +91,9 @@ namespace DORDEREX
                     try
                     {
                         ObjectQuery query = new ObjectQuery("select Name, DeviceID, Model, Caption, Size, BytesPerSector, InterfaceType, MediaType, Partitions, SectorsPerTrack, TotalCylinders, TotalHeads, TotalSectors, TotalTracks, TracksPerCylinder from Win32_DiskDrive");
-                        ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                        using (ManagementObjectCollection results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             try
                             {
@@ -139,9 +140,9 @@ namespace DORDEREX
                     try
                     {
                         ObjectQuery query = new ObjectQuery("select Description, ExtClock, Manufacturer, MaxClockSpeed, Name, ProcessorId, ProcessorType from Win32_Processor");
-                        ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                        using (ManagementObjectCollection results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             try
                             {
@@ -208,9 +209,9 @@ namespace DORDEREX
                     {
                         ObjectQuery query = new ObjectQuery("select BankLabel, Capacity, FormFactor, MemoryType, Name, TypeDetail from Win32_PhysicalMemory");
 
-                        ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                        using (ManagementObjectCollection results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
 
                             try
@@ -412,9 +413,9 @@ namespace DORDEREX
                     try
                     {
                         var query = new ObjectQuery("select AdminPasswordStatus, BootupState, Description, Domain, DomainRole, InfraredSupported, Manufacturer, Model, Name, NumberOfProcessors, PartOfDomain, PowerOnPasswordStatus, PowerState, PowerSupplyState, SystemType, ThermalState, TotalPhysicalMemory, UserName, WakeUpType, Workgroup from Win32_ComputerSystem");
-                        var searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (var searcher = new ManagementObjectSearcher(query))
+                        using (var results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             dimm.__n577505a93ab87ab2cde0c29b = PasswordStatusName(Convert.ToUInt16(m_leak0["AdminPasswordStatus"]));
                             dimm.ໆ = Convert.ToString(m_leak0["BootupState"]).Trim();
@@ -594,9 +595,9 @@ namespace DORDEREX
                     try
                     {
                         var query = new ObjectQuery("select IdentifyingNumber, Name, UUID, Vendor, Version from Win32_ComputerSystemProduct");
-                        var searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (var searcher = new ManagementObjectSearcher(query))
+                        using (var results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             dimm.__n6949fa66b990c94da61b303e = Convert.ToString(m_leak0["IdentifyingNumber"]).Trim();
                             dimm.ӛ = Convert.ToString(m_leak0["Name"]).Trim();
@@ -623,9 +624,9 @@ namespace DORDEREX
                     try
                     {
                         var query = new ObjectQuery("select HostingBoard, Manufacturer, Product, SerialNumber, Version from Win32_BaseBoard");
-                        var searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (var searcher = new ManagementObjectSearcher(query))
+                        using (var results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             try
                             {
@@ -659,9 +660,9 @@ namespace DORDEREX
                     try
                     {
                         var query = new ObjectQuery("select Manufacturer, Name, ReleaseDate, SerialNumber, SMBIOSBIOSVersion, Version from Win32_BIOS");
-                        var searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (var searcher = new ManagementObjectSearcher(query))
+                        using (var results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             dimm.__na771d27a9a09cd98663f1b41 = Convert.ToString(m_leak0["Manufacturer"]).Trim();
                             dimm.ӛ = Convert.ToString(m_leak0["Name"]).Trim();
@@ -686,9 +687,9 @@ namespace DORDEREX
                     try
                     {
                         var query = new ObjectQuery("select AdapterCompatibility, AdapterDACType, AdapterRAM, Availability, CurrentBitsPerPixel, CurrentHorizontalResolution, CurrentNumberOfColors, CurrentRefreshRate, CurrentVerticalResolution, DriverVersion, InfFilename, InfSection, InstalledDisplayDrivers, Name, VideoMemoryType, VideoArchitecture, VideoModeDescription, VideoProcessor from Win32_VideoController");
-                        var searcher = new ManagementObjectSearcher(query);
-
-                        foreach (ManagementObject m_leak0 in searcher.Get())
+                        using (var searcher = new ManagementObjectSearcher(query))
+                        using (var results = searcher.Get())
+                        foreach (ManagementObject m_leak0 in results)
                         {
                             try
                             {

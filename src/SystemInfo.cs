@@ -38,14 +38,15 @@ namespace DORDEREX
                         // HostingBoard is selected but never read here; only Manufacturer and
                         // Product are stored.
                         var query0 = new ObjectQuery("select HostingBoard, Manufacturer, Product from Win32_BaseBoard");
-                        var searcher0 = new ManagementObjectSearcher(query0);
+                        using (var searcher0 = new ManagementObjectSearcher(query0))
                         // Only the first board returned is used; any further Win32_BaseBoard
                         // instances are ignored.
-                        using (var enumerator0 = searcher0.Get().GetEnumerator())
+                        using (var results0 = searcher0.Get())
+                        using (var enumerator0 = results0.GetEnumerator())
                         {
                             if (enumerator0.MoveNext())
                             {
-                                var m_leak0 = (ManagementObject)enumerator0.Current;
+                                using var m_leak0 = (ManagementObject)enumerator0.Current;
                                 // Convert.ToString turns a null property into an empty string, so
                                 // after Trim these fields hold text rather than null whenever this
                                 // line runs.
@@ -77,12 +78,13 @@ namespace DORDEREX
                         // Same pattern as the board query: the first Win32_ComputerSystem instance
                         // supplies the manufacturer and model.
                         var query0 = new ObjectQuery("select Manufacturer, Model from Win32_ComputerSystem");
-                        var searcher0 = new ManagementObjectSearcher(query0);
-                        using (var enumerator0 = searcher0.Get().GetEnumerator())
+                        using (var searcher0 = new ManagementObjectSearcher(query0))
+                        using (var results0 = searcher0.Get())
+                        using (var enumerator0 = results0.GetEnumerator())
                         {
                             if (enumerator0.MoveNext())
                             {
-                                var m_leak2 = (ManagementObject)enumerator0.Current;
+                                using var m_leak2 = (ManagementObject)enumerator0.Current;
                                 SystemIdentity.SystemManufacturer = Convert.ToString(m_leak2["Manufacturer"]).Trim();
                                 SystemIdentity.SystemModel = Convert.ToString(m_leak2["Model"]).Trim();
                                 if (SystemIdentity.SystemManufacturer != null)
@@ -106,12 +108,13 @@ namespace DORDEREX
                         // Same pattern again: the first Win32_ComputerSystemProduct instance
                         // supplies the vendor and name.
                         var query0 = new ObjectQuery("select Name, Vendor from Win32_ComputerSystemProduct");
-                        var searcher0 = new ManagementObjectSearcher(query0);
-                        using (var enumerator0 = searcher0.Get().GetEnumerator())
+                        using (var searcher0 = new ManagementObjectSearcher(query0))
+                        using (var results0 = searcher0.Get())
+                        using (var enumerator0 = results0.GetEnumerator())
                         {
                             if (enumerator0.MoveNext())
                             {
-                                var m_leak3 = (ManagementObject)enumerator0.Current;
+                                using var m_leak3 = (ManagementObject)enumerator0.Current;
                                 ProductIdentity.ProductVendor = Convert.ToString(m_leak3["Vendor"]).Trim();
                                 ProductIdentity.ProductName = Convert.ToString(m_leak3["Name"]).Trim();
                                 if (ProductIdentity.ProductVendor != null)

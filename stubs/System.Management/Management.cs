@@ -104,7 +104,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementBaseObject
+	public class ManagementBaseObject : IDisposable
 	{
 		private readonly Dictionary<string, string> properties;
 		private readonly string[] selected;
@@ -141,6 +141,8 @@ namespace System.Management
 				return value;
 			}
 		}
+
+		public void Dispose() { }
 	}
 
 	public class ManagementObject : ManagementBaseObject
