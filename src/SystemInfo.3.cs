@@ -15,9 +15,9 @@ namespace DORDEREX
         public class SmbiosParser
         {
             /// <summary>
-            /// Returns null when no table data is available. If a type appears more than once, each
-            /// later structure replaces the earlier one, because every parser starts with a new
-            /// object.
+            /// Returns null when no table data is available. If a type appears more than once, the
+            /// base board and processor parsers add to the object of the earlier structure, and
+            /// every other parser starts with a new object, so the later structure replaces it.
             /// </summary>
             public static ฤ.ร ParseSmbiosTables()
             {
@@ -405,7 +405,7 @@ namespace DORDEREX
             /// </summary>
             private static void ParseBaseBoard(int offset, ref byte[] data, ref ฤ.ร.SlotTable boards)
             {
-                boards = new ฤ.ร.SlotTable();
+                boards = boards ?? new ฤ.ร.SlotTable();
                 if (offset + 8 >= data.Length)
                 {
                     return;
@@ -606,9 +606,8 @@ namespace DORDEREX
                     string typeName = ChassisTypeName(chassisType);
                     if (typeName != null)
                     {
-                        // A known chassis type overwrites the lock text in the same field, so the
-                        // lock text survives only when the type is not listed.
-                        chassis.__nd45dae376f69e1af4b450bc7 = typeName;
+                        // A known chassis type goes before the lock text in the same field.
+                        chassis.__nd45dae376f69e1af4b450bc7 = typeName + "\r\n" + chassis.__nd45dae376f69e1af4b450bc7;
                     }
                 }
 
@@ -755,11 +754,11 @@ namespace DORDEREX
 
             /// <summary>
             /// Type 4. Requires at least 26 bytes; every processor structure adds a new socket
-            /// entry, but only the latest call's object is kept.
+            /// entry to the table of the earlier ones.
             /// </summary>
             private static void ParseProcessor(int offset, ref byte[] data, ref ฤ.ร.ProcessorTable processors)
             {
-                processors = new ฤ.ร.ProcessorTable();
+                processors = processors ?? new ฤ.ร.ProcessorTable();
                 if (offset + 26 >= data.Length)
                 {
                     return;
@@ -1311,10 +1310,9 @@ namespace DORDEREX
 
             /// <summary>
             /// Appends one zero-terminated string to value, starting at offset, and leaves offset
-            /// just past the terminator. After 64 characters it stops and skips one more byte even
-            /// if that byte is not the terminator, so a longer string is cut short and its
-            /// remaining bytes shift into the next slot. Returns false when the data ends before a
-            /// terminator is found.
+            /// just past the terminator. Only the first 64 characters are kept; the rest of a
+            /// longer string is skipped up to its terminator. Returns false when the data ends
+            /// before a terminator is found.
             /// </summary>
             private static bool ReadString(ref int offset, ref byte[] data, ref string value)
             {
@@ -1325,14 +1323,17 @@ namespace DORDEREX
                 int count = 0;
                 while (offset < data.Length)
                 {
-                    if (data[offset] == 0 || count >= 64)
+                    if (data[offset] == 0)
                     {
                         offset = offset + 1;
                         return true;
                     }
                     // Each byte becomes one char, so only single-byte text comes through
                     // unchanged.
-                    value = value + (char)data[offset];
+                    if (count < 64)
+                    {
+                        value = value + (char)data[offset];
+                    }
                     count++;
                     offset = offset + 1;
                 }
