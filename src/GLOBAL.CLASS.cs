@@ -331,7 +331,7 @@ AcpiDevices.LogError(message);
                 private static System.Int32 currentDeviceIndex = -1;
                 public static System.Boolean HasCurrentDevice { get { if (currentDeviceIndex != -1) { return (true); } return (false); } }
                 public static System.String CurrentDeviceType { get { if (currentDeviceIndex != -1) { try { System.String typeName = Interop.Acpi.AcpiDevice.Devices[currentDeviceIndex].ValidatorMethod.ReflectedType.FullName; return(typeName); } catch { return (null); } }  return (null); } }
-                private static System.Boolean tickBusy = false;
+                private static System.Int32 tickBusy = 0;
                 public static void StartPolling(System.Int32 interval, System.Int32 index)
                 {
                     // The timer is created disabled; a System.Timers.Timer does not raise Elapsed
@@ -343,7 +343,7 @@ AcpiDevices.LogError(message);
                     queuedDevices.Add(index);
                     initialized = true;
                     currentDeviceIndex = default(System.Int32) - 1;
-                    tickBusy = false;
+                    tickBusy = 0;
                 }
                 public static void Release() { StopPolling(); }
                 public static void StopPolling()
@@ -355,7 +355,7 @@ AcpiDevices.LogError(message);
                         pollTimer = null;
                         queuedDevices = null;
                         currentDeviceIndex = default(System.Int32) - 1;
-                        tickBusy = false;
+                        tickBusy = 0;
                         initialized = default(System.Boolean);
                     }
                 }
@@ -402,35 +402,45 @@ AcpiDevices.LogError(message);
                     }
                 }
                 /// <summary>
-                /// Runs on a thread-pool thread. The tickBusy flag makes a tick that arrives while
-                /// the previous one is still running skip its turn instead of running the
-                /// validators concurrently. The flag is a plain field, not an atomic exchange.
+                /// Runs on a thread-pool thread. The tickBusy flag, taken by an atomic exchange,
+                /// makes a tick that arrives while the previous one is still running skip its turn
+                /// instead of running the validators concurrently.
                 /// </summary>
                 private static void OnPollElapsed(System.Object sender, System.Timers.ElapsedEventArgs e)
                 {
-                    if (tickBusy == false)
+                    if (System.Threading.Interlocked.CompareExchange(ref tickBusy, 1, 0) == 0)
                     {
-                        tickBusy = true;
-                        for (System.Int32 position = 0; position < queuedDevices.Count; position++)
+                        try
                         {
-                            // Debug tracing is suspended around each validator call, so polling
-                            // does not flood the trace. If a validator throws, ResumeDebug and the
-                            // tickBusy reset are skipped, which leaves tracing suspended and stops
-                            // all later ticks.
-                            Interop.Acpi.AcpiState.SuspendDebug();
-                            System.Boolean valid = (System.Boolean)Interop.Acpi.AcpiDevice.Devices[queuedDevices[position]].ValidatorMethod.Invoke(null, null);
-                            if (valid == false)
+                            for (System.Int32 position = 0; position < queuedDevices.Count; position++)
                             {
-                                Interop.Acpi.
+                                // Debug tracing is suspended around each validator call, so polling
+                                // does not flood the trace. It is resumed, and tickBusy cleared, even
+                                // when a validator throws, so later ticks still run.
+                                Interop.Acpi.AcpiState.SuspendDebug();
+                                try
+                                {
+                                    System.Boolean valid = (System.Boolean)Interop.Acpi.AcpiDevice.Devices[queuedDevices[position]].ValidatorMethod.Invoke(null, null);
+                                    if (valid == false)
+                                    {
+                                        Interop.Acpi.
 AcpiDevices.pending = true;
-                                // Later failing devices overwrite earlier ones within the same
-                                // tick, so the last failure in queue order is kept.
-                                currentDeviceIndex = queuedDevices[position];
-                            }
-                            Interop.Acpi.
+                                        // Later failing devices overwrite earlier ones within the same
+                                        // tick, so the last failure in queue order is kept.
+                                        currentDeviceIndex = queuedDevices[position];
+                                    }
+                                }
+                                finally
+                                {
+                                    Interop.Acpi.
 AcpiState.ResumeDebug();
+                                }
+                            }
                         }
-                        tickBusy = default(System.Boolean);
+                        finally
+                        {
+                            tickBusy = 0;
+                        }
                     }
                 }
             }

@@ -128,6 +128,33 @@ public class AcpiTests
 		}
 	}
 
+	static int validations;
+
+	public static bool ThrowsOnce()
+	{
+		if (validations++ == 0)
+			throw new InvalidOperationException();
+		return true;
+	}
+
+	[Fact]
+	public void PollingGoesOnAfterAValidatorThrows()
+	{
+		Interop.Acpi.AcpiDevice.Devices[1].ValidatorMethod = typeof(AcpiTests).GetMethod("ThrowsOnce");
+		Interop.Acpi.AcpiDevices.PollScheduler.IntervalMs = 20;
+		try
+		{
+			for (int i = 0; i < 100 && validations < 2; i++)
+				System.Threading.Thread.Sleep(20);
+			Assert.True(validations >= 2);
+		}
+		finally
+		{
+			// a reload takes the model's validator and interval again
+			Session.State(S.State38, null);
+		}
+	}
+
 	[Fact]
 	public void CompileReportsTheErrorsOfASourceAtItsOwnLines()
 	{
