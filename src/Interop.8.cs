@@ -166,6 +166,11 @@ namespace DORDEREX
                             // shifts into this slot, from being skipped.
                             j--;
                         }
+                        else
+                        {
+                            // No sensor entry is left to override a firmware entry such as _TMP.
+                            Nodes[i].Entries[j].Overridden = false;
+                        }
                     }
                     if (Nodes[i].Entries.Count == 0)
                     {
@@ -192,6 +197,12 @@ namespace DORDEREX
                             Nodes[i].Entries.RemoveAt(j);
                             j--;
                         }
+                    }
+                    // An entry stays overridden only while a later entry of its name is left, so a
+                    // firmware _TMP whose sensor entry went counts again.
+                    for (int j = 0; j < Nodes[i].Entries.Count; j++)
+                    {
+                        Nodes[i].Entries[j].Overridden = Nodes[i].Entries.FindLastIndex(e => e.Name == Nodes[i].Entries[j].Name) > j;
                     }
                     if (Nodes[i].Entries.Count == 0)
                     {

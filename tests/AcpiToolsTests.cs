@@ -144,6 +144,32 @@ public class AcpiToolsTests
 	}
 
 	[Fact]
+	public void AFirmwareTemperatureCountsAgainOnceTheSensorEntryOverridingItGoes()
+	{
+		Func<int> thm1 = () => ((List<NHC_SENSOR_DESC_TREE_ROOT>)Menu(M.GetThermalZones, null)).Find(z => z.Name == "THM1").TemperatureIndex;
+		int firmware = thm1();
+		// the worker's reload would rebuild the zones in between
+		bool taken = SemaphoreGuard.Enter();
+		try
+		{
+			// the model's sensor (device 1, element _TMP) joined to the firmware zone THM1
+			Interop.BlockDecoder.AddEntry("THM1", null, null, "_TMP", "EC", null, 1, 0);
+			Assert.NotEqual(firmware, thm1());
+			Interop.BlockDecoder.RemoveEntriesByHandle(1);
+			Assert.Equal(firmware, thm1());
+			Interop.BlockDecoder.AddEntry("THM1", null, null, "_TMP", "EC", null, 1, 0);
+			Interop.BlockDecoder.PruneEmptyNodes();
+			Assert.Equal(firmware, thm1());
+		}
+		finally
+		{
+			SemaphoreGuard.Exit(taken);
+			// the model's own sensor zone comes back with a reload
+			Session.State(S.State38, null);
+		}
+	}
+
+	[Fact]
 	public void FirmwareTablesAreDisassembledWithTheLinkedSsdt()
 	{
 		object[] result = (object[])Menu(M.DisassembleAcpiTables, false);
