@@ -180,12 +180,13 @@ namespace DORDEREX
                         // mark.
                         using (System.IO.StreamReader reader = new System.IO.StreamReader(sourcePath, true))
                         {
-                            // The stream is validated first, so it is rewound before reading the
-                            // full text. Without the rewind, ReadToEnd would return only what
-                            // validation left unread.
+                            // The stream is validated first, so it is rewound, and the reader's
+                            // buffer dropped, before reading the full text. Without them, ReadToEnd
+                            // would return what validation left buffered or unread.
                             if (Engine.Cpu.PreProcessor.ValidateStream(reader) == true)
                             {
                                 reader.BaseStream.Position = 0;
+                                reader.DiscardBufferedData();
                                 sourceCode = reader.ReadToEnd();
                             }
                             else
