@@ -108,10 +108,9 @@ namespace DORDEREX
                 {
                     if( HasActiveZone )
                     {
-                        // A new value is accepted only while the current index is valid and
-                        // flagged, and it is saved only when it differs. The value itself is not
-                        // range-checked.
-                        if( ActiveZoneIndex >= 0 && ActiveZoneIndex < Nodes.Count && EntryFlags[ ActiveZoneIndex ] )
+                        // A new value is accepted only when it is in range and flagged, and it is
+                        // saved only when it differs.
+                        if( value >= 0 && value < Nodes.Count && EntryFlags[ value ] )
                         {
                             if( ActiveZoneIndex != value )
                             {

@@ -30,7 +30,7 @@ namespace DORDEREX
                 /// <summary>
                 /// Returns true when a matching driver library is loaded and both its manufacturer
                 /// class and its nested product class were found. Also returns true right after
-                /// asking for a restart. Any exception gives false.
+                /// asking for a restart. Any exception gives false, and its message is shown.
                 /// </summary>
                 public static bool TryLoadAcpiDll(List<string> arguments)
                 {
@@ -102,8 +102,9 @@ namespace DORDEREX
                         }
                         result = true;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Language.Messages.Show(ex.Message + "\r\n\r\n" + Language.GetText("ERROR_ACPIDLL_SOURCE_FILE") + " " + sourceFile, Language.Messages.Level.Error);
                         result = false;
                     }
 
@@ -203,8 +204,9 @@ namespace DORDEREX
                         return false;
                     }
 
-                    // The library name is the service file name with its last 3 characters
-                    // replaced by "dll". Example: "Acme.xml" becomes "Acme.dll".
+                    // The service file ends in ".cs" (ScanDeviceXml accepts no other), so the
+                    // library name drops those 3 characters and adds ".dll": "Acme.cs" becomes
+                    // "Acme.dll".
                     sourceFile = directory + Interop.Acpi.AcpiDevice.ServiceName.Remove(Interop.Acpi.AcpiDevice.ServiceName.Length - 3, 3) + ".dll";
 
                     if (System.IO.File.Exists(sourceFile) == true)

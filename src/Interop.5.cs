@@ -34,17 +34,16 @@ namespace DORDEREX
                     DateTime dtDate;
                     int iyear = 0;
                     
-                    // DateTime.Now is read more than once, so the parts can come from different
-                    // instants. A call made across midnight or a minute boundary can mix values
-                    // from two moments.
-                    dtDate = System.DateTime.Now;
+                    // Every part comes from the one reading of DateTime.Now, so a call made across
+                    // midnight or a minute boundary does not mix values from two moments.
+                    dtDate = dtnow;
                     int idate = dtnow.Day;
-                    int imonth = System.DateTime.Now.Month;
+                    int imonth = dtnow.Month;
                     iyear = dtDate.Year;
                     // Packs the time as hour*100+minute, so 14:05 gives 1405 and the version reads
                     // year.month.day.1405. The largest value, 2359, stays well under the 65535
                     // limit for a version part.
-                    int iTime = (System.DateTime.Now.Hour * 100) + System.DateTime.Now.Minute;
+                    int iTime = (dtnow.Hour * 100) + dtnow.Minute;
                     
                     // Each build gets a fresh GUID, so two modules built from the same source
                     // still get different assembly GUIDs.
