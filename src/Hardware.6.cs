@@ -251,13 +251,15 @@ namespace DORDEREX
                 private static string StripComments(string text)
                 //=============================================
                 {
-                    int lineStart, blockStart, blockEnd;
+                    int lineStart, lineEnd, blockStart, blockEnd;
                     try
                     {
+                        // String contents are blanked first, so comment marks inside strings are
+                        // gone; RemoveQuotes leaves comments as they are.
+                        text = RemoveQuotes(text);
                         while (true)
                         {
-                            // A "//" anywhere cuts off the rest of the whole text, not just the
-                            // current line.
+                            // A "//" cuts off the rest of its line.
                             lineStart = Utilities.Text.StringHelper.IndexOf(text, "//");
                             if (lineStart == -1)
                                 lineStart = Utilities.Text.StringHelper.IndexOf(text, "#region");
@@ -266,12 +268,13 @@ namespace DORDEREX
                             //-----------------------------------------------------------------
                             {
                                 // Comentario de línea.
-                                text = text.Remove(lineStart, text.Length - lineStart);
-                                break;
+                                lineEnd = Utilities.Text.StringHelper.IndexOf(text, "\n", lineStart);
+                                text = text.Remove(lineStart, (lineEnd == -1 ? text.Length : lineEnd) - lineStart);
+                                continue;
                             }
                             if (blockStart == -1)
                                 break;
-                            blockEnd = Utilities.Text.StringHelper.IndexOf(text, "*/");
+                            blockEnd = Utilities.Text.StringHelper.IndexOf(text, "*/", blockStart + 2);
                             if (blockEnd > blockStart)
                             {
                                 text = text.Remove(blockStart, blockEnd - blockStart + 2);
@@ -280,9 +283,7 @@ namespace DORDEREX
                             text = text.Remove(blockStart, text.Length - blockStart);
                             break;
                         }
-                        // String contents are blanked only after comments are gone, so quotes
-                        // inside comments do not affect the toggling.
-                        return RemoveQuotes(text);
+                        return text;
                     }
                     catch
                     {
@@ -315,6 +316,9 @@ namespace DORDEREX
                                     continue;
                             }
                             pending = false;
+                            // String contents are blanked first, so comment marks inside strings
+                            // are gone.
+                            line = RemoveQuotes(line);
                             lineStart = Utilities.Text.StringHelper.IndexOf(line, "//");
                             if (lineStart == -1)
                                 lineStart = Utilities.Text.StringHelper.IndexOf(line, "#region");
@@ -374,17 +378,34 @@ namespace DORDEREX
                         //-----------------------------------
                         {
                             System.Text.StringBuilder builder = new System.Text.StringBuilder(text.Length);
-                            bool quoted = false;
+                            char quoted = '\0';
+                            bool verbatim = false;
                             for (int index = 0; index < text.Length; index++)
-                                if (text[index] == '"')
+                                if (quoted == '\0' && text[index] == '/' && index + 1 < text.Length && (text[index + 1] == '/' || text[index + 1] == '*'))
+                                {
+                                    // A comment is kept as it is, up to the end of its line or
+                                    // its closing mark, so a quote in it opens no string.
+                                    int end = text[index + 1] == '/' ? text.IndexOf('\n', index) : text.IndexOf("*/", index + 2, System.StringComparison.Ordinal) + 1;
+                                    end = end > 0 ? end : text.Length - 1;
+                                    builder.Append(text, index, end - index + 1);
+                                    index = end;
+                                }
+                                else if (quoted != '\0' && verbatim == false && text[index] == '\\')
+                                    index++; // An escaped character, such as \", ends nothing.
+                                else if (quoted == '\0' ? text[index] == '"' || text[index] == '\'' : text[index] == quoted || text[index] == '\n' && verbatim == false)
                                 {
                                     // The quote characters are kept and only the characters
                                     // between them are dropped. For example, x="abc"; becomes
-                                    // x="";, so keywords inside strings are not checked.
-                                    quoted = quoted == false;
+                                    // x="";, so keywords inside strings are not checked. Char
+                                    // literals such as '"' are treated alike; a @"..." string
+                                    // (whose "" reopens it) takes no escapes, and any other
+                                    // ends at the end of its line.
+                                    if (quoted == '\0')
+                                        verbatim = text[index] == '"' && index > 0 && (text[index - 1] == '@' || verbatim && text[index - 1] == '"');
+                                    quoted = quoted == '\0' ? text[index] : '\0';
                                     builder.Append(text[index]);
                                 }
-                                else if (quoted == false)
+                                else if (quoted == '\0')
                                     builder.Append(text[index]);
                             text = builder.ToString();
                         }
