@@ -119,10 +119,9 @@ namespace DORDEREX
                         CodeDomProvider provider = new Microsoft.CSharp.CSharpCodeProvider();
                         CompilerResults results = provider.CompileAssemblyFromSource(parameters, new String[] { sourceCode });
 
-                        // Warnings are counted in Errors too, so with WarningLevel 4 a source that
-                        // only produces warnings is still rejected here, even though
+                        // Errors holds the warnings too; only real errors reject the source, as
                         // TreatWarningsAsErrors is false.
-                        if (results.Errors.Count > 0)
+                        if (results.Errors.HasErrors)
                         {
                             // The full generated source comes first, then the entry location, then
                             // each compiler message, so the reported line and column numbers can

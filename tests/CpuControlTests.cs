@@ -99,6 +99,13 @@ public class CpuControlTests
 		// Allowed: plain System value types and Math, a keyword inside a string, a forbidden word in a comment.
 		Assert.True(Hardware.Cpu.PreProcessor.ValidateSource("value = System.Math.Abs(value); string s = \"unsafe\"; /* unsafe */"));
 		Assert.Null(Hardware.Cpu.PreProcessor.LastError);
+		// Comment marks and quotes inside strings, char literals and comments hide no code after them.
+		foreach (string code in new[] { "s = \"a//b\"; unsafe { }", "c = '\"'; unsafe { }", "s = \"a\\\"b\"; unsafe { }",
+			"s = \"*/\"; /* it's */ unsafe { }", "value = 1; // note\nunsafe { }" })
+		{
+			Assert.False(Hardware.Cpu.PreProcessor.ValidateSource(code), code);
+			Assert.False(Hardware.Cpu.PreProcessor.ValidateStream(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(code)))), code);
+		}
 	}
 
 	[Fact]
@@ -119,6 +126,26 @@ public class CpuControlTests
 		});
 		Assert.False(File.Exists(error));
 		Assert.True(Hardware.Cpu.CodeGenerator.IsLoaded);
+	}
+
+	[Fact]
+	public void ASnippetWithAWarningABackslashAndSeveralLinesBuildsThePlugin()
+	{
+		Session.Start();
+		var custom = new Hardware.Cpu.CpuControlLoader.CustomFunctions { HasFunctions = true };
+		custom.Functions.Add("int unused;\nCPU.Processor.Info.text = \"C:\\\\\";");
+		string dll = Path.ChangeExtension(Dll, null) + "-snippet.dll";
+		try
+		{
+			Assert.True(Hardware.Cpu.CodeGenerator.Load(new Hardware.Cpu.CpuControlLoader.BoundsSettings(), new Hardware.Cpu.CpuControlLoader.CpuControlState(),
+				custom, Path.GetDirectoryName(dll), Path.GetFileNameWithoutExtension(dll)));
+			Assert.Equal("C:\\", Hardware.ConfigRoot.CpuProfile.Text);
+		}
+		finally
+		{
+			File.Delete(dll);
+			Assert.True(Hardware.Cpu.CpuControlLoader.Load());
+		}
 	}
 
 	[Fact]
