@@ -189,7 +189,7 @@ namespace DORDEREX
                             try
                             {
                                 bitNumber = (int)ParseNumber(text);
-                                if (bitNumber < 0 || bitNumber > 32)
+                                if (bitNumber < 0 || bitNumber > 31)
                                     uRsult = 0;
                                 else
                                     uRsult = value >> bitNumber & 1;

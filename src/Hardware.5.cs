@@ -146,6 +146,11 @@ namespace DORDEREX
                             multiplierEncodeStep = null;
                             dynamicClockOverrideMethod = null;
                             maximumClockOverrideMethod = null;
+                            decodeMinMultiplier2 = null;
+                            cpu = null;
+                            busOverrideMethod = null;
+                            cacheOverrideMethod = null;
+                            decodeValue2 = null;
                             _ް = false;
                         }
                     }

@@ -100,9 +100,9 @@ namespace DORDEREX
 						RegistryKey first = processors.OpenSubKey("0");
 						if (first != null)
 						{
-							// The value is cast directly to int, so a missing or non-integer value
-							// throws and is swallowed below, leaving the clock speed unset.
-							Cpu2.ClockMhz = (int)first.GetValue("~MHz");
+							// A missing or non-integer value leaves the clock speed unset.
+							if (first.GetValue("~MHz") is int clock)
+								Cpu2.ClockMhz = clock;
 							first.Close();
 						}
 						processors.Close();
