@@ -330,15 +330,15 @@ namespace DORDEREX
                             if (lineStart != -1 && (lineStart < blockStart || blockStart == -1))
                             {
                                 // Comentario de línea.
-                                builder.AppendLine(RemoveQuotes(line.Remove(lineStart, line.Length - lineStart)));
+                                builder.AppendLine(line.Remove(lineStart, line.Length - lineStart));
                                 continue;
                             }
                             if (blockStart == -1)
                             {
-                                builder.AppendLine(RemoveQuotes(line));
+                                builder.AppendLine(line);
                                 continue;
                             }
-                            builder.AppendLine(RemoveQuotes(line.Remove(blockStart, line.Length - blockStart)));
+                            builder.AppendLine(line.Remove(blockStart, line.Length - blockStart));
                             line = line.Remove(0, blockStart + 2);
                             if (line.Length == 0)
                             {
